@@ -15,6 +15,19 @@ namespace DravaFen.Application;
 public sealed record CameraAnchorPreview(Domain.CameraAnchorApproval Approval, string Prompt, double WidthFraction, double HeightFraction)
 { public string Image => Approval.Image; public string Schema => Approval.Schema; }
 
+public static class CameraAnchorReview
+{
+    /// <summary>
+    /// The measured share of the frame matches when width and height each lie within 15 % of the
+    /// target (capped at 1); a missing or non-finite measurement never matches.
+    /// </summary>
+    public static bool SizeMatches(double actualWidth, double actualHeight, double targetWidth, double targetHeight)
+    {
+        static bool Near(double actual, double target) => double.IsFinite(actual) && actual > 0 && Math.Abs(actual - Math.Min(1, target)) <= .15 * Math.Min(1, target);
+        return Near(actualWidth, targetWidth) && Near(actualHeight, targetHeight);
+    }
+}
+
 public static class CameraAnchorRetry
 {
     /// <summary>Prüfkriterien für das erzeugte Kameraziel-Bild.</summary>
