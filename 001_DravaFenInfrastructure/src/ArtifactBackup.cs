@@ -4,8 +4,6 @@
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
-using DravaFen.Application.Abstractions;
-using DravaFen.Application.Models;
 
 namespace DravaFen.Infrastructure;
 

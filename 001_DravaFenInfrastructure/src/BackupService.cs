@@ -163,8 +163,8 @@ public static class BackupPolicy
     /// All takes every tag, Projects takes only project tags, and any other mode takes only
     /// non-project tags.
     /// </summary>
-    public static bool Eligible(string tag, DravaFen.Domain.BackupMode mode) => mode == DravaFen.Domain.BackupMode.All || (mode == DravaFen.Domain.BackupMode.Projects ? Project(tag) : !Project(tag));
-    public static bool Include(string relative, string tag, bool directory, DravaFen.Domain.BackupMode mode)
+    public static bool Eligible(string tag, BackupMode mode) => mode == BackupMode.All || (mode == BackupMode.Projects ? Project(tag) : !Project(tag));
+    public static bool Include(string relative, string tag, bool directory, BackupMode mode)
     {
         // Only the default mode applies the filters below; every other mode includes every path.
         if (mode != default) return true;

@@ -21,7 +21,7 @@ using System.Text.Json.Nodes;
 
 namespace DravaFen.Infrastructure;
 
-public sealed class ComfyClient : IComfyClient
+public sealed class ComfyClient : IComfyClient, IDisposable
 {
     private readonly HttpClient http;
     private readonly bool enableSocket;

@@ -102,7 +102,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
                 "setpts=PTS-STARTPTS",
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "libx264", "-qp", "0", "-pix_fmt", "yuv420p", source],
-            cancellationToken: token);
+            token: token);
         await Aud(source, "", width, height);
         var voice = plan.Voices.Single();
         await media.SliceAudioAsync(
@@ -134,7 +134,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
             "-i", Path.Combine(cropFolder, "%06d.png"),
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "libx264", "-qp", "0", "-pix_fmt", "yuv420p", cropVideo],
-            cancellationToken: token);
+            token: token);
         await Aud(cropVideo, "", FaceSize, FaceSize);
         var audioName = await client.UploadAsync(
             vocal, "MVF_" + plan.Attempt + "_performance_" + Path.GetFileName(vocal), token);
@@ -180,7 +180,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
             "-i", Path.Combine(combinedFolder, "%06d.png"),
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "ffv1", "-pix_fmt", "gbrp", output],
-            cancellationToken: token);
+            token: token);
         await Aud(output, "", width, height);
         return output;
 

@@ -14,8 +14,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DravaFen.Application.Ports;
-using DravaFen.Domain.Entities;
 
 namespace DravaFen.Infrastructure;
 

@@ -69,27 +69,27 @@ public sealed class SequenceAnalysisService
             {
                 // Every non-actor field must be a JSON string. A missing key, a number or an array
                 // all fail the type test and raise the same error.
-                if (field.name is not ("actor1" or "actor2"))
+                if (field.Key is not ("actor1" or "actor2"))
                 {
                     // The 2000-character cap and the identity-claim check apply to the raw value
                     // before trimming.
-                    if (data[field.name] is not JsonValue scalar || !scalar.TryGetValue(out string? value) || value.Length > 2000 || SequenceContinuity.HasIdentityClaim(value)) throw new System.IO.InvalidDataException("Bildanalyse enthält ein ungültiges Feld oder eine Identitätsvermutung: " + field.name);
-                    result[field.name] = value.Trim();
+                    if (data[field.Key] is not JsonValue scalar || !scalar.TryGetValue(out string? value) || value.Length > 2000 || SequenceContinuity.HasIdentityClaim(value)) throw new System.IO.InvalidDataException("Bildanalyse enthält ein ungültiges Feld oder eine Identitätsvermutung: " + field.Key);
+                    result[field.Key] = value.Trim();
                     continue;
                 }
                 // A model that consistently cannot identify an actor should use
                 // the requested empty scalar instead of a cryptic rejection.
-                if (data[field.name] is JsonValue blank && blank.TryGetValue(out string? blankText) && blankText.Length == 0)
+                if (data[field.Key] is JsonValue blank && blank.TryGetValue(out string? blankText) && blankText.Length == 0)
                 {
                     // An empty string is accepted in place of an array, so an actor the model
                     // leaves unassigned yields an empty field rather than an error.
-                    result[field.name] = "";
+                    result[field.Key] = "";
                 }
                 else
                 {
                     // More than eight items, or a prose string instead of an array, rejects the
                     // whole actor field and not just the surplus items.
-                    if (data[field.name] is not JsonArray items || items.Count > 8) throw new System.IO.InvalidDataException("Die Kostümanalyse muss Kleidungsstücke statt einer Personenbeschreibung liefern.");
+                    if (data[field.Key] is not JsonArray items || items.Count > 8) throw new System.IO.InvalidDataException("Die Kostümanalyse muss Kleidungsstücke statt einer Personenbeschreibung liefern.");
                     var outfitParts = new System.Collections.Generic.List<string>();
                     foreach (var node in items)
                     {
@@ -118,17 +118,17 @@ public sealed class SequenceAnalysisService
                     }
                     // Items are joined with ". ", giving for example "Jacke (Farbe: rot). Hose
                     // (Form: lang)". An empty array produces an empty string.
-                    result[field.name] = string.Join(". ", outfitParts);
+                    result[field.Key] = string.Join(". ", outfitParts);
                 }
             }
-            catch (System.IO.InvalidDataException exception) when (partial) { result[field.name] = ""; warnings.Add(field.Item2 + ": " + exception.Message + " Feld ausgelassen; bitte bei Bedarf ergänzen."); }
+            catch (System.IO.InvalidDataException exception) when (partial) { result[field.Key] = ""; warnings.Add(field.Item2 + ": " + exception.Message + " Feld ausgelassen; bitte bei Bedarf ergänzen."); }
         }
         // Interactive re-analysis leaves unreadable fields empty instead of
         // aborting when only actor or secondary-scene details are unclear.
         if (partial && warnings.Count > 0) result["analysis_warnings"] = warnings;
         // Applies in both modes. Even a tolerant capture fails when every field ended up empty, so
         // a useless reply never overwrites anything.
-        if (SequenceContinuity.Fields.All(f => JsonValues.Text(result, f.name).Length == 0)) throw new System.IO.InvalidDataException("Die Analyse hat keine sicheren Details erkannt.");
+        if (SequenceContinuity.Fields.All(f => JsonValues.Text(result, f.Key).Length == 0)) throw new System.IO.InvalidDataException("Die Analyse hat keine sicheren Details erkannt.");
         return result;
     }
 
@@ -137,7 +137,7 @@ public sealed class SequenceAnalysisService
     private static JsonObject RecoverFields(string json)
     {
         // Only the known continuity keys are collected. Other keys at the top level are ignored.
-        HashSet<string> names = SequenceContinuity.Fields.Select(f => f.name).ToHashSet();
+        HashSet<string> names = SequenceContinuity.Fields.Select(f => f.Key).ToHashSet();
         var candidates = new Dictionary<string, List<int>>();
         // depth counts open objects and arrays counts open arrays. Together they mark a key at
         // depth 1 with no open array as a top-level property of the outer object.
@@ -243,7 +243,7 @@ public sealed class SequenceAnalysisService
         // The existing object is cloned so the caller's record is not changed, and detected nodes
         // are copied as text so no node gets two parents.
         var result = (JsonObject)existing.DeepClone();
-        foreach (var field in SequenceContinuity.Fields) if (string.IsNullOrWhiteSpace(JsonValues.Text(result, field.name))) result[field.name] = JsonValues.Text(detected, field.name);
+        foreach (var field in SequenceContinuity.Fields) if (string.IsNullOrWhiteSpace(JsonValues.Text(result, field.Key))) result[field.Key] = JsonValues.Text(detected, field.Key);
         // Written back explicitly, so the merged record always carries a boolean enabled value
         // taken from the existing record.
         result["enabled"] = JsonValues.Flag(existing, "enabled");
@@ -261,7 +261,7 @@ public sealed class SequenceAnalysisService
     /// as a source, and at least one field is still blank. Once every field is filled or the hash
     /// is listed, no further capture runs.
     /// </summary>
-    public static bool NeedsCapture(JsonObject existing, string hash) => JsonValues.Flag(existing, "auto_capture") && SequenceContinuity.IsEnabled(existing) && (existing["analysis_sources"] is not JsonArray sources || sources.OfType<JsonObject>().All(source => JsonValues.Text(source, "sha256") != hash)) && SequenceContinuity.Fields.Any(f => string.IsNullOrWhiteSpace(JsonValues.Text(existing, f.name)));
+    public static bool NeedsCapture(JsonObject existing, string hash) => JsonValues.Flag(existing, "auto_capture") && SequenceContinuity.IsEnabled(existing) && (existing["analysis_sources"] is not JsonArray sources || sources.OfType<JsonObject>().All(source => JsonValues.Text(source, "sha256") != hash)) && SequenceContinuity.Fields.Any(f => string.IsNullOrWhiteSpace(JsonValues.Text(existing, f.Key)));
 
     public async Task<JsonObject> AnalyzeAsync(ProjectDocument project, int index, IProgress<RenderProgress>? progress, CancellationToken token, bool replace = false, string? selectedVideo = null)
     {
@@ -376,7 +376,7 @@ public sealed class SequenceAnalysisService
         // A regeneration intentionally starts from a blank contract. Clearing
         // the stored hashes also lets the same visual evidence produce a new
         // reviewed draft instead of being skipped as already analyzed.
-        if (replace) foreach (var field in SequenceContinuity.Fields) baseline[field.name] = "";
+        if (replace) foreach (var field in SequenceContinuity.Fields) baseline[field.Key] = "";
         // segment.Index is recorded alongside the hash in the source entry.
         var merged = Merge(baseline, detected, hash, segment.Index);
         // Surface model uncertainty in the reviewed form. JSON comments are not

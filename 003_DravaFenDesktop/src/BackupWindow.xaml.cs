@@ -92,7 +92,7 @@ public partial class BackupWindow : Window {
         if (File.Exists(path)) return path;
         if (File.Exists(Path.Combine(path, "backup-format.json"))) {
             string? snapshot = BackupService.Snapshots(path).FirstOrDefault();
-            return Mode == BackupMode.Project || snapshot is null || BackupService.SnapshotMode(path, snapshot) == Mode ? path : Path.Combine(Path.GetDirectoryName(path)!, Mode == BackupMode.All ? "Alles" : "Installation");
+            return Mode == BackupMode.Projects || snapshot is null || BackupService.SnapshotMode(path, snapshot) == Mode ? path : Path.Combine(Path.GetDirectoryName(path)!, Mode == BackupMode.All ? "Alles" : "Installation");
         }
         // A plain parent folder gets the scope subfolder, e.g. "D:\B" becomes "D:\B\Installation".
         return Path.Combine(path, Mode == BackupMode.All ? "Alles" : "Installation");
@@ -187,7 +187,7 @@ public partial class BackupWindow : Window {
             // Paths of all project-tagged rows, whether ticked or not, are passed to CreateAsync
             // in the non-project scopes.
             var excluded = sources.Where(s => BackupPolicy.Project(s.Tag)).Select(s => s.Path).ToArray();
-            if (mode == BackupMode.Project) {
+            if (mode == BackupMode.Projects) {
                 var dialog = new SaveFileDialog { Title = "Projekte als einzelne Sicherungsdatei speichern", Filter = "DravaFen-Projektsicherung|*.mvfbackup", FileName = "DravaFen_Projekte_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".mvfbackup" };
                 if (dialog.ShowDialog(this) != true) return; string file = dialog.FileName;
                 await Run(async token => {

@@ -178,6 +178,6 @@ public static class PostWork
 {
     public static void Phase(IProgress<RenderProgress>? p, string name, double total, string unit)
         => (p as IPostProductionProgress)?.Phase(name, total, unit);
-    public static void Start(IProgress<RenderProgress>? p, double units) => (p as IPostProductionProgress)?.StartStep(units);
+    public static void Start(IProgress<RenderProgress>? p, double units = 1) => (p as IPostProductionProgress)?.StartStep(units);
     public static void End(IProgress<RenderProgress>? p) => (p as IPostProductionProgress)?.EndStep();
 }
