@@ -1,0 +1,126 @@
+using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using DravaFen.Application;
+using DravaFen.Domain;
+using DravaFen.Infrastructure;
+
+namespace DravaFen.Tests;
+
+/// <summary>Face switch, lip sync, scene image correction and masked singing against the helper stand-in in stubs/FaceSwitch.</summary>
+public sealed class FaceSwitchTests : IDisposable
+{
+    static readonly string Helper = Path.Combine(Root(AppContext.BaseDirectory), "stubs", "FaceSwitch", "mivideo_faceswitch.py");
+    static string Root(string dir) => File.Exists(Path.Combine(dir, "DravaFen.sln")) ? dir : Root(Path.GetDirectoryName(dir)!);
+
+    readonly TestFiles files = new();
+    readonly FaceSwitchService service = new("ffmpeg", "ffprobe", Helper);
+    string Backend => files.Path("backend");
+    public void Dispose() => files.Dispose();
+
+    static Task Ffmpeg(params string[] args) => MediaService.RunAsync("ffmpeg", ["-y", "-v", "error", .. args], default);
+
+    /// <summary>A 64x64, 1 s, 25 fps test clip with a sine tone, the figure's picture and a set-up backend.</summary>
+    async Task<(ProjectDocument Project, Segment Row, string Video)> Prepare(Action<JsonObject>? change = null)
+    {
+        var video = files.Path("clip.mp4");
+        await Ffmpeg("-f", "lavfi", "-i", "testsrc=s=64x64:r=25:d=1", "-f", "lavfi", "-i", "sine=d=1", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", video);
+        await Ffmpeg("-f", "lavfi", "-i", "testsrc2=s=48x48", "-frames:v", "1", files.Path("hero.png"));
+        await service.SetupAsync(Backend, "", "cpu", files.Path("setup.log"), null, default);
+        var project = files.Project(1, data => { data["hero"] = "hero.png"; data["csharp_faceswitch_backend"] = Backend; change?.Invoke(data); });
+        var row = project.Segments[0];
+        row.Data["raw"] = video;
+        return (project, row, video);
+    }
+
+    async Task<VideoShape> Shape(string video) => await service.ShapeAsync(video, default);
+    static async Task<bool> HasAudio(string video) =>
+        Encoding.UTF8.GetString(await MediaService.RunAsync("ffprobe", ["-v", "error", "-select_streams", "a", "-show_entries", "stream=codec_type", "-of", "csv=p=0", video], default)).Contains("audio");
+
+    [Fact]
+    public async Task FaceSwitchOfAVideoKeepsSizeFramesAndSound()
+    {
+        var (project, row, video) = await Prepare();
+        var inspection = await service.InspectAsync(video, 5, Backend, "cpu", files.Path("work"), null, default);
+        Assert.True(File.Exists(files.Path("work", "preview.png")));
+        var face = FaceSwitchService.SelectFace(inspection, new FaceRegion(10, 5, 44, 44));
+        var result = await service.ProcessAsync(project, row, video, 1, false, inspection, face, .35, Backend, "cpu", files.Path("work"), null, default);
+        Assert.Equal(await Shape(video), await Shape(result));
+        Assert.True(await HasAudio(result));
+    }
+
+    [Fact]
+    public async Task LipSyncOnlyPutsTheVocalOnTheMarkedFaceAndKeepsTheClip()
+    {
+        await Ffmpeg("-f", "lavfi", "-i", "sine=f=330:d=4", files.Path("vocal.wav"));
+        var (project, row, video) = await Prepare(data => data["vocal"] = "vocal.wav");
+        var region = new FaceRegion(8, 4, 48, 48);
+        var inspection = await service.InspectAsync(video, 0, Backend, "cpu", files.Path("work"), null, default, region);
+        var anchor = new LipSyncAnchor(inspection, FaceSwitchService.SelectFace(inspection, region), region);
+        var result = await new LipSyncService("ffmpeg", "ffprobe", Helper).ProcessAsync(project, row, video, 1, [anchor], .35, "wav2lip_gan_96", Backend, "cpu", files.Path("work"), null, default);
+        Assert.Equal(await Shape(video), await Shape(result));
+        Assert.True(await HasAudio(result));
+    }
+
+    [Fact]
+    public async Task LipSyncWithoutTheChosenVocalFailsWithItsMessage()
+    {
+        var project = files.Project();
+        var error = await Assert.ThrowsAsync<FileNotFoundException>(() => new LipSyncService("ffmpeg", "ffprobe", Helper).ProcessAsync(project, project.Segments[0],
+            files.Path("clip.mp4"), 1, new FaceInspection("", 0, 64, 64, []), new FaceChoice(0, 19, 13, 26, 26), .35, "edtalk_256", Backend, "cpu", files.Path("work"), null, default));
+        Assert.Equal("Die ausgewählte isolierte Vocalspur fehlt: vocal", error.Message);
+    }
+
+    [Fact]
+    public void TheDrawnFrameMustHoldExactlyOneFace()
+    {
+        var inspection = new FaceInspection("", 0, 64, 64, [new FaceChoice(0, 19, 13, 26, 26), new FaceChoice(1, 40, 13, 20, 20)]);
+        Assert.StartsWith("Im markierten Bereich wurde kein Gesicht erkannt.", Assert.Throws<InvalidDataException>(() => FaceSwitchService.SelectFace(inspection, new FaceRegion(0, 48, 16, 16))).Message);
+        Assert.StartsWith("Mehrere Gesichter liegen im Rahmen.", Assert.Throws<InvalidDataException>(() => FaceSwitchService.SelectFace(inspection, new FaceRegion(10, 5, 54, 40))).Message);
+    }
+
+    [Fact]
+    public async Task SceneImageFaceCorrectionKeepsTheImageSize()
+    {
+        var (project, row, _) = await Prepare();
+        var image = files.Path("scene.png");
+        await Ffmpeg("-f", "lavfi", "-i", "testsrc=s=80x60", "-frames:v", "1", image);
+        var inspection = await service.InspectImageAsync(image, Backend, "cpu", files.Path("work"), null, default);
+        var result = await service.ProcessImageAsync(project, row, image, 1, inspection, Assert.Single(inspection.Faces), Backend, "cpu", files.Path("work"), null, default);
+        var size = await Shape(result);
+        Assert.Equal((80, 60), (size.Width, size.Height));
+        Assert.Contains("\"actor\":1", File.ReadAllText(result + ".faceswitch.json"));
+    }
+
+    [Fact]
+    public async Task MaskedSingingPutsTheRenderedMouthBackOnThePianoTake()
+    {
+        await Ffmpeg("-f", "lavfi", "-i", "sine=f=440:d=2", files.Path("vocal.wav"));
+        var (project, _, video) = await Prepare();
+        var plan = new RenderPlan(1, "Fast H3", true, [new VoiceGuide("1", files.Path("vocal.wav"), 0)], [1], 64, 64, 0, 1, 7, "a1",
+            new CameraPlan(false, false, false, new CameraView(), new CameraView()), false);
+        var graphs = DispatchProxy.Create<IWorkflowBuilder, SaveVideoOnly>();
+        var result = await new MaskedPerformanceService("ffmpeg", "ffprobe", Helper).ProcessAsync(project, plan, video, files.Path("vocal.wav"), 0, new EchoComfy(), graphs, null, default);
+        var shape = await Shape(result);
+        Assert.Equal((64, 64, 25, 24.0), (shape.Width, shape.Height, shape.Frames, shape.Fps));
+    }
+
+    /// <summary>Workflow builder whose masked graph is a single SaveVideo node.</summary>
+    public class SaveVideoOnly : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name == "MaskedPerformance"
+            ? new JsonObject { ["9"] = new JsonObject { ["class_type"] = "SaveVideo", ["inputs"] = new JsonObject() } } : throw new NotSupportedException();
+    }
+
+    /// <summary>Comfy double that hands back the uploaded face crop video as the rendered clip.</summary>
+    sealed class EchoComfy : IComfyClient
+    {
+        string video = "";
+        public Task<JsonObject> ObjectInfoAsync(CancellationToken token) => Task.FromResult(new JsonObject());
+        public Task<string> UploadAsync(string localPath, string uniqueName, CancellationToken token)
+        { if (localPath.EndsWith(".mp4")) video = localPath; return Task.FromResult(uniqueName); }
+        public Task<JsonObject> ExecuteAsync(JsonObject graph, string promptId, TimeSpan timeout, IProgress<RenderProgress> progress, CancellationToken token) =>
+            Task.FromResult((JsonObject)JsonNode.Parse("""{"outputs":{"9":{"videos":[{"filename":"vocal.mp4","subfolder":"","type":"output"}]}}}""")!);
+        public Task DownloadAsync(ComfyFile file, string destination, CancellationToken token) { File.Copy(video, destination, true); return Task.CompletedTask; }
+    }
+}
