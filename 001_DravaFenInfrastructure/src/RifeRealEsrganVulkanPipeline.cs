@@ -171,12 +171,12 @@ public sealed class RifeRealEsrganVulkanPipeline {
     /// Counts only PNG files, so files of other types are ignored; any mismatch throws before later
     /// stages run.
     /// </summary>
-    private static void EnsureCount(string folder, int expected, string label) {
+    internal static void EnsureCount(string folder, int expected, string label) {
         var count=Directory.GetFiles(folder,"*.png").Length;
         if(count!=expected) throw new InvalidDataException($"{label}: {count}/{expected} Bilder. Keine Ausgabe übernommen.");
     }
 
-    private static void ValidatePngDimensions(string folder, int width, int height) {
+    internal static void ValidatePngDimensions(string folder, int width, int height) {
         // Reads the first 24 bytes of each PNG. It compares an 8-byte signature at offset 0 and a
         // 4-byte chunk tag at offset 12, then reads width and height as big-endian 32-bit integers
         // at offsets 16 and 20. A short read also fails, and no image is decoded.
@@ -195,7 +195,7 @@ public sealed class RifeRealEsrganVulkanPipeline {
     /// Runs one GPU tool to completion while polling its output folder, so progress reflects PNGs
     /// actually written rather than anything the tool prints.
     /// </summary>
-    private static async Task RunVulkanAsync(string executable, string workingDirectory,
+    internal static async Task RunVulkanAsync(string executable, string workingDirectory,
         IEnumerable<string> arguments, string outputFolder, int total, string stage,
         IProgress<RenderProgress>? progress, CancellationToken token) {
         var psi=new ProcessStartInfo(Path.GetFullPath(executable)){WorkingDirectory=workingDirectory,UseShellExecute=false,
