@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : Observable
         if(IsBusy)return;
         // The caller's completed callback gets the generated path before the status message is
         // shown. If generation throws, completed is never called.
-        try{await Run(async token=>{string path=await new MusicGenerationService(Comfy,Tool("ffmpeg")).GenerateAsync(request,token,Progress()); completed(path); Message("KI-Musik erstellt. Rechte und Lizenzen müssen bei der Kommerzialisierung unabhängig geprüft werden.");});}catch(Exception exception){Error(exception);}
+        try{await Run(async token=>{await GenerateMusicAsync(request,completed,token); Message("KI-Musik erstellt. Rechte und Lizenzen müssen bei der Kommerzialisierung unabhängig geprüft werden.");});}catch(Exception exception){Error(exception);}
     }
     internal async Task AnalyzeMusicBridgeAsync(string first,string second,Action<MusicBridgeAnalysis> completed) {
         if(IsBusy)return;
@@ -47,22 +47,14 @@ public sealed partial class MainViewModel : Observable
         });}catch(Exception exception){Error(exception);}
     }
     /// <summary>
-    /// An analysis is made here only when the request carries none, the backend is AceStepAudio and
-    /// AnalyzeWithLlm is set. The optional analyzed callback hands that analysis back so the caller
-    /// can reuse it.
+    /// The service analyses both songs itself when it needs to; the optional analyzed callback
+    /// hands that analysis back so the caller can reuse it.
     /// </summary>
     internal async Task GenerateMusicBridgeAsync(MusicBridgeRequest request,Action<string> completed,Action<MusicBridgeAnalysis>? analyzed=null) {
         if(IsBusy)return;
         try{await Run(async token=>{
-            MusicBridgeAnalysis? selected=request.Analysis;
-            if(selected==null && request.Backend==MusicBridgeBackend.AceStepAudio && request.AnalyzeWithLlm){
-                selected=await new MusicGenerationService(Comfy,Tool("ffmpeg")).AnalyzeBridgeAsync(request.First,request.Second,Tool("ffprobe"),token,Progress());
-                analyzed?.Invoke(selected);
-            }
-            // The record copy `request with {Analysis=selected}` passes the new or supplied
-            // analysis on without changing the caller's request.
-            string path=await new MusicGenerationService(Comfy,Tool("ffmpeg")).GenerateBridgeAsync(request with{Analysis=selected},token,Progress());
-            completed(path);Message("KI-Überleitungsaudio erstellt. Vorderes und hinteres Segment bleiben unverändert; live bleibt resampling-frei.");
+            await GenerateMusicBridgeAsync(request,completed,analysis=>analyzed?.Invoke(analysis),token);
+            Message("KI-Überleitungsaudio erstellt. Vorderes und hinteres Segment bleiben unverändert; live bleibt resampling-frei.");
         });}catch(Exception exception){Error(exception);}
     }
     internal async Task ExportMusicAsync(string source,string destination) {
@@ -100,25 +92,9 @@ public sealed partial class MainViewModel : Observable
         string originalStatus=current.Status, originalVideo=current.Video, originalStart=current.StartImage, originalEnd=current.EndImage;
         var media=Media(); var extracted=new List<string>(); bool applied=false; var notes=new List<string>();
         try{
-            // Sources are tried in order: existing version videos, then a stored neighbour-frames
-            // file, then frames newly extracted from the segment's video. An empty string means no
-            // source worked.
-            async Task<string> Acquire(SegmentEditor? source,bool atEnd){
-                if(source is null) return "";
-                var paths=source.GetVersionPaths().Where(File.Exists).ToList();
-                // For the end of a clip the newest three versions are tried newest first. Example:
-                // five paths give GetRange(2,3), reversed to indices 4, 3, 2. For a start, the
-                // first three are tried. Cancellation is rethrown; any other failure is noted and
-                // the next video is tried.
-                if(paths.Count>0){var ordered=atEnd?paths.GetRange(Math.Max(0,paths.Count-3),Math.Min(3,paths.Count)).AsEnumerable().Reverse():paths.Take(3);foreach(var path in ordered){try{return (await ReferencePreparation.PrepareAsync(document,path,atEnd,0,media,token)).Path;}catch(OperationCanceledException){throw;}catch(Exception exception){notes.Add("Video übersprungen: "+exception.Message);}}}
-                var frames=MediaService.NeighborFramesPath(document,source.Model.Index);
-                if(File.Exists(frames)) return (await ReferencePreparation.PrepareAsync(document,frames,atEnd,0,media,token)).Path;
-                // Frames extracted here are listed in extracted so the finally block can delete
-                // them if nothing is applied.
-                if(!string.IsNullOrWhiteSpace(source.Video)&&File.Exists(document.Resolve(source.Video))){var output=await media.ExtractNeighborFramesAsync(document,source.Model.Index,token);extracted.Add(output);return (await ReferencePreparation.PrepareAsync(document,output,atEnd,0,media,token)).Path;}
-                return "";
-            }
-            string start=await Acquire(previous,true); string end=await Acquire(next,false);
+            // The previous segment's last frame becomes the start image and the next segment's
+            // first frame the end image; NeighborFrameAsync falls back to their image settings.
+            string start=await NeighborFrameAsync(document,current,media,extracted,notes,previous,true,token); string end=await NeighborFrameAsync(document,current,media,extracted,notes,next,false,token);
             token.ThrowIfCancellationRequested();
             // Stops without writing if the project was replaced, the segment was removed or is
             // rendering, or its status, video or images changed during the awaits. The busy test
@@ -246,12 +222,12 @@ public sealed partial class MainViewModel : Observable
     private void InitializeState(){
         // Changes to any property with a public setter mark the state as changed. A width or
         // height change also raises Resolution, whose value is derived from both.
-        PropertyChanged+=(_,e)=>{if(GetType().GetProperty(e.PropertyName??"")?.SetMethod?.IsPublic==true)ChangedNow(); if(e.PropertyName is nameof(Width) or nameof(Height))Changed(nameof(Resolution));};
+        PropertyChanged+=(_,e)=>{if(GetType().GetProperty(e.PropertyName??"")?.SetMethod?.IsPublic==true)MarkChanged(); if(e.PropertyName is nameof(Width) or nameof(Height))Changed(nameof(Resolution));};
         // Each new row in Segments or Draft gets a handler, and previousChain holds that row's
         // last ContinueNext value. The cut is recorded through EndAtCut only when a Segments row
         // changes from chained to not chained, and the row's current index is passed.
-        foreach(var list in new[]{Segments,Draft}){list.CollectionChanged+=(_,e)=>{ChangedNow();if(e.NewItems!=null)foreach(SegmentEditor row in e.NewItems){bool previousChain=row.ContinueNext;row.PropertyChanged+=(_,property)=>{if(typeof(SegmentEditor).GetProperty(property.PropertyName??"")?.SetMethod?.IsPublic==true)ChangedNow();if(property.PropertyName==nameof(SegmentEditor.SelectedVersion)&&ReferenceEquals(row,Selected))Changed(nameof(VideoPreview));if(property.PropertyName==nameof(SegmentEditor.ContinueNext)){if(ReferenceEquals(list,Segments)&&project!=null&&previousChain&&!row.ContinueNext)SequenceContinuity.EndAtCut(project,Segments.IndexOf(row));previousChain=row.ContinueNext;Changed(nameof(CostumeEditable));Changed(nameof(UseSequenceMemory));Changed(nameof(SequenceTemplateStatus));RefreshSequenceTemplateSelection();}};};};}
-        Sections.CollectionChanged+=(_,e)=>{ChangedNow();if(e.NewItems!=null)foreach(SectionEditor row in e.NewItems)row.PropertyChanged+=(_,__)=>ChangedNow();};
+        foreach(var list in new[]{Segments,Draft}){list.CollectionChanged+=(_,e)=>{MarkChanged();if(e.NewItems!=null)foreach(SegmentEditor row in e.NewItems){bool previousChain=row.ContinueNext;row.PropertyChanged+=(_,property)=>{if(typeof(SegmentEditor).GetProperty(property.PropertyName??"")?.SetMethod?.IsPublic==true)MarkChanged();if(property.PropertyName==nameof(SegmentEditor.SelectedVersion)&&ReferenceEquals(row,Selected))Changed(nameof(VideoPreview));if(property.PropertyName==nameof(SegmentEditor.ContinueNext)){if(ReferenceEquals(list,Segments)&&project!=null&&previousChain&&!row.ContinueNext)SequenceContinuity.EndAtCut(project,Segments.IndexOf(row));previousChain=row.ContinueNext;Changed(nameof(CostumeEditable));Changed(nameof(UseSequenceMemory));Changed(nameof(SequenceTemplateStatus));RefreshSequenceTemplateSelection();}};};};}
+        Sections.CollectionChanged+=(_,e)=>{MarkChanged();if(e.NewItems!=null)foreach(SectionEditor row in e.NewItems)row.PropertyChanged+=(_,__)=>MarkChanged();};
     }
     /// <summary>
     /// Candidates in order: the pending scene image, then thumb, then scene_reference_result, then
@@ -281,9 +257,9 @@ public sealed partial class MainViewModel : Observable
         // The song envelope is restored only when both path and stamp match; a missing file gives
         // an empty stamp and never restores. The vocal envelope is checked on its own below.
         if(JsonValues.Text(cache,"song","")==Song&&songStamp.Length>0&&JsonValues.Text(cache,"song_stamp","")==songStamp)
-            Envelope=Floats(cache["wave"]);
+            Envelope=ReadFloats(cache["wave"]);
         if(JsonValues.Text(cache,"vocal","")==Vocal&&vocalStamp.Length>0&&JsonValues.Text(cache,"vocal_stamp","")==vocalStamp)
-            vocalEnvelope=Floats(cache["voice_wave"]);
+            vocalEnvelope=ReadFloats(cache["voice_wave"]);
     }
     public JsonObject ReadUiState(){
         // Only IO and JSON errors give an empty session with a message; any other exception

@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : Observable
     /// <summary>
     /// Display label and output pixel size for each selectable resolution; every entry is 16:9.
     /// </summary>
-    private static readonly (string Title, int Width, int Height)[] Sizes = [("240p · 16:9",432,240),("480p · 16:9",864,480),("720p · 16:9",1280,720),("1080p · 16:9",1920,1080),("2K · 16:9",2560,1440),("4K · 16:9",3840,2160)];
+    private static readonly (string Name, int W, int H)[] Sizes = [("240p · 16:9",432,240),("480p · 16:9",864,480),("720p · 16:9",1280,720),("1080p · 16:9",1920,1080),("2K · 16:9",2560,1440),("4K · 16:9",3840,2160)];
     public async Task RestoreSessionAsync(JsonObject session)
     {
         // With no recorded project, or a file that no longer exists, the current state is left
@@ -118,7 +118,7 @@ public sealed partial class MainViewModel : Observable
         await Run(async token => { var workflows = Workflows(); using var client = new ComfyClient(Comfy);
             // The timeout comes from the project's render_timeout_minutes and defaults to 60
             // minutes.
-            var result = SceneImageWorkflow.Result(await client.ExecuteAsync(workflows.ZImage(plan, prompt), attempt, TimeSpan.FromMinutes(JsonValues.Number(current.Data, "render_timeout_minutes", 60)), Progress(), token));
+            var result = SceneImageWorkflow.Result(await client.ExecuteAsync(workflows.ZImage(plan, prompt, ""), attempt, TimeSpan.FromMinutes(JsonValues.Number(current.Data, "render_timeout_minutes", 60)), Progress(), token));
             string target = Path.GetTempFileName();
             // The palette is applied only when the project defines one; the temporary file is
             // deleted even if the download or palette step fails.

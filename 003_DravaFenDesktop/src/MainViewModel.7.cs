@@ -18,7 +18,7 @@ namespace DravaFen.Desktop;
 
 public sealed partial class MainViewModel : Observable
 {
-    private async Task ReorganizeMusicAsync(ProjectDocument? current, int? selectedId, CancellationToken token)
+    private async Task ReorganizeMusicAsync(ProjectDocument? current, int? selectedId, Window owner, CancellationToken token)
     {
         // Pending edits are saved before the plan is built, and nothing in the project changes
         // until ApplyAsync runs after confirmation.
