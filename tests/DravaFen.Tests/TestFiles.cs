@@ -17,5 +17,9 @@ public sealed class TestFiles : IDisposable
         change?.Invoke(data);
         return new ProjectDocument(data, Path("projekt.mvfpr"));
     }
+    /// <summary>Runs ffmpeg with the given inputs and filters, writing the named output file in the scratch folder.</summary>
+    public async Task<string> Ffmpeg(string name, params string[] args) { var p = Path(name); Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p)!); await DravaFen.Infrastructure.MediaService.RunAsync("ffmpeg", ["-y", "-v", "error", .. args, p], default); return p; }
+    /// <summary>A small test clip with picture and tone.</summary>
+    public Task<string> Clip(string name, double seconds, int fps = 24, string size = "64x36") => Ffmpeg(name, "-f", "lavfi", "-i", $"testsrc=size={size}:rate={fps}:duration={seconds}", "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest");
     public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
 }
