@@ -104,5 +104,15 @@ public class LooksAndRolesTests
         Assert.Equal((true, id), (collection.Flag("enabled"), collection.Text("primary_id")));
         Assert.Equal((64, 64), await new MediaService().ImageSizeAsync(collection.Text("sheet"), default));
         await Assert.ThrowsAsync<InvalidDataException>(() => service.ApproveAsync(project, 1, id, new HeadCrop(100, 10, 64, 64), RoleLearningService.Views[0], default));
+
+        // Export the approved views and import them as candidates for the second figure.
+        var package = files.Path("rolle1.zip");
+        await service.ExportAsync(project, 1, package, default);
+        project.Data["hero2"] = project.Data["hero"]!.DeepClone();
+        await service.ImportRoleAsync(project, 2, package, default);
+        var imported = Assert.Single(VideoRoleReferences.Collection(project, 2)!["samples"]!.AsArray())!;
+        Assert.Equal((false, 64), (imported.Flag("approved"), (int)imported["crop"]!["width"]!));
+        using (var zip = ZipFile.Open(files.Path("fremd.zip"), ZipArchiveMode.Create)) zip.CreateEntry("bild.png");
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.ImportRoleAsync(project, 2, files.Path("fremd.zip"), default));
     }
 }
