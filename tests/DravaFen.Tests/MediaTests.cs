@@ -84,5 +84,6 @@ public class MediaTests
         Assert.Equal(4, aligned.FirstVocal, 0);
         Assert.Contains(aligned.Sections, s => s.Kind == "chorus" && s.Lyrics.Contains("Komm mit mir"));
         Assert.Equal("Song", Assert.Single(LyricSections.Estimate("nur Text ohne Überschrift", duration)).Label);
+        Assert.Throws<ArgumentOutOfRangeException>(() => MusicalSectionAlignment.Estimate(lyrics, 0, envelope, vocal));
     }
 }
