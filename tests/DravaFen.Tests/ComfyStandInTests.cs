@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json.Nodes;
 using DravaFen.Application;
 using DravaFen.Domain;
 using DravaFen.Infrastructure;
