@@ -240,10 +240,12 @@ sealed class Graph(string root, JsonObject graph, Func<string, JsonObject, Task>
         return $"Music clip of {N((await Probe(file)).Seconds)} s, mean level {Level("mean_volume")}, peak {Level("max_volume")}; the stand-in measured it, no model listened.";
     }
 
-    /// <summary>The stand-in has no language model: it answers with the first JSON value the prompt
-    /// shows as the answer's shape, or else with the prompt's first sentence.</summary>
+    /// <summary>The stand-in has no language model: a story request (asking for {"beats":…}) gets the
+    /// Ollama stand-in's answer built from it; any other prompt the first JSON value it shows as the
+    /// answer's shape, or else its first sentence.</summary>
     static string Answer(string prompt)
     {
+        if (prompt.Contains("{\"beats\":")) return StoryAnswer.Build(prompt);
         byte[] bytes = Encoding.UTF8.GetBytes(prompt);
         for (int i = Array.IndexOf(bytes, (byte)'{'); i >= 0; i = Array.IndexOf(bytes, (byte)'{', i + 1))
         {
