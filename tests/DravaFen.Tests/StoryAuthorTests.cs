@@ -29,7 +29,7 @@ public class StoryAuthorTests(OllamaStandIn ollama) : IClassFixture<OllamaStandI
 
     // As MainViewModel.AiAsync calls it: its workflow builder, a Comfy client per address, sections sorted by start.
     static Task<StoryFirstResult> CreateAsync(TestFiles files, ProjectDocument project) =>
-        new StoryFirstAuthor(new WorkflowBuilder(files.Path("Templates")), url => new ComfyClient(url, null, true))
+        new StoryFirstAuthor(new WorkflowBuilder(ComfyStandIn.Templates), url => new ComfyClient(url, null, true))
             .CreateAsync(project, 60, 5, Sections.OrderBy(s => s.Start).ToArray(), new Progress<RenderProgress>(), CancellationToken.None);
 
     [Fact]
@@ -77,6 +77,22 @@ public class StoryAuthorTests(OllamaStandIn ollama) : IClassFixture<OllamaStandI
         Assert.StartsWith("KI-Handlungsbogen nicht verfügbar (", result.Notice);
         Assert.Contains("Nur ein Gliederungsentwurf wurde erstellt.", result.Notice);
         Assert.True(File.Exists(Path.Combine(files.Root, "csharp_output", "author", "letzter_fehler.txt")));
+    }
+
+    [Fact]
+    public async Task StoryAuthorWithoutLocalModelUsesComfyTextGenerateForScenesOverTheSong()
+    {
+        using var files = new TestFiles();
+        using var comfy = await ComfyStandIn.StartAsync();
+        var result = await CreateAsync(files, Project(files, $"http://127.0.0.1:{OllamaStandIn.FreePort()}", comfy.Url, ""));
+        Assert.True(result.UsedLocalAi, result.Notice);
+        Assert.StartsWith("Lokaler Comfy-Handlungsbogen erfolgreich erstellt", result.Notice);
+        Assert.Equal(5, result.Beats.Count);
+        // The first answer had the requested count, so no repair round was sent.
+        Assert.True(File.Exists(Path.Combine(files.Root, "csharp_output", "author", "comfy_antwort.txt")));
+        Assert.False(File.Exists(Path.Combine(files.Root, "csharp_output", "author", "comfy_antwort_reparatur.txt")));
+        Assert.Equal(60 * 24, result.Segments.Sum(s => (int)Math.Round(JsonValues.Number(s, "duration") * 24)));
+        Assert.Equal(60, JsonValues.Number(result.Segments[^1], "start") + JsonValues.Number(result.Segments[^1], "duration"), 3);
     }
 
     [Fact]
