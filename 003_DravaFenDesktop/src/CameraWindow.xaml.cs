@@ -19,6 +19,7 @@ public partial class CameraWindow : Window
 	public CameraWindow(CameraPlan plan) {
 		this.InitializeComponent(); this.original=plan; this.Result=plan;
 		this.StartPad.View=plan.Start;this.StartPad.Locked=plan.LockedStart;this.EndPad.View=plan.End;this.EnabledBox.IsChecked=plan.Enabled;this.GeometryBox.IsChecked=plan.Geometric;
+		this.StartPad.ViewChanged+=this.ViewChanged;this.EndPad.ViewChanged+=this.ViewChanged;
 		// Guidance "off" maps to 0 and "strict" maps to 2. Any other value selects 1, which
 		// Current reads back as "soft".
 		this.AnimatedBox.IsChecked=plan.AnimatedSource;this.Guidance.SelectedIndex=plan.Guidance=="off"?0:plan.Guidance=="strict"?2:1;this.Refresh();

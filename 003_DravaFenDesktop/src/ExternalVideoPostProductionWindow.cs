@@ -202,7 +202,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         DockPanel.SetDock(browseEsrgan, Dock.Right);
         esrganPath.Children.Add(browseEsrgan);
         esrganPath.Children.Add(esrganExe);
-        browseEsrgan.Click += (_, _) => { };
+        browseEsrgan.Click += (_, _) => { var dialog = new OpenFileDialog { Filter = "Real-ESRGAN (*.exe)|*.exe" }; if (dialog.ShowDialog(this) == true) esrganExe.Text = dialog.FileName; };
         // Checking Real-ESRGAN also unchecks and disables the AI checkbox through
         // UpdateEsrganState, so the two stage choices never run together.
         esrgan.Checked += (_, _) => UpdateEsrganState();
@@ -251,7 +251,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         DockPanel.SetDock(browseRife, Dock.Right);
         rifePath.Children.Add(browseRife);
         rifePath.Children.Add(rifeExe);
-        browseRife.Click += (_, _) => { };
+        browseRife.Click += (_, _) => { var dialog = new OpenFileDialog { Filter = "RIFE (*.exe)|*.exe" }; if (dialog.ShowDialog(this) == true) rifeExe.Text = dialog.FileName; };
         // Several handlers are attached to the same SelectionChanged events; each one recomputes
         // only its own controls from current state, so the order they run in does not matter.
         outputFps.SelectionChanged += (_, _) => UpdateRifeVisibility();

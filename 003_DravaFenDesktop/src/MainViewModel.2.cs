@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : Observable
     /// always disposes and clears the source and resets IsBusy, even when the task throws, and the
     /// exception still reaches the caller after this cleanup.
     /// </summary>
-    private async Task Run(Func<CancellationToken, Task> task)
+    internal async Task Run(Func<CancellationToken, Task> task)
     {
         IsBusy = true;
         operationClock.Restart();

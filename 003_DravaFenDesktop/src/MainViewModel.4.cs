@@ -273,7 +273,7 @@ namespace DravaFen.Desktop
         /// and without saving. A masterprompt ZIP asks for confirmation, replaces style, identity
         /// and the draft, and then saves.
         /// </summary>
-        private async Task ImportDraftPackageAsync()
+        internal async Task ImportDraftPackageAsync()
         {
             if (!Ready()) return;
             var dialog=new Microsoft.Win32.OpenFileDialog { Title="Masterprompt-ZIP oder Drehbuch importieren", Filter="Masterprompt-Paket (*.zip)|*.zip|DravaFen-Drehbuch (*.mvfdb)|*.mvfdb|Bisherige Drehbücher (*.json)|*.json", CheckFileExists=true };

@@ -18,7 +18,7 @@ namespace DravaFen.Desktop;
 
 public sealed partial class MainViewModel : Observable
 {
-    private async Task ReorganizeMusicAsync(ProjectDocument? current, int? selectedId, Window owner, CancellationToken token)
+    internal async Task ReorganizeMusicAsync(ProjectDocument? current, int? selectedId, Window owner, CancellationToken token)
     {
         // Pending edits are saved before the plan is built, and nothing in the project changes
         // until ApplyAsync runs after confirmation.
@@ -146,10 +146,10 @@ public sealed partial class MainViewModel : Observable
         return "";
     }
 
-    private PostProductionInput PostProductionInputFor(SegmentEditor row) =>
+    internal PostProductionInput PostProductionInputFor(SegmentEditor row) =>
         new PostProductionInput(row.Model, row.SelectedVideoPath(project));
 
-    private async Task OpenPostProductionAsync(PostProductionInput[] selected, System.Windows.Window owner,
+    internal async Task OpenPostProductionAsync(PostProductionInput[] selected, System.Windows.Window owner,
         CancellationToken token)
     {
         // Saving before and after the modal window means it starts from the current state and its

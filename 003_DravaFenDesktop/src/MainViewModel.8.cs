@@ -28,6 +28,9 @@ public sealed partial class MainViewModel : Observable
     private SectionEditor? selectedSection;
     private int queueTotal, queueCompleted;
     private double songDuration, position, progressValue;
+    /// <summary>The open project and the settings folder, for the windows the main window opens.</summary>
+    internal ProjectDocument? Project => project;
+    internal string SettingsFolder => Path.GetDirectoryName(settings.Path)!;
 
     /// <summary>Without a project the text is empty.</summary>
     private string Text(string key) => project == null ? "" : JsonValues.Text(project.Data, key);

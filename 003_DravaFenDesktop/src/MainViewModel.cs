@@ -526,7 +526,7 @@ public sealed partial class MainViewModel : Observable
     /// Each log entry gets a local time stamp in HH:mm:ss format and two spaces before the text.
     /// </summary>
     private void Message(string message) { Status = message; Log.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + message); }
-    private void Error(Exception error)
+    internal void Error(Exception error)
     {
         // A cancellation only sets the status to "Abgebrochen.". Any other error is shown in the
         // status, added to the log and displayed in a modal error box.
