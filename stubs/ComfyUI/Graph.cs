@@ -160,6 +160,18 @@ sealed class Graph(string root, JsonObject graph, Func<string, JsonObject, Task>
                 double count = Number("steps") > 0 ? Number("steps") : sigmas?["steps"] is JsonValue n && n.TryGetValue(out double d) ? d : (sigmas?["sigmas"]?.ToString().Split(',').Length ?? 2) - 1;
                 int steps = Math.Max(1, (int)count);
                 for (int step = 1; step <= steps; step++) await notify("progress", new JsonObject { ["value"] = step, ["max"] = steps, ["node"] = id });
+                // ACE-Step repaint: between repainting_start and repainting_end (fractions of the source)
+                // the sampler composes anew; here the source an octave higher is mixed in there by denoise.
+                if (Link(inputs["positive"]) is { } repaint && graph[repaint]!["class_type"]!.ToString() == "AceStep15RepaintConditioning" && v.Audio is { } source)
+                {
+                    var window = graph[repaint]!["inputs"]!;
+                    double length = (await Probe(source)).Seconds, from = (double)window["repainting_start"]! * length, to = (double)window["repainting_end"]! * length, denoise = Number("denoise");
+                    string file = Scratch(".wav");
+                    await Run("ffmpeg", "-i", source, "-filter_complex", $"[0:a]aresample=48000,asplit=3[a][m][b];[a]atrim=0:{N(from)}[x];[b]atrim={N(to)},asetpts=PTS-STARTPTS[z];" +
+                        $"[m]atrim={N(from)}:{N(to)},asetpts=PTS-STARTPTS,asplit[o][u];[u]asetrate=96000,aresample=48000,atempo=0.5[h];[o][h]amix=inputs=2:weights='{N(1 - denoise)} {N(denoise)}':normalize=0[y];[x][y][z]concat=n=3:v=0:a=1",
+                        "-c:a", "pcm_s16le", file);
+                    v = v with { Audio = file, Seconds = length };
+                }
                 break;
             }
             case "TextGenerate":

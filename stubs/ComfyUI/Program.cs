@@ -236,6 +236,8 @@ static class Nodes
         foreach (var line in Table)
         {
             string type = line[..line.IndexOf(": ")], name = type.TrimEnd('!');
+            // COMFY_STANDIN_WITHOUT lists node types to leave out, as a server lacking an extension.
+            if ((Environment.GetEnvironmentVariable("COMFY_STANDIN_WITHOUT") ?? "").Split(',').Contains(name)) continue;
             var inputs = new JsonObject { ["required"] = new JsonObject(), ["optional"] = new JsonObject() };
             foreach (var part in line[(type.Length + 2)..].Split("; "))
             {

@@ -21,7 +21,8 @@ public sealed class ComfyStandIn : IDisposable
 
     static string Up(string path) => Directory.Exists(Path.Combine(path, "stubs")) ? path : Up(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path))!);
 
-    public static async Task<ComfyStandIn> StartAsync()
+    /// <summary>Node types named in without are left out of object_info.</summary>
+    public static async Task<ComfyStandIn> StartAsync(params string[] without)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -33,6 +34,7 @@ public sealed class ComfyStandIn : IDisposable
         string folder = Directory.CreateTempSubdirectory("comfy-test-").FullName, url = $"http://127.0.0.1:{port}";
         var start = new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--urls", url }, RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["TMPDIR"] = folder;
+        start.Environment["COMFY_STANDIN_WITHOUT"] = string.Join(",", without);
         var standIn = new ComfyStandIn(Process.Start(start)!, folder, url);
         standIn.process.OutputDataReceived += (_, _) => { };
         standIn.process.ErrorDataReceived += (_, _) => { };
