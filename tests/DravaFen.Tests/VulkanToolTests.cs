@@ -7,7 +7,7 @@ public class VulkanToolTests
 {
     static readonly string Tools = Path.Combine(Root(new DirectoryInfo(AppContext.BaseDirectory)), "stubs", "Tools");
     static readonly string Rife = Path.Combine(Tools, "RIFE", "rife-ncnn-vulkan.exe");
-    static readonly string Esrgan = Path.Combine(Tools, "Real-ESRGAN", "realesrgan-ncnn-vulkan.exe");
+    internal static readonly string Esrgan = Path.Combine(Tools, "Real-ESRGAN", "realesrgan-ncnn-vulkan.exe");
     static string Root(DirectoryInfo d) => File.Exists(Path.Combine(d.FullName, "DravaFen.sln")) ? d.FullName : Root(d.Parent!);
 
     static async Task<string> Clip(TestFiles files)
@@ -17,7 +17,7 @@ public class VulkanToolTests
         return clip;
     }
 
-    static Task<VideoShape> Shape(string video) => new FaceSwitchService("ffmpeg", "ffprobe", "").ShapeAsync(video, default);
+    internal static Task<VideoShape> Shape(string video) => new FaceSwitchService("ffmpeg", "ffprobe", "").ShapeAsync(video, default);
 
     [Fact]
     public async Task RifeInterpolationDoublesTheFrameRateAndKeepsTheDuration()
