@@ -106,6 +106,11 @@ public partial class MainWindow : Window
     {
         if (OpenFile("DravaFen-Bildstile (*.mvfst)|*.mvfst") is { } path) await Do(async () => await vm.ImportLooksAsync(await VisualStyleBackup.ReadAsync(path)));
     }
+    private async void StyleImages(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "Bilder (*.png;*.jpg;*.jpeg;*.webp)|*.png;*.jpg;*.jpeg;*.webp", Multiselect = true };
+        if (dialog.ShowDialog() == true) await Do(() => vm.SaveStyleReferencesAsync(dialog.FileNames));
+    }
     private async void TestLook(object sender, RoutedEventArgs e) => await Do(async () =>
     {
         if (await vm.TestLookAsync() is not { } png) return;
