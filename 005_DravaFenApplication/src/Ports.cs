@@ -115,4 +115,5 @@ public interface IWorkflowBuilder
     /// Throws NotSupportedException for any input unless an implementation overrides it.
     /// </summary>
     public JsonObject MaskedPerformance(RenderPlan plan, string video, string mask, string audio, string prompt, string negative) => throw new NotSupportedException("Maskiertes Gesangsrendering ist nicht angebunden.");
+    public void EnableSceneAudio(JsonObject graph, long seed) => throw new NotSupportedException("Szenenton ist nicht angebunden.");
 }

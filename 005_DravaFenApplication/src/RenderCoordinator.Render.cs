@@ -5,7 +5,10 @@
  * project's size and frame rate and publishes it through the output store. The segment then holds
  * raw, thumb, status and the render metadata that SegmentVersions copies, and a following
  * continuation gets the last frame as its start image. A continuation starts from the last frame
- * of the previous segment's video. Versions are listed by the caller after the render.
+ * of the previous segment's video. LTX 2.3 adds the CrossView orbit (over a still-camera motion
+ * source when the camera asks for an animated source) or the separate role anchor; H3 renders get
+ * the singer staging and the avoid list in their prompt, and generated scene sound is kept as a
+ * WAV tied to the published video. Versions are listed by the caller after the render.
  * SceneImageAsync renders one still for a segment and records it as the pending scene image.
  */
 using System.Diagnostics;
@@ -81,13 +84,24 @@ public sealed partial class RenderCoordinator : IRenderService
                 references.AddRange(automatic
                     ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, (start.Length > 0 ? 1 : 0) + (end.Length > 0 ? 1 : 0)).Select(b => b.Image.Path)
                     : plan.Cast.Select(actor => IdentityPortrait(project, actor)).Where(File.Exists));
+            // Separate role anchor: one manually cast figure's portrait guides LTX 2.3 (project setting and segment flag).
+            string anchor = !automatic && plan.Renderer == "LTX 2.3 IA2V" && JsonValues.Flag(project.Data, "csharp_identity_reference")
+                && JsonValues.Flag(row.Data, "identity_reference", true) && plan.Cast.Count == 1 ? IdentityPortrait(project, plan.Cast[0]) : "";
 
             string? director = null;
             if (h3 && JsonValues.Flag(row.Data["camera_director"], "enabled") && DrawnCameraPath.Read(row.Data["camera_director"]?["drawn_path"] ?? new JsonObject()) is { HasRoute: true } path)
                 director = H3CameraGuides.ContinuousDirection(path, plan.Width, plan.Height);
-            string prompt = prompts.Build(project, row, plan, continuation: plan.Continuation, videoReferences: references.Count > 0, directorOverride: director);
+            string prompt = prompts.Build(project, row, plan, continuation: plan.Continuation, videoReferences: references.Count > 0 || anchor.Length > 0, directorOverride: director);
+            // H3 has no negative input: the singer staging and the avoid list go into its prompt.
+            string avoid = prompts.VideoAvoid(project, plan);
+            if (h3 && H3PerformancePrompt.UseNeutralStaging(row.Scene, avoid, plan.LipSync))
+            {
+                prompt = H3PerformancePrompt.Apply(prompt, automatic && AutomaticSceneRoles.Names(project, row).Count == 0, plan.LipSync, VisualStyle.IsArtMode(project));
+                avoid = H3PerformancePrompt.RemoveMicrophoneAvoidTerms(avoid);
+            }
+            if (h3) prompt = PromptComposer.WithVideoAvoid(prompt, avoid, row.Scene);
             prompt = SceneAudio.FinalizePrompt(prompt, row, AutomaticSceneRoles.Names(project, row), references.Count > 0);
-            string negative = prompts.Negative(project, plan);
+            string negative = prompts.Negative(project, plan, avoid);
 
             progress.Report(new("Comfy", $"Segment {row.Index}: Dateien übertragen …"));
             string startName = await Upload(start), endName = await Upload(end), songName = await Upload(songSlice), silenceName = await Upload(silence);
@@ -106,6 +120,28 @@ public sealed partial class RenderCoordinator : IRenderService
                 _ => throw new InvalidDataException($"Unbekannter Renderer: {plan.Renderer}")
             };
             if (!automatic && referenceNames.Count > 0) SceneReferencePolicy.ApplyLayout(graph, row, plan);
+            if (director != null) H3CameraGuides.VerifyContinuousGraph(graph, startName.Length > 0 && endName.Length > 0 && graph.Any(n => JsonValues.Text(n.Value, "class_type") == "MiniMaxH3ImageToVideo"));
+            if (plan.Camera.CrossView)
+            {
+                // CrossView (LTX 2.3): the geometric orbit guides the samplers, with the project's chosen LoRA and MoGe models.
+                var info = await client.ObjectInfoAsync(token);
+                var models = new CrossViewModels(JsonValues.Text(project.Data, "csharp_crossview_moge"), JsonValues.Text(project.Data, "csharp_crossview_lora"));
+                if (!plan.Camera.AnimatedSource) workflows.AddCrossView(graph, plan, startName, info, models);
+                else
+                {
+                    // Animated source: the scene first renders with a still camera, then the orbit moves over that footage.
+                    progress.Report(new("Comfy", $"Segment {row.Index}: Bewegungsquelle rendert …"));
+                    var source = workflows.Ltx(plan, Optional(startName)!, plan.LipSync ? guide : songName, prompts.MotionSource(project, row, plan, plan.Continuation), negative, Optional(endName)!);
+                    var sourceFile = Videos((await client.ExecuteAsync(source, Guid.NewGuid().ToString(), Timeout(project), progress, token))["outputs"]).FirstOrDefault()
+                        ?? throw new InvalidDataException("Comfy hat keine Bewegungsquelle ausgegeben.");
+                    string sourceVideo = Path.Combine(work, "source" + Path.GetExtension(sourceFile.Filename));
+                    await client.DownloadAsync(sourceFile, sourceVideo, token);
+                    workflows.AddAnimatedCrossView(graph, plan, startName, await Upload(sourceVideo), info, workflows.ResolveCrossView(info, models.LoRa, models.MoGe));
+                }
+            }
+            if (anchor.Length > 0)
+                workflows.AddRoleReference(graph, plan, await Upload(anchor), workflows.ResolveRoleReference(await client.ObjectInfoAsync(token)), JsonValues.Number(project.Data, "csharp_identity_strength", 1));
+            if (SceneAudio.Enabled(row)) workflows.EnableSceneAudio(graph, plan.Seed);
             if (plan.LipSync) workflows.VerifyAudio(graph, [guide]);
 
             progress.Report(new("Comfy", $"Segment {row.Index}: {plan.Renderer} rendert …"));
@@ -137,6 +173,14 @@ public sealed partial class RenderCoordinator : IRenderService
             row.Data["csharp_output_fps"] = fps;
             foreach (var key in new[] { "scene_audio_path", "scene_audio_sha256", "scene_audio_video_sha256", "scene_sound_wav_result", RenderAudioAnchor.Key }) row.Data.Remove(key);
             if (File.Exists(song)) row.Data[RenderAudioAnchor.Key] = RenderAudioAnchor.Create(plan.Start, plan.Duration, Hash(song));
+            if (SceneAudio.Enabled(row) && row.SceneSound)
+            {
+                // The generated scene sound is kept as a WAV, tied by both hashes to the published video.
+                string wav = Path.Combine(project.WorkDirectory("history"), $"seg_{row.Index:000}_{plan.Attempt}_scene_audio.wav");
+                await media.SliceAudioAsync(video, 0, plan.Duration, 0, wav, plan.Duration, token);
+                row.Data["scene_audio_path"] = wav; row.Data["scene_audio_sha256"] = Hash(wav); row.Data["scene_audio_video_sha256"] = Hash(project.Resolve(raw));
+                if (JsonValues.Flag(row.Data, "scene_sound_save_wav", true)) row.Data["scene_sound_wav_result"] = wav;
+            }
             SegmentReviewState.MarkRendered(row, raw);
             row.Status = "raw_ok";
             if (row.ContinueNext && index + 1 < project.Segments.Count)

@@ -78,6 +78,7 @@ app.Map("/ws", async (HttpContext context) =>
     catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
     sockets.TryRemove(new(client, socket));
 });
+app.MapGet("/history", () => Json(new JsonObject(history.Select(e => KeyValuePair.Create(e.Key, (JsonNode?)e.Value.DeepClone())))));
 app.MapGet("/history/{id}", (string id) => Json(history.TryGetValue(id, out var entry) ? new JsonObject { [id] = entry.DeepClone() } : new JsonObject()));
 app.MapGet("/view", (string filename, string? subfolder, string? type) =>
 {
