@@ -80,10 +80,14 @@ public sealed partial class RenderCoordinator : IRenderService
             // Role references: the scene's automatic roles or the approved portraits of the cast.
             bool automatic = AutomaticSceneRoles.Enabled(project, row);
             var references = new List<string>();
+            // Roles of different heights get a height chart as one more reference image.
+            var scale = automatic ? RoleScaleReference.Create(AutomaticSceneRoles.Resolve(project, row)) : null;
             if (plan.Renderer == "Ref2VA" || h3 && H3VideoRoleBinding.UseReferenceWorkflow(project, plan.Renderer))
                 references.AddRange(automatic
-                    ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, (start.Length > 0 ? 1 : 0) + (end.Length > 0 ? 1 : 0)).Select(b => b.Image.Path)
+                    ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, (start.Length > 0 ? 1 : 0) + (end.Length > 0 ? 1 : 0) + (scale is null ? 0 : 1)).Select(b => b.Image.Path)
                     : plan.Cast.Select(actor => IdentityPortrait(project, actor)).Where(File.Exists));
+            if (references.Count == 0) scale = null;
+            else if (scale is { } chart) { string png = Path.Combine(work, "role_scale.png"); await File.WriteAllBytesAsync(png, chart.PngBytes, token); references.Add(png); }
             // Separate role anchor: one manually cast figure's portrait guides LTX 2.3 (project setting and segment flag).
             string anchor = !automatic && plan.Renderer == "LTX 2.3 IA2V" && JsonValues.Flag(project.Data, "csharp_identity_reference")
                 && JsonValues.Flag(row.Data, "identity_reference", true) && plan.Cast.Count == 1 ? IdentityPortrait(project, plan.Cast[0]) : "";
@@ -92,6 +96,14 @@ public sealed partial class RenderCoordinator : IRenderService
             if (h3 && JsonValues.Flag(row.Data["camera_director"], "enabled") && DrawnCameraPath.Read(row.Data["camera_director"]?["drawn_path"] ?? new JsonObject()) is { HasRoute: true } path)
                 director = H3CameraGuides.ContinuousDirection(path, plan.Width, plan.Height);
             string prompt = prompts.Build(project, row, plan, continuation: plan.Continuation, videoReferences: references.Count > 0 || anchor.Length > 0, directorOverride: director);
+            if (scale is { } heights) prompt += "\nGrößentafel (letztes Referenzbild): " + heights.Mapping + ".";
+            // FingerSync: the piano track (Vocal Figur 2) times the visible key presses.
+            if (InstrumentSync.Enabled(project, row) && project.Asset("vocal2") is var piano && File.Exists(piano))
+            {
+                string pianoSlice = Path.Combine(work, "piano.wav");
+                await media.SliceAudioAsync(piano, plan.Start, plan.Duration, JsonValues.Number(project.Data, "vocal2_offset"), pianoSlice, padTo, token);
+                prompt += "\n" + PianoTiming.Describe(pianoSlice, 0, plan.Duration, 1, token);
+            }
             // H3 has no negative input: the singer staging and the avoid list go into its prompt.
             string avoid = prompts.VideoAvoid(project, plan);
             if (h3 && H3PerformancePrompt.UseNeutralStaging(row.Scene, avoid, plan.LipSync))

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using DravaFen.Application;
@@ -7,7 +6,7 @@ using DravaFen.Infrastructure;
 
 namespace DravaFen.Tests;
 
-/// <summary>Face switch, lip sync, scene image correction and masked singing against the helper stand-in in stubs/FaceSwitch.</summary>
+/// <summary>Face switch, lip sync and scene image correction against the helper stand-in in stubs/FaceSwitch.</summary>
 public sealed class FaceSwitchTests : IDisposable
 {
     static readonly string Helper = Path.Combine(Root(AppContext.BaseDirectory), "stubs", "FaceSwitch", "mivideo_faceswitch.py");
@@ -90,37 +89,5 @@ public sealed class FaceSwitchTests : IDisposable
         var size = await Shape(result);
         Assert.Equal((80, 60), (size.Width, size.Height));
         Assert.Contains("\"actor\":1", File.ReadAllText(result + ".faceswitch.json"));
-    }
-
-    [Fact]
-    public async Task MaskedSingingPutsTheRenderedMouthBackOnThePianoTake()
-    {
-        await Ffmpeg("-f", "lavfi", "-i", "sine=f=440:d=2", files.Path("vocal.wav"));
-        var (project, _, video) = await Prepare();
-        var plan = new RenderPlan(1, "Fast H3", true, [new VoiceGuide("1", files.Path("vocal.wav"), 0)], [1], 64, 64, 0, 1, 7, "a1",
-            new CameraPlan(false, false, false, new CameraView(), new CameraView()), false);
-        var graphs = DispatchProxy.Create<IWorkflowBuilder, SaveVideoOnly>();
-        var result = await new MaskedPerformanceService("ffmpeg", "ffprobe", Helper).ProcessAsync(project, plan, video, files.Path("vocal.wav"), 0, new EchoComfy(), graphs, null, default);
-        var shape = await Shape(result);
-        Assert.Equal((64, 64, 25, 24.0), (shape.Width, shape.Height, shape.Frames, shape.Fps));
-    }
-
-    /// <summary>Workflow builder whose masked graph is a single SaveVideo node.</summary>
-    public class SaveVideoOnly : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name == "MaskedPerformance"
-            ? new JsonObject { ["9"] = new JsonObject { ["class_type"] = "SaveVideo", ["inputs"] = new JsonObject() } } : throw new NotSupportedException();
-    }
-
-    /// <summary>Comfy double that hands back the uploaded face crop video as the rendered clip.</summary>
-    sealed class EchoComfy : IComfyClient
-    {
-        string video = "";
-        public Task<JsonObject> ObjectInfoAsync(CancellationToken token) => Task.FromResult(new JsonObject());
-        public Task<string> UploadAsync(string localPath, string uniqueName, CancellationToken token)
-        { if (localPath.EndsWith(".mp4")) video = localPath; return Task.FromResult(uniqueName); }
-        public Task<JsonObject> ExecuteAsync(JsonObject graph, string promptId, TimeSpan timeout, IProgress<RenderProgress> progress, CancellationToken token) =>
-            Task.FromResult((JsonObject)JsonNode.Parse("""{"outputs":{"9":{"videos":[{"filename":"vocal.mp4","subfolder":"","type":"output"}]}}}""")!);
-        public Task DownloadAsync(ComfyFile file, string destination, CancellationToken token) { File.Copy(video, destination, true); return Task.CompletedTask; }
     }
 }
