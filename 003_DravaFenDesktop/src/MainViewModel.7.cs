@@ -4,7 +4,8 @@
  * generation write into the project's music folder. A neighbour segment's video frame or still
  * image can be pulled in as a continuity image. Post-production opens between two saves. A drawn
  * camera path is saved and then checked against the file on disk, using the shared dirty,
- * changedAt and saving state and the busy and render-queue state.
+ * changedAt and saving state and the busy and render-queue state; its keyframe stills are made
+ * through the renderer.
  */
 using System.IO;
 using System.Text.Json.Nodes;
@@ -158,6 +159,18 @@ public sealed partial class MainViewModel : Observable
         new PostProductionWindow(project, selected, Tool("ffmpeg"), Tool("ffprobe"), token, SaveAsync)
             { Owner = owner }.ShowDialog();
         await SaveAsync();
+    }
+
+    /// <summary>
+    /// The dialog's current path goes into the segment first, so the keyframe still is made for the
+    /// path on screen; passed is null for a first attempt and holds the confirmed criteria on a retry.
+    /// </summary>
+    internal async Task<CameraAnchorPreview?> CameraKeyframeAsync(SegmentEditor segment, DrawnCameraPath path, int slot, IReadOnlyList<bool>? passed, string notes)
+    {
+        CameraAnchorPreview? preview = null;
+        segment.SetCameraPath(path);
+        await Run(async token => preview = await Renderer().CameraKeyframeAsync(project!, Segments.IndexOf(segment), slot, passed, notes, null, Progress(), token));
+        return preview;
     }
 
     public async Task SaveCameraPathAsync(SegmentEditor segment, string generatedStart, DrawnCameraPath path)

@@ -152,14 +152,53 @@ public partial class MainWindow : Window
         var elevation = new CameraElevationSurface { Height = 140, EffectivePoints = path.Elevation };
         var speed = new ComboBox { ItemsSource = DrawnCameraPath.Speeds, SelectedItem = path.Speed };
         var reframe = new CheckBox { Content = UiLanguage.Display("Vorschau als Startbild"), IsEnabled = File.Exists(project.Resolve(segment.StartImage)) };
+        // Keyframes: a still per video anchor slot is generated, reviewed (criteria and notes make the next
+        // attempt a retry) and approved into the path.
+        var approvals = path.ApprovedKeyframes.ToList();
+        var keyframes = new CheckBox { Content = UiLanguage.Display("Schlüsselbilder"), IsChecked = path.KeyframesEnabled };
+        string[] slotNames = ["Startbild", "START+1/3", "ENDE-1/3", "Endbild"];
+        var slot = new ComboBox { ItemsSource = path.VideoAnchorSlots.Select(s => UiLanguage.Display(slotNames[s])).ToArray(), SelectedIndex = 0 };
+        var generate = new Button { Content = UiLanguage.Display("KI-Zielbild") };
+        var image = new Image { Height = 180 };
+        var criteria = CameraAnchorRetry.Criteria.Select(c => new CheckBox { Content = new TextBlock { Text = c, TextWrapping = TextWrapping.Wrap } }).ToArray();
+        var notes = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 50 };
+        var approve = new Button { Content = UiLanguage.Display("Ansicht freigeben"), IsEnabled = false };
+        CameraAnchorPreview? preview = null;
+        int Slot() => path.VideoAnchorSlots[Math.Max(0, slot.SelectedIndex)];
+        DrawnCameraPath Current() => path with
+        {
+            Points = surface.Points.ToArray(), Elevation = elevation.Points.Count > 0 ? elevation.Points : path.Elevation, Speed = speed.SelectedItem as string ?? path.Speed,
+            KeyframesEnabled = keyframes.IsChecked == true, ApprovedKeyframes = approvals.ToArray()
+        };
+        void Show(string file)
+        {
+            if (!File.Exists(file)) { image.Source = null; return; }
+            var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.UriSource = new Uri(file); bitmap.EndInit();
+            image.Source = bitmap;
+        }
+        slot.SelectionChanged += (_, _) => { preview = null; approve.IsEnabled = false; Show(approvals.FirstOrDefault(a => a.Slot == Slot()) is { } a ? project.Resolve(a.Image) : ""); };
+        generate.Click += async (_, _) => await Do(async () =>
+        {
+            bool retry = preview?.Approval.Slot == Slot();
+            preview = await vm.CameraKeyframeAsync(segment, Current(), Slot(), retry ? criteria.Select(c => c.IsChecked == true).ToArray() : null, notes.Text);
+            if (preview is not null) { Show(preview.Image); approve.IsEnabled = true; }
+        });
+        approve.Click += (_, _) =>
+        {
+            if (preview is not { } approved) return;
+            approvals.RemoveAll(a => a.Slot == approved.Approval.Slot);
+            approvals.Add(approved.Approval);
+            approve.IsEnabled = false;
+        };
         var ok = new Button { Content = UiLanguage.Display("Übernehmen"), IsDefault = true };
         var panel = new StackPanel { Margin = new Thickness(8) };
-        foreach (UIElement child in new UIElement[] { surface, elevation, speed, reframe, ok }) panel.Children.Add(child);
-        var window = new Window { Title = UiLanguage.Display("Kamerafahrt planen"), Owner = this, Width = 520, Height = 700, Content = panel };
+        UIElement[] children = [surface, elevation, speed, reframe, keyframes, slot, generate, image, .. criteria, notes, approve, ok];
+        foreach (UIElement child in children) panel.Children.Add(child);
+        Show(approvals.FirstOrDefault(a => a.Slot == Slot()) is { } shown ? project.Resolve(shown.Image) : "");
+        var window = new Window { Title = UiLanguage.Display("Kamerafahrt planen"), Owner = this, Width = 520, Height = 900, Content = new ScrollViewer { Content = panel } };
         ok.Click += (_, _) => window.DialogResult = true;
         if (window.ShowDialog() != true) return;
-        var drawn = path with { Points = surface.Points.ToArray() };
-        drawn = drawn with { Elevation = elevation.Points.Count > 0 ? elevation.Points : path.Elevation, Speed = speed.SelectedItem as string ?? path.Speed };
+        var drawn = Current();
         string generated = "";
         if (reframe.IsChecked == true && CameraKeyframePlan.Build(drawn) is { Count: > 0 } poses)
         {

@@ -8,7 +8,8 @@
  * of the previous segment's video. LTX 2.3 adds the CrossView orbit (over a still-camera motion
  * source when the camera asks for an animated source) or the separate role anchor; H3 renders get
  * the singer staging and the avoid list in their prompt, and generated scene sound is kept as a
- * WAV tied to the published video. Versions are listed by the caller after the render.
+ * WAV tied to the published video. Approved keyframes of a drawn camera path become the start and
+ * end images and, for H3, intermediate guides. Versions are listed by the caller after the render.
  * SceneImageAsync renders one still for a segment and records it as the pending scene image.
  */
 using System.Diagnostics;
@@ -42,6 +43,7 @@ public sealed partial class RenderCoordinator : IRenderService
             SceneAudio.Validate(row, plan);
             bool dual = InstrumentSync.RequiresDual(project, row, plan);
             if (dual) InstrumentSync.ValidateDual(project, row, plan);
+            var keyframes = ApprovedKeyframes(row);
             row.Status = "rendering"; row.Data.Remove("last_error");
             await repository.SaveAsync(project, token);
             var client = clients(JsonValues.Text(project.Data, "comfy", "http://127.0.0.1:8188"));
@@ -65,6 +67,9 @@ public sealed partial class RenderCoordinator : IRenderService
             }
             if (!File.Exists(start)) start = "";
             string end = project.Resolve(row.EndImage) is var e && File.Exists(e) ? e : "";
+            // Approved keyframes of the drawn path: slot 0 and slot 3 become the native start and end images.
+            if (keyframes.Approved.FirstOrDefault(k => k.Slot == 0) is { } opening) start = project.Resolve(opening.Image);
+            if (keyframes.Approved.FirstOrDefault(k => k.Slot == 3) is { } closing) end = project.Resolve(closing.Image);
 
             progress.Report(new("Vorbereitung", $"Segment {row.Index}: Audio zuschneiden …"));
             string song = project.Asset("song"), songSlice = Path.Combine(work, "song.wav"), silence = Path.Combine(work, "silence.wav");
@@ -133,6 +138,10 @@ public sealed partial class RenderCoordinator : IRenderService
             };
             if (!automatic && referenceNames.Count > 0) SceneReferencePolicy.ApplyLayout(graph, row, plan);
             if (director != null) H3CameraGuides.VerifyContinuousGraph(graph, startName.Length > 0 && endName.Length > 0 && graph.Any(n => JsonValues.Text(n.Value, "class_type") == "MiniMaxH3ImageToVideo"));
+            // Approved intermediate keyframes join an H3 graph as guides at their pose frames, after the
+            // check above, which rejects graphs that already carry guides.
+            if (h3) foreach (var k in keyframes.Approved.Where(k => k.Slot is 1 or 2))
+                H3CameraGuides.Add(graph, await Upload(project.Resolve(k.Image)), keyframes.Poses[k.Slot].Frame(h3Frames), k.Slot == 1 ? "MID" : "STABILIZE");
             if (plan.Camera.CrossView)
             {
                 // CrossView (LTX 2.3): the geometric orbit guides the samplers, with the project's chosen LoRA and MoGe models.
