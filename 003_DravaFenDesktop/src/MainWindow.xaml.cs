@@ -190,9 +190,12 @@ public partial class MainWindow : Window
             approvals.Add(approved.Approval);
             approve.IsEnabled = false;
         };
+        // Reversing the drive first fixes an automatic keyframe facing, so the subject keeps its side.
+        var reverse = new Button { Content = UiLanguage.Display("Richtung") };
+        reverse.Click += (_, _) => { path = Current().WithFixedFacingBeforeReverse(); surface.Reverse(); elevation.Reverse(); };
         var ok = new Button { Content = UiLanguage.Display("Übernehmen"), IsDefault = true };
         var panel = new StackPanel { Margin = new Thickness(8) };
-        UIElement[] children = [surface, elevation, speed, reframe, keyframes, slot, generate, image, .. criteria, notes, approve, ok];
+        UIElement[] children = [surface, elevation, reverse, speed, reframe, keyframes, slot, generate, image, .. criteria, notes, approve, ok];
         foreach (UIElement child in children) panel.Children.Add(child);
         Show(approvals.FirstOrDefault(a => a.Slot == Slot()) is { } shown ? project.Resolve(shown.Image) : "");
         var window = new Window { Title = UiLanguage.Display("Kamerafahrt planen"), Owner = this, Width = 520, Height = 900, Content = new ScrollViewer { Content = panel } };
