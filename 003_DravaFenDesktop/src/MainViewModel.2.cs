@@ -144,6 +144,7 @@ public sealed partial class MainViewModel : Observable
             ApplyGlobalSettings(document);
             project = document;
             if (await OutputStore.ImportCompletedAsync(project)) await repository.SaveAsync(project);
+            await SequenceTemplateLibrary.ImportLegacyAsync(project, repository);
             RefreshProject();
             Changed(nameof(AutoAllRoles));
             Changed(nameof(BindRolesDuringContinuation));

@@ -30,7 +30,7 @@ public sealed partial class MainViewModel : Observable
         // Completed outputs are imported into the opened project, and it is saved only when the
         // import reports a change; RefreshProject then rebuilds the rows that the selection
         // lookups below search.
-        var opened = await repository.OpenAsync(path); ApplyGlobalSettings(opened); project = opened; if (await OutputStore.ImportCompletedAsync(project)) await repository.SaveAsync(project); RefreshProject();
+        var opened = await repository.OpenAsync(path); ApplyGlobalSettings(opened); project = opened; if (await OutputStore.ImportCompletedAsync(project)) await repository.SaveAsync(project); await SequenceTemplateLibrary.ImportLegacyAsync(project, repository); RefreshProject();
         // Falls back to the first row when no row carries the stored index.
         Selected = Segments.FirstOrDefault(s => s.Index == (int)JsonValues.Number(session, "selected_segment")) ?? Segments.FirstOrDefault();
         SelectedDraft = Draft.FirstOrDefault(s => s.Index == (int)JsonValues.Number(session, "selected_draft")) ?? Draft.FirstOrDefault();

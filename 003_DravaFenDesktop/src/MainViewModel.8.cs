@@ -88,6 +88,7 @@ public sealed partial class MainViewModel : Observable
             if (!Set(ref selected, value)) return;
             ImagePreview = value == null ? "" : PreviewImage(value);
             foreach (var name in new[] { nameof(VideoPreview), nameof(SelectedCamera), nameof(UseSequenceMemory), nameof(SequenceTemplateStatus) }) Changed(name);
+            RefreshSequenceDetails();
             RenderLockChanged(); RefreshScenePreviewState();
         }
     }
@@ -146,7 +147,109 @@ public sealed partial class MainViewModel : Observable
     private void RefreshSequenceTemplateSelection()
     {
         sequenceTemplateChoices = project == null ? [sequenceTemplateChoices[0]] : [sequenceTemplateChoices[0], .. SequenceTemplateLibrary.List(project)];
-        Changed(nameof(SequenceTemplateStatus));
+        Changed(nameof(SequenceTemplateStatus)); Changed(nameof(SequenceTemplateChoices));
+        RefreshSequenceDetails();
+    }
+
+    /// <summary>The "__none" placeholder, then the project's templates, for the template box.</summary>
+    public IReadOnlyList<SequenceTemplate> SequenceTemplateChoices => sequenceTemplateChoices;
+    /// <summary>Id of the template the selected segment uses, "__none" without one.</summary>
+    public string SequenceTemplateId => project != null && Selected != null && Segments.IndexOf(Selected) is >= 0 and var index
+        && JsonValues.Text(SequenceContinuity.Read(project, index), "template_id") is { Length: > 0 } id ? id : "__none";
+    /// <summary>The six detail fields of the selected segment's sequence, as the editor shows them.</summary>
+    public IReadOnlyList<SequenceDetailField> SequenceDetails { get; private set; } = [];
+    /// <summary>Other runs with details, for copying into the selected one.</summary>
+    public IReadOnlyList<SequenceDetailSource> SequenceDetailSources => project != null && Selected != null && Segments.IndexOf(Selected) is >= 0 and var index
+        ? SequenceDetailTransfer.Sources(project, index) : [];
+
+    /// <summary>Re-reads the selected segment's details (template values included) into fresh editor rows.</summary>
+    private void RefreshSequenceDetails()
+    {
+        var details = project != null && Selected != null && Segments.IndexOf(Selected) is >= 0 and var index ? SequenceContinuity.Read(project, index) : new JsonObject();
+        SequenceDetails = SequenceContinuity.Fields.Select(f => new SequenceDetailField(f.Key, f.Label, JsonValues.Text(details, f.Key))).ToArray();
+        foreach (var name in new[] { nameof(SequenceDetails), nameof(SequenceTemplateId), nameof(SequenceDetailSources), nameof(UseSequenceMemory) }) Changed(name);
+    }
+    /// <summary>Position of the selected segment while it may be changed and nothing runs; -1 otherwise.</summary>
+    private int EditableSequenceIndex() => project != null && !IsBusy && CanEditSelected ? Segments.IndexOf(Selected!) : -1;
+    /// <summary>The selected segment's details with the editor's six values written over them.</summary>
+    private JsonObject EditedSequenceDetails(int index)
+    {
+        var details = SequenceContinuity.Read(project!, index);
+        foreach (var field in SequenceDetails) details[field.Key] = field.Value;
+        return details;
+    }
+
+    /// <summary>
+    /// Gives every segment of the selected segment's run the chosen template (Draft, then
+    /// AssignAsync), because a template choice makes each segment answer for itself. All drafts
+    /// are built before the first assignment changes the run. "__none" keeps the details without
+    /// a template and switches the memory off.
+    /// </summary>
+    public async Task ChooseSequenceTemplateAsync(string id)
+    {
+        int index = EditableSequenceIndex();
+        if (index < 0) return;
+        SequenceTemplate? template = id == "__none" ? null : SequenceTemplateLibrary.Find(project!, id) ?? throw new InvalidDataException("Die Vorlage wurde nicht gefunden.");
+        int first = SequenceContinuity.Root(project!, index), last = first;
+        while (last + 1 < project!.Segments.Count && project.Segments[last].ContinueNext) last++;
+        var drafts = Enumerable.Range(first, last - first + 1).Select(i =>
+        {
+            if (template != null) return SequenceTemplateLibrary.Draft(project, i, template, false);
+            var details = SequenceContinuity.Read(project, i);
+            details.Remove("template_id"); details.Remove("template_name"); details.Remove("template_scope");
+            details["enabled"] = false; details["explicit_use"] = false; details["auto_capture"] = false;
+            return details;
+        }).ToArray();
+        await Run(async token => { for (int i = 0; i < drafts.Length; i++) await SequenceTemplateLibrary.AssignAsync(project, first + i, drafts[i], repository, token); });
+        RefreshSequenceTemplateSelection();
+        Message(template == null ? $"Segment {project.Segments[first].Index}–{project.Segments[last].Index}: keine Sequenzvorlage, Sequenzgedächtnis aus."
+            : $"Segment {project.Segments[first].Index}–{project.Segments[last].Index}: Sequenzvorlage „{template.Name}“ zugewiesen.");
+    }
+
+    /// <summary>Stores the selected sequence's details, as the editor shows them, as a new named template.</summary>
+    public async Task CreateSequenceTemplateAsync(string name)
+    {
+        int index = EditableSequenceIndex();
+        if (index < 0) return;
+        var details = EditedSequenceDetails(index);
+        SequenceTemplate? created = null;
+        await Run(async token => created = await SequenceTemplateLibrary.CreateAsync(project!, name, details, repository, token));
+        RefreshSequenceTemplateSelection();
+        Message($"Sequenzvorlage „{created!.Name}“ erstellt.");
+    }
+
+    /// <summary>
+    /// Saves the editor's values on the sequence. While a template is in use, Read lays the
+    /// template over these values, so the template itself is updated (keeping its reference
+    /// images) and the change reaches every sequence that uses it.
+    /// </summary>
+    public async Task SaveSequenceDetailsAsync()
+    {
+        int index = EditableSequenceIndex();
+        if (index < 0) return;
+        var details = EditedSequenceDetails(index);
+        SequenceContinuity.Save(project!, index, details);
+        var template = SequenceContinuity.IsEnabled(details) ? SequenceTemplateLibrary.Find(project!, JsonValues.Text(details, "template_id")) : null;
+        await Run(async token =>
+        {
+            if (template == null) await SaveAsync();
+            else await SequenceTemplateLibrary.UpdateAsync(project!, template.Id, template.Name, details,
+                (template.Details["reference_images"] as JsonArray)?.GetValues<string>().ToArray() ?? [], repository, token);
+        });
+        RefreshSequenceTemplateSelection();
+        Message(template == null ? "Sequenzdetails gespeichert." : $"Sequenzdetails gespeichert; Sequenzvorlage „{template.Name}“ für alle zugewiesenen Sequenzen aktualisiert.");
+    }
+
+    /// <summary>Fills the selected sequence's blank fields from the run starting at sourceRoot.</summary>
+    public async Task CopySequenceDetailsAsync(int sourceRoot)
+    {
+        int index = EditableSequenceIndex();
+        if (index < 0) return;
+        var details = SequenceDetailTransfer.Copy(EditedSequenceDetails(index), SequenceContinuity.Read(project!, sourceRoot), false, false, project!.Segments[sourceRoot].Index);
+        SequenceContinuity.Save(project, index, details);
+        await Run(_ => SaveAsync());
+        RefreshSequenceDetails();
+        Message($"Sequenzdetails aus Segment {project.Segments[sourceRoot].Index} in leere Felder übernommen.");
     }
 
     /// <summary>
@@ -193,4 +296,12 @@ public sealed partial class MainViewModel : Observable
         await Task.Run(() => Directory.Delete(folder, true));
         Message("Comfy-Ausgabeordner bereinigt: " + folder);
     }
+}
+
+/// <summary>One continuity field in the details editor; Value takes the typed text.</summary>
+public sealed class SequenceDetailField(string key, string label, string value)
+{
+    public string Key => key;
+    public string Label => label;
+    public string Value { get; set; } = value;
 }

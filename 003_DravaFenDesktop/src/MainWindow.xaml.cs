@@ -221,6 +221,10 @@ public partial class MainWindow : Window
         if (vm.Selected is { } row && VersionBox.SelectedItem is SegmentVideoVersion version) vm.PreviewVersion(row, version);
     }
     private async void AdoptVersion(object sender, RoutedEventArgs e) { if (vm.Selected is { } row) await Do(() => vm.AdoptVersionAsync(row)); }
+    private async void ChooseSequenceTemplate(object sender, RoutedEventArgs e) { if (SequenceTemplateBox.SelectedValue is string id) await Do(() => vm.ChooseSequenceTemplateAsync(id)); }
+    private async void CreateSequenceTemplate(object sender, RoutedEventArgs e) => await Do(() => vm.CreateSequenceTemplateAsync(SequenceTemplateName.Text));
+    private async void SaveSequenceDetails(object sender, RoutedEventArgs e) => await Do(vm.SaveSequenceDetailsAsync);
+    private async void CopySequenceDetails(object sender, RoutedEventArgs e) { if (SequenceDetailSourceBox.SelectedValue is int root) await Do(() => vm.CopySequenceDetailsAsync(root)); }
 
     // 6 · Postproduktion
     private async void PostProduction(object sender, RoutedEventArgs e)
