@@ -238,13 +238,16 @@ public partial class MainWindow : Window
     private async void PostProductionExternal(object sender, RoutedEventArgs e) => await Do(() => vm.PostProductionExternalAsync(this));
 
     // 7 · KI-Musikstudio
-    private async void CheckMusic(object sender, RoutedEventArgs e) => await vm.CheckMusicAsync(MusicQuality.IsChecked == true, "style");
+    /// <summary>Without a reference file no reference nodes are needed.</summary>
+    private string ReferenceMode => MusicReference.Text.Trim().Length == 0 ? "" : (string)((ComboBoxItem)MusicReferenceMode.SelectedItem).Tag;
+    private async void CheckMusic(object sender, RoutedEventArgs e) => await vm.CheckMusicAsync(MusicQuality.IsChecked == true, ReferenceMode);
     private void MusicLyricsFromProject(object sender, RoutedEventArgs e) => MusicLyrics.Text = vm.Lyrics;
     private async void GenerateMusic(object sender, RoutedEventArgs e)
     {
         if (!int.TryParse(MusicSeconds.Text, out int seconds) || !int.TryParse(MusicBpm.Text, out int bpm) || !int.TryParse(MusicVariants.Text, out int variants)) return;
-        var request = new MusicRequest(MusicTitle.Text, MusicStyle.Text, MusicLyrics.Text, ((ComboBoxItem)MusicVoice.SelectedItem).Content.ToString()!,
-            "de", "", bpm, seconds, variants, MusicInstrumental.IsChecked == true) { HighQuality = MusicQuality.IsChecked == true };
+        var request = new MusicRequest(MusicTitle.Text, MusicStyle.Text, MusicLyrics.Text, (string)((ComboBoxItem)MusicVoice.SelectedItem).Tag,
+            MusicLanguage.Text.Trim(), MusicKey.Text.Trim(), bpm, seconds, variants, MusicInstrumental.IsChecked == true)
+            { HighQuality = MusicQuality.IsChecked == true, ReferencePath = MusicReference.Text.Trim(), ReferenceMode = ReferenceMode, ReferenceStrength = MusicReferenceStrength.Value };
         await vm.GenerateMusicAsync(request, path => MusicList.Items.Add(path));
     }
     private async void AnalyzeBridge(object sender, RoutedEventArgs e) =>
