@@ -110,7 +110,7 @@ public interface IWorkflowBuilder
     public JsonObject ZImage(RenderPlan plan, string prompt, string prefix, string? composition = null) => throw new NotSupportedException();
     public string FluxSceneTemplateHash => "";
     public bool SupportsFluxScene(JsonObject objectInfo) => false;
-    public JsonObject FluxScene(RenderPlan plan, string image, string prompt, string prefix, bool useProjectDimensions = false, IReadOnlyList<string>? styleImages = null) => throw new NotSupportedException();
+    public JsonObject FluxScene(RenderPlan plan, string? image, string prompt, string prefix, bool useProjectDimensions = false, IReadOnlyList<string>? styleImages = null) => throw new NotSupportedException();
     /// <summary>
     /// Throws NotSupportedException for any input unless an implementation overrides it.
     /// </summary>

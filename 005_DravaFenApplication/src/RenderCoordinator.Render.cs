@@ -10,7 +10,8 @@
  * the singer staging and the avoid list in their prompt, and generated scene sound is kept as a
  * WAV tied to the published video. Approved keyframes of a drawn camera path become the start and
  * end images and, for H3, intermediate guides. Versions are listed by the caller after the render.
- * SceneImageAsync renders one still for a segment and records it as the pending scene image.
+ * SceneImageAsync renders one still for a segment with its scene-image renderer (FLUX.2, Z-Image
+ * Turbo, Ref2VA or Ref2VA restyled by FLUX.2) and records it as the pending scene image.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
@@ -231,8 +232,19 @@ public sealed partial class RenderCoordinator : IRenderService
         var client = clients(JsonValues.Text(project.Data, "comfy", "http://127.0.0.1:8188"));
         using var lifetime = client as IDisposable;
         string prefix = $"DravaFen_CSharp/seg_{row.Index:000}_{plan.Attempt}_scene";
+        string image = Path.Combine(project.WorkDirectory("images"), $"seg_{row.Index:000}_{plan.Attempt}_scene.png");
+        // The renderer as SegmentEditor stores it: the Z-Image flag first, then Ref2VA (restyled by
+        // FLUX.2 or not), else FLUX.2. Without the FLUX.2 template or its models the replacement is reported.
+        bool zImage = JsonValues.Flag(row.Data, "z_image_scene"), ref2va = !zImage && row.PreferRef2VASceneImage, wantsFlux = !zImage && (!ref2va || row.RestyleRef2VASceneImage);
+        bool flux = wantsFlux && workflows.FluxSceneTemplateHash.Length > 0 && workflows.SupportsFluxScene(await client.ObjectInfoAsync(token));
+        if (wantsFlux && !flux) progress.Report(new("Szenenbild", $"Segment {row.Index}: FLUX.2-Vorlage oder ComfyUI-Modelle fehlen, {(ref2va ? "Ref2VA" : "Z-Image Turbo")} ersetzt FLUX.2."));
+        string prompt = prompts.Build(project, row, plan, still: true, startImage: true);
+        async Task<string> Upload(string path) => await client.UploadAsync(path, plan.Attempt + "_" + Path.GetFileName(path), token);
+        // The project's style images are the last FLUX.2 references, each with its style rule.
+        var styles = new List<string>(); foreach (var style in flux ? StyleReferences.RequireFiles(project) : []) styles.Add(await Upload(style));
+        string Styled(string text, int first) => string.Join("\n", [text, .. styles.Select((_, i) => StyleReferences.FluxPictureRule(first + i))]);
         JsonObject graph;
-        if (row.PreferRef2VASceneImage)
+        if (ref2va)
         {
             // Ref2VA still: the role portraits go in as references and only the first frame is saved.
             var silence = Path.Combine(project.WorkDirectory("work"), plan.Attempt + "_silence.wav");
@@ -240,15 +252,30 @@ public sealed partial class RenderCoordinator : IRenderService
             var images = new List<string>();
             foreach (var actor in plan.Cast) images.Add(await client.UploadAsync(IdentityPortrait(project, actor), $"{plan.Attempt}_role{actor}.png", token));
             string audio = await client.UploadAsync(silence, plan.Attempt + "_silence.wav", token);
-            graph = workflows.Reference(plan, images, [], audio, prompts.Build(project, row, plan, still: true, startImage: true), "max", false, true, modelAudio: audio);
+            graph = workflows.Reference(plan, images, [], audio, prompt, "max", false, true, modelAudio: audio);
             SceneImageWorkflow.ReferenceQuality(graph);
             SceneReferencePolicy.Apply(graph, SceneReferencePolicy.IdentityOnly(row, plan));
             SceneImageWorkflow.Apply(graph, prefix, await client.ObjectInfoAsync(token));
+            if (flux)
+            {
+                // Ref2VA + FLUX.2: the Ref2VA still sets the scene, a FLUX.2 edit of it brings in the chosen style.
+                progress.Report(new("Szenenbild", $"Segment {row.Index}: Ref2VA-Szenenaufbau wird erzeugt …"));
+                await client.DownloadAsync(SceneImageWorkflow.Result(await client.ExecuteAsync(graph, Guid.NewGuid().ToString(), Timeout(project), progress, token)), image, token);
+                graph = workflows.FluxScene(plan, await Upload(image), Styled(prompt + "\nReferenzbild 1 gibt Szenenaufbau, Figuren und Bildausschnitt vor.", 2), prefix, true, styles);
+            }
+        }
+        else if (flux)
+        {
+            // FLUX.2 text-to-image: the scene's role images, then the style images, as references.
+            var roles = new List<string>();
+            foreach (var role in AutomaticSceneRoles.Enabled(project, row)
+                ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, styles.Count).Select(b => b.Image.Path)
+                : plan.Cast.Select(actor => IdentityPortrait(project, actor)).Where(File.Exists)) roles.Add(await Upload(role));
+            graph = workflows.FluxScene(plan, null, Styled(prompt, roles.Count + 1), prefix, styleImages: [.. roles, .. styles]);
         }
         else graph = workflows.ZImage(plan, PromptComposer.ZImageScene(project, row, plan, index), prefix);
         progress.Report(new("Szenenbild", $"Segment {row.Index}: Szenenbild wird erzeugt …"));
         var file = SceneImageWorkflow.Result(await client.ExecuteAsync(graph, plan.Attempt, Timeout(project), progress, token));
-        string image = Path.Combine(project.WorkDirectory("images"), $"seg_{row.Index:000}_{plan.Attempt}_scene.png");
         await client.DownloadAsync(file, image, token);
         if (ArtPalette.Read(project) is { } palette) await File.WriteAllBytesAsync(image, await media.ApplyPaletteToImageAsync(image, palette, token), token);
         SceneImagePreview.Record(project, row, image, SceneSignature(project, index));
