@@ -9,8 +9,7 @@ namespace DravaFen.Tests;
 /// <summary>Face switch, lip sync and scene image correction against the helper stand-in in stubs/FaceSwitch.</summary>
 public sealed class FaceSwitchTests : IDisposable
 {
-    static readonly string Helper = Path.Combine(Root(AppContext.BaseDirectory), "stubs", "FaceSwitch", "mivideo_faceswitch.py");
-    static string Root(string dir) => File.Exists(Path.Combine(dir, "DravaFen.sln")) ? dir : Root(Path.GetDirectoryName(dir)!);
+    static readonly string Helper = Path.Combine(ComfyStandIn.Repository, "stubs", "FaceSwitch", "mivideo_faceswitch.py");
 
     readonly TestFiles files = new();
     readonly FaceSwitchService service = new("ffmpeg", "ffprobe", Helper);

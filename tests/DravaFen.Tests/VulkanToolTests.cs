@@ -5,10 +5,9 @@ namespace DravaFen.Tests;
 /// <summary>The RIFE and Real-ESRGAN jobs, run with the stand-ins from stubs/Tools on a 64×36, 30 fps, 1 s clip.</summary>
 public class VulkanToolTests
 {
-    static readonly string Tools = Path.Combine(Root(new DirectoryInfo(AppContext.BaseDirectory)), "stubs", "Tools");
+    static readonly string Tools = Path.Combine(ComfyStandIn.Repository, "stubs", "Tools");
     static readonly string Rife = Path.Combine(Tools, "RIFE", "rife-ncnn-vulkan.exe");
     internal static readonly string Esrgan = Path.Combine(Tools, "Real-ESRGAN", "realesrgan-ncnn-vulkan.exe");
-    static string Root(DirectoryInfo d) => File.Exists(Path.Combine(d.FullName, "DravaFen.sln")) ? d.FullName : Root(d.Parent!);
 
     static async Task<string> Clip(TestFiles files)
     {
