@@ -9,7 +9,7 @@ namespace DravaFen.Tests;
 /// <summary>Face switch, lip sync and scene image correction against the helper stand-in in stubs/FaceSwitch.</summary>
 public sealed class FaceSwitchTests : IDisposable
 {
-    static readonly string Helper = Path.Combine(ComfyStandIn.Repository, "stubs", "FaceSwitch", "mivideo_faceswitch.py");
+    internal static readonly string Helper = Path.Combine(ComfyStandIn.Repository, "stubs", "FaceSwitch", "mivideo_faceswitch.py");
 
     readonly TestFiles files = new();
     readonly FaceSwitchService service = new("ffmpeg", "ffprobe", Helper);
