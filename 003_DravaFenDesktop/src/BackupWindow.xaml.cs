@@ -29,7 +29,7 @@ public partial class BackupWindow : Window {
     /// The program and settings paths and the project are passed to BackupDiscovery. Lifetime is
     /// linked into every operation's token, so its cancellation also stops a running task.
     /// </summary>
-    readonly string program, settings, profile; readonly ProjectDocument project; readonly CancellationToken lifetime;
+    readonly string program, settings, profile; readonly ProjectDocument? project; readonly CancellationToken lifetime;
     readonly ObservableCollection<BackupSourceRow> sources = [];
     readonly BackupService service = new();
     readonly Stopwatch watch = new();
@@ -50,7 +50,7 @@ public partial class BackupWindow : Window {
     /// enum's numeric values.
     /// </summary>
     BackupMode Mode => (BackupMode)Math.Max(0, ModeBox.SelectedIndex);
-    public BackupWindow(string program, string settings, ProjectDocument project, CancellationToken lifetime) {
+    public BackupWindow(string program, string settings, ProjectDocument? project, CancellationToken lifetime) {
         this.program = program; this.settings = settings; this.project = project; this.lifetime = lifetime; profile = Path.Combine(settings, "backup-profile.json");
         InitializeComponent(); SourcesGrid.ItemsSource = sources; CompressionBox.ItemsSource = new[] { "Schnell", "Stärker komprimieren" }; CompressionBox.SelectedIndex = 0;
         ModeBox.ItemsSource = new[] { "Installation und Einstellungen · ohne Projekte", "Nur Projekte · einzelne Archivdatei", "Alles · einschließlich persönlicher Projektdaten" }; ModeBox.SelectedIndex = 0;

@@ -252,9 +252,9 @@ public sealed partial class MainViewModel : Observable
         foreach (var p in new[] { nameof(Song), nameof(SongPlayback), nameof(Vocal), nameof(Vocal2), nameof(PianoFromVocal2), nameof(Choir), nameof(Hero), nameof(Hero2),
             nameof(Style), nameof(Looks), nameof(Look), nameof(LookPrompt), nameof(LookDetail), nameof(HasLookPreset), nameof(HasCustomLook), nameof(Avoid), nameof(ProjectAvoid), nameof(DraftDefaultRenderer), nameof(AuthorCutPace),
             nameof(Plot), nameof(Lyrics), nameof(Comfy), nameof(Fidelity), nameof(Width), nameof(Height), nameof(Maximum), nameof(KeepSeed), nameof(CheckFade), nameof(Turbo), nameof(BindRolesDuringContinuation),
-            nameof(VocalOffset), nameof(Vocal2Offset), nameof(ChoirOffset), nameof(ProjectTitle), nameof(Ffmpeg), nameof(Ffprobe), nameof(LtxApi), nameof(RefApi), nameof(FastApi),
+            nameof(VocalOffset), nameof(Vocal2Offset), nameof(ChoirOffset), nameof(ProjectTitle), nameof(Ffmpeg), nameof(Ffprobe), nameof(LtxApi), nameof(Ltx25Api), nameof(RefApi), nameof(FastApi), nameof(AutoAllRoles),
             nameof(CrossViewLoRa), nameof(MoGeModel), nameof(PrepareSceneImage), nameof(IdentityReference), nameof(IdentityStrength), nameof(OutputFps), nameof(Resolution) }) Changed(p);
-        Changed(nameof(CostumeEditable));
+        RenderLockChanged();
         // Cleared last so the freshly loaded state counts as unchanged.
         dirty = false;
     }

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         SongWave.SeekRequested += (_, seconds) => { SongPlayer.Position = TimeSpan.FromSeconds(seconds); vm.Position = seconds; SongWave.SetPosition(seconds); };
         MusicWave.SeekRequested += (_, seconds) => MusicWave.SetPosition(seconds);
         vm.PropertyChanged += async (_, e) => { if (e.PropertyName == nameof(MainViewModel.SongPlayback)) await ShowSongAsync(); };
-        Loaded += async (_, _) => await Do(async () => { ui = vm.ReadUiState(); await vm.RestoreSessionAsync(ui); await ShowSongAsync(); timer.Start(); });
+        Loaded += async (_, _) => await Do(async () => { ui = vm.ReadUiState(); Tabs.SelectedIndex = (int)JsonValues.Number(ui, "tab"); await vm.RestoreSessionAsync(ui); await ShowSongAsync(); timer.Start(); });
         timer.Tick += async (_, _) =>
         {
             if (playing) { vm.Position = SongPlayer.Position.TotalSeconds; SongWave.SetPosition(vm.Position); }
@@ -64,11 +64,13 @@ public partial class MainWindow : Window
         if (playing) SongPlayer.Pause(); else { SongPlayer.Position = TimeSpan.FromSeconds(vm.Position); SongPlayer.Play(); }
         playing = !playing;
     }
+    private void SongOpened(object sender, RoutedEventArgs e) { if (SongPlayer.NaturalDuration.HasTimeSpan) SongWave.SetDuration(SongPlayer.NaturalDuration.TimeSpan.TotalSeconds); }
+    private void SongEnded(object sender, RoutedEventArgs e) { SongPlayer.Stop(); playing = false; }
 
     // 1 · Quellen
     private void Backup(object sender, RoutedEventArgs e)
     {
-        if (vm.Project is { } project) new BackupWindow(AppContext.BaseDirectory, vm.SettingsFolder, project, lifetime.Token) { Owner = this }.ShowDialog();
+        new BackupWindow(AppContext.BaseDirectory, vm.SettingsFolder, vm.Project, lifetime.Token) { Owner = this }.ShowDialog();
     }
     private async void Info(object sender, RoutedEventArgs e) => await Do(async () =>
     {
@@ -100,11 +102,11 @@ public partial class MainWindow : Window
     private void ResetLook(object sender, RoutedEventArgs e) => vm.ResetLookPrompt();
     private async void ExportLooks(object sender, RoutedEventArgs e)
     {
-        if (SaveFile("DravaFen-Bildstile (*.mvfst)|*.mvfst", "Bildstile.mvfst") is { } path) await Do(() => vm.ExportLooksAsync(path));
+        if (SaveFile($"DravaFen-Bildstile (*{MvfFileTypes.Style})|*{MvfFileTypes.Style}", "Bildstile" + MvfFileTypes.Style) is { } path) await Do(() => vm.ExportLooksAsync(path));
     }
     private async void ImportLooks(object sender, RoutedEventArgs e)
     {
-        if (OpenFile("DravaFen-Bildstile (*.mvfst)|*.mvfst") is { } path) await Do(async () => await vm.ImportLooksAsync(await VisualStyleBackup.ReadAsync(path)));
+        if (OpenFile($"DravaFen-Bildstile (*{MvfFileTypes.Style})|*{MvfFileTypes.Style}") is { } path) await Do(async () => await vm.ImportLooksAsync(await VisualStyleBackup.ReadAsync(path)));
     }
     private async void StyleImages(object sender, RoutedEventArgs e)
     {

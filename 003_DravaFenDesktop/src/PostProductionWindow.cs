@@ -115,10 +115,10 @@ public sealed class PostProductionWindow : Window
         esrganModel=new ComboBox{ItemsSource=realModels,SelectedIndex=Math.Clamp((int)project.Data.Number("post_realesrgan_model"),0,2),MinWidth=380,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,3,0,4)};
         esrganExe=new TextBox{Text=project.Data.Text("post_realesrgan_exe"),MinWidth=340};
         browseEsrgan=new Button{Content="Real-ESRGAN-EXE wählen …",Padding=new Thickness(8,4,8,4)};
-        browseEsrgan.Click+=(_,_)=>{var dialog=new OpenFileDialog{Filter="Real-ESRGAN (*.exe)|*.exe"};if(dialog.ShowDialog(this)==true)esrganExe.Text=dialog.FileName;};
+        browseEsrgan.Click+=(_,_)=>{};
         var esrganPath=new DockPanel{LastChildFill=true};DockPanel.SetDock(browseEsrgan,Dock.Right);esrganPath.Children.Add(browseEsrgan);esrganPath.Children.Add(esrganExe);
         options.Children.Add(new TextBlock{Text="Real-ESRGAN – Film und Anime (lokal, ohne ComfyUI)",FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,12,0,3)});
-        options.Children.Add(esrganModel);options.Children.Add(esrganPath);
+        options.Children.Add(esrganModel);
         options.Children.Add(new TextBlock{Text="Zielhöhe oben unter FrameLock auswählen. Real-ESRGAN wird automatisch aus dem DravaFen-Installationsordner geladen.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,8)});
         options.Children.Add(new TextBlock{Text="1:1-Bildfolge: gleiche Frames, gleiche Reihenfolge, gleiche Bildrate und Dauer. 240p enthält nicht genügend Informationen, um verlorene Details wirklich zurückzuholen. Für optionale KI-Details erst die SeedVR2-Bearbeitung bis 1080p nutzen; sie kann erfundene Details und Flackern verursachen. Die Bildtreue-Hochskalierung erzeugt keine neuen Bewegungen.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,8)});
         details=new CheckBox{Content="Details mit SeedVR2 verbessern",IsChecked=project.Data.Flag("post_details"),Margin=new Thickness(0,12,0,6)};sixty=new CheckBox{Content="60 fps mit RIFE berechnen (Vulkan bei Real-ESRGAN)",IsChecked=project.Data.Flag("post_sixty",true)};
