@@ -268,6 +268,27 @@ namespace DravaFen.Desktop
             });
             return result;
         }
+        /// <summary>Adds the places of the scenes' ORT lines to the location memory as unapproved entries and saves.</summary>
+        public async Task ScanLocationsAsync()
+        {
+            if (project == null) return;
+            IReadOnlyList<JsonObject> places = [];
+            await Run(async _ => { places = LocationMemory.Scan(project); await SaveAsync(); });
+            Message($"Ortsgedächtnis: {places.Count} Orte, davon {places.Count(p => p.Flag("approved"))} freigegeben.");
+        }
+        /// <summary>
+        /// Writes the Location tab's fields (architecture, zones, extras, prohibited,
+        /// reference_image) into the place and saves; approve also sets approved, which
+        /// LocationMemory.PrepareForRender requires before the place's segments render.
+        /// </summary>
+        public async Task SaveLocationAsync(string locationId, IReadOnlyDictionary<string, string> fields, bool approve)
+        {
+            if (project == null) return;
+            JsonObject place = LocationMemory.Find(project, locationId) ?? throw new InvalidOperationException("Der gewählte Ort fehlt.");
+            foreach (var (key, value) in fields) place[key] = value;
+            if (approve) place["approved"] = true;
+            await Run(_ => SaveAsync());
+        }
         /// <summary>
         /// Has two paths. A .mvfdb or .json screenplay replaces the draft without a confirmation
         /// and without saving. A masterprompt ZIP asks for confirmation, replaces style, identity

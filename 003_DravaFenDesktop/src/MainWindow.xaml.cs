@@ -124,7 +124,24 @@ public partial class MainWindow : Window
     }
     private async void GenerateLocation(object sender, RoutedEventArgs e)
     {
-        if (Locations.SelectedValue is string id) await Do(async () => vm.Notice(await vm.GenerateLocationImageAsync(id)));
+        if (Locations.SelectedValue is string id) await Do(async () => LocationImage.Text = await vm.GenerateLocationImageAsync(id));
+    }
+    private async void ScanLocations(object sender, RoutedEventArgs e) => await Do(async () => { await vm.ScanLocationsAsync(); LoadLocations(null, EventArgs.Empty); });
+    /// <summary>The place's text fields and set picture fill the boxes tagged with their keys.</summary>
+    private void ShowLocation(object sender, SelectionChangedEventArgs e)
+    {
+        if (vm.Project is { } project && Locations.SelectedValue is string id && LocationMemory.Find(project, id) is { } place)
+            foreach (var box in LocationFields.Children.OfType<TextBox>()) box.Text = JsonValues.Text(place, (string)box.Tag);
+    }
+    private async Task SaveLocation(bool approve)
+    {
+        if (Locations.SelectedValue is string id) await Do(() => vm.SaveLocationAsync(id, LocationFields.Children.OfType<TextBox>().ToDictionary(b => (string)b.Tag, b => b.Text), approve));
+    }
+    private async void SaveLocation(object sender, RoutedEventArgs e) => await SaveLocation(false);
+    private async void ApproveLocation(object sender, RoutedEventArgs e) => await SaveLocation(true);
+    private void PickLocationImage(object sender, RoutedEventArgs e)
+    {
+        if (OpenFile("Bilder (*.png;*.jpg;*.jpeg;*.webp)|*.png;*.jpg;*.jpeg;*.webp") is { } path) LocationImage.Text = path;
     }
 
     // 5 · Produktion

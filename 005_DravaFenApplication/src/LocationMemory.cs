@@ -2,10 +2,10 @@
  * Keeps a per-project library of reusable filming locations and turns it into scene prompt text.
  * Scan reads the "ORT" line of each segment's scene and reduces it to a location group and an id
  * slug. It adds any unknown group as an unapproved entry with default architecture, zones and
- * limits, then stamps the id and an inferred zone onto the segment. At render time,
- * ResolveForSegment and PrepareForRender refuse unapproved places and manage an automatically set
- * reference image. Prompt then assembles the place's architecture, zones, extras and limits, with
- * rewrites chosen by keywords in the scene.
+ * limits, then stamps the id, an inferred zone and the location prompt switch onto the segment.
+ * At render time, ResolveForSegment and PrepareForRender refuse unapproved places and manage an
+ * automatically set reference image. Prompt then assembles the place's architecture, zones,
+ * extras and limits, with rewrites chosen by keywords in the scene.
  */
 using System.IO;
 using System.Text;
@@ -92,6 +92,9 @@ public static class LocationMemory
             segment.Data["location_id"] = id;
             if (segment.Data.Text("location_zone").Length == 0)
                 segment.Data["location_zone"] = InferZone(segment.Scene);
+            // The detected place's Prompt joins the segment's render prompt (PromptComposer);
+            // a value the segment already stores is kept.
+            segment.Data["location_text_prompt_enabled"] ??= true;
         }
         // Returns a snapshot copy; adding to it does not change the library.
         return arr.OfType<JsonObject>().ToArray();
