@@ -25,7 +25,7 @@ sealed class CameraElevationSurface : FrameworkElement
     /// </summary>
     readonly SortedDictionary<int, double> heights = new();
     (double Minimum, double Maximum)? strokeRange;
-    public double Range { get; private set; } = 200;
+    public double Range { get; set; } = 200;
     /// <summary>
     /// The axis always reaches 15% of Range below zero; for example, Range 200 gives a Minimum of
     /// -30.

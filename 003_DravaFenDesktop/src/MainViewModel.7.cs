@@ -163,13 +163,15 @@ public sealed partial class MainViewModel : Observable
 
     /// <summary>
     /// The dialog's current path goes into the segment first, so the keyframe still is made for the
-    /// path on screen; passed is null for a first attempt and holds the confirmed criteria on a retry.
+    /// path on screen; passed is null for a first attempt and holds the confirmed criteria on a retry,
+    /// measured the subject size marked in the reviewed still; edit names a still to correct.
     /// </summary>
-    internal async Task<CameraAnchorPreview?> CameraKeyframeAsync(SegmentEditor segment, DrawnCameraPath path, int slot, IReadOnlyList<bool>? passed, string notes)
+    internal async Task<CameraAnchorPreview?> CameraKeyframeAsync(SegmentEditor segment, DrawnCameraPath path, int slot, IReadOnlyList<bool>? passed, string notes,
+        (double Width, double Height)? measured = null, string edit = "", bool reframed = false)
     {
         CameraAnchorPreview? preview = null;
         segment.SetCameraPath(path);
-        await Run(async token => preview = await Renderer().CameraKeyframeAsync(project!, Segments.IndexOf(segment), slot, passed, notes, null, Progress(), token));
+        await Run(async token => preview = await Renderer().CameraKeyframeAsync(project!, Segments.IndexOf(segment), slot, passed, notes, measured, Progress(), token, edit, reframed));
         return preview;
     }
 

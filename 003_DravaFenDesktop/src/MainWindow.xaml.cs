@@ -148,40 +148,107 @@ public partial class MainWindow : Window
     {
         if (vm.Project is not { } project || vm.Selected is not { } segment) return;
         var path = segment.CameraPath;
+        string start = project.Resolve(segment.StartImage);
         var surface = new CameraPathSurface(path) { Height = 360 };
-        var elevation = new CameraElevationSurface { Height = 140, EffectivePoints = path.Elevation };
+        // The elevation surface's range (mouse wheel) is the path's shared elevation range.
+        var elevation = new CameraElevationSurface { Height = 140, EffectivePoints = path.Elevation, Range = path.ElevationRange };
         var speed = new ComboBox { ItemsSource = DrawnCameraPath.Speeds, SelectedItem = path.Speed };
-        var reframe = new CheckBox { Content = UiLanguage.Display("Vorschau als Startbild"), IsEnabled = File.Exists(project.Resolve(segment.StartImage)) };
-        // Keyframes: a still per video anchor slot is generated, reviewed (criteria and notes make the next
-        // attempt a retry) and approved into the path.
+        var reframe = new CheckBox { Content = UiLanguage.Display("Vorschau als Startbild"), IsChecked = path.ReframeStart, IsEnabled = File.Exists(start) };
+        // The path's options, labelled from the lists they index.
+        static Slider Slide(double minimum, double maximum, double value) => new() { Minimum = minimum, Maximum = maximum, Value = value, IsSnapToTickEnabled = true, TickFrequency = 1, AutoToolTipPlacement = System.Windows.Controls.Primitives.AutoToolTipPlacement.TopLeft };
+        static UIElement Row(string label, UIElement control) => new DockPanel { Children = { new TextBlock { Text = UiLanguage.Display(label), Width = 170 }, control } };
+        var role = new ComboBox { ItemsSource = segment.CameraPathRoles.Prepend("").ToArray(), SelectedItem = path.Role };
+        var level = new ComboBox { ItemsSource = DrawnCameraPath.Heights, SelectedItem = path.Height };
+        var facing = new ComboBox { ItemsSource = DrawnCameraPath.RoleFacings.Select(UiLanguage.Display).ToArray(), SelectedIndex = path.RoleFacing };
+        var free = Slide(-180, 180, path.FreeFacingDegrees);
+        var dynamics = new ComboBox { ItemsSource = CameraDriveTiming.Labels.Select(UiLanguage.Display).ToArray(), SelectedIndex = path.DriveDynamics };
+        var peak = Slide(100, CameraDriveTiming.MaxPeakPercent, path.PeakSpeedPercent);
+        var shape = new ComboBox { ItemsSource = CameraProxyShape.Labels.Select(UiLanguage.Display).ToArray(), SelectedIndex = Array.IndexOf(CameraProxyShape.Values, path.KeyframeShape) };
+        var swap = new CheckBox { Content = UiLanguage.Display("Vorder- und Rückseite vertauschen"), IsChecked = path.SwapProxyFront };
+        var diameter = new TextBox { Text = path.SubjectDiameterMeters.ToString() };
+        var fov = Slide(15, 120, path.HorizontalFovDegrees);
+        var required = new CheckBox { Content = UiLanguage.Display("Freigabepflicht"), IsChecked = path.RequireApprovedKeyframes };
+        var hard = new CheckBox { Content = UiLanguage.Display("Harte Zwischenbildanker"), IsChecked = path.HardIntermediateGuides };
+        // Keyframes: a still per video anchor slot is generated, reviewed (criteria, notes and the subject
+        // size marked in the still make the next attempt a retry), corrected or reframed, and approved into the path.
         var approvals = path.ApprovedKeyframes.ToList();
+        var edits = new CameraKeyframeEdits(path);
         var keyframes = new CheckBox { Content = UiLanguage.Display("Schlüsselbilder"), IsChecked = path.KeyframesEnabled };
         string[] slotNames = ["Startbild", "START+1/3", "ENDE-1/3", "Endbild"];
-        var slot = new ComboBox { ItemsSource = path.VideoAnchorSlots.Select(s => UiLanguage.Display(slotNames[s])).ToArray(), SelectedIndex = 0 };
+        var slot = new ComboBox();
+        Slider[] adjust = [Slide(-180, 180, 0), Slide(-90, 90, 0), Slide(-180, 180, 0), Slide(25, 300, 100)];
+        var reset = new Button { Content = UiLanguage.Display("Zurücksetzen") };
         var generate = new Button { Content = UiLanguage.Display("KI-Zielbild") };
         var image = new Image { Height = 180 };
+        var measure = new TextBlock();
         var criteria = CameraAnchorRetry.Criteria.Select(c => new CheckBox { Content = new TextBlock { Text = c, TextWrapping = TextWrapping.Wrap } }).ToArray();
         var notes = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 50 };
+        var correct = new Button { Content = UiLanguage.Display("Bild korrigieren") };
+        var motif = new CheckBox { Content = UiLanguage.Display("Nur Motiv skalieren") };
+        var reframeStill = new Button { Content = UiLanguage.Display("Ausschnitt anpassen") };
         var approve = new Button { Content = UiLanguage.Display("Ansicht freigeben"), IsEnabled = false };
         CameraAnchorPreview? preview = null;
-        int Slot() => path.VideoAnchorSlots[Math.Max(0, slot.SelectedIndex)];
+        Rect? box = null;
+        Point from = default;
+        string shown = "";
         DrawnCameraPath Current() => path with
         {
             Points = surface.Points.ToArray(), Elevation = elevation.Points.Count > 0 ? elevation.Points : path.Elevation, Speed = speed.SelectedItem as string ?? path.Speed,
-            KeyframesEnabled = keyframes.IsChecked == true, ApprovedKeyframes = approvals.ToArray()
+            KeyframesEnabled = keyframes.IsChecked == true, ApprovedKeyframes = approvals.ToArray(), KeyframeAdjustments = edits.Snapshot(),
+            Role = role.SelectedItem as string ?? path.Role, Height = level.SelectedItem as string ?? path.Height, RoleFacing = Math.Max(0, facing.SelectedIndex),
+            FreeFacingDegrees = free.Value, DriveDynamics = Math.Max(0, dynamics.SelectedIndex), PeakSpeedPercent = (int)peak.Value, ReframeStart = reframe.IsChecked == true,
+            RequireApprovedKeyframes = required.IsChecked == true, HardIntermediateGuides = hard.IsChecked == true, KeyframeShape = CameraProxyShape.Values[Math.Max(0, shape.SelectedIndex)],
+            SwapProxyFront = swap.IsChecked == true, SubjectDiameterMeters = double.TryParse(diameter.Text, out double meters) ? meters : path.SubjectDiameterMeters,
+            HorizontalFovDegrees = fov.Value, ElevationRange = elevation.Range
         };
-        void Show(string file)
+        int Slot() => Current().VideoAnchorSlots[Math.Max(0, slot.SelectedIndex)];
+        void Offer() { slot.ItemsSource = Current().VideoAnchorSlots.Select(s => UiLanguage.Display(slotNames[s])).ToArray(); slot.SelectedIndex = 0; }
+        // The sliders show the selected slot's adjustment; a captured copy survives the writes back while they are set.
+        void ShowAdjustment() { var a = edits.Current; foreach (var (control, value) in adjust.Zip([a.Yaw, a.Pitch, a.Roll, a.Zoom])) control.Value = value; }
+        foreach (var control in adjust) control.ValueChanged += (_, _) => edits.Set(edits.SelectedIndex, new(adjust[0].Value, adjust[1].Value, adjust[2].Value, adjust[3].Value));
+        reset.Click += (_, _) => { edits.ResetCurrent(); ShowAdjustment(); };
+        static BitmapImage Bitmap(string file)
         {
-            if (!File.Exists(file)) { image.Source = null; return; }
-            var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.UriSource = new Uri(file); bitmap.EndInit();
-            image.Source = bitmap;
+            var bitmap = new BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache; bitmap.UriSource = new Uri(file); bitmap.EndInit();
+            return bitmap;
         }
-        slot.SelectionChanged += (_, _) => { preview = null; approve.IsEnabled = false; Show(approvals.FirstOrDefault(a => a.Slot == Slot()) is { } a ? project.Resolve(a.Image) : ""); };
-        generate.Click += async (_, _) => await Do(async () =>
+        void Show(string file) { shown = file; box = null; measure.Text = ""; image.Source = File.Exists(file) ? Bitmap(file) : null; }
+        // Slot 0 without a keyframe shows the start image, so its subject can be marked for the start image's reframe.
+        string Still() => approvals.FirstOrDefault(a => a.Slot == Slot()) is { } a ? project.Resolve(a.Image) : Slot() == 0 ? start : "";
+        // Dragging over the still marks the subject; its share of the frame is the measured size.
+        Point Fraction(System.Windows.Input.MouseEventArgs m) { var p = m.GetPosition(image); return new(Math.Clamp(p.X / image.ActualWidth, 0, 1), Math.Clamp(p.Y / image.ActualHeight, 0, 1)); }
+        image.MouseLeftButtonDown += (_, m) => { from = Fraction(m); image.CaptureMouse(); };
+        image.MouseLeftButtonUp += (_, m) =>
         {
-            bool retry = preview?.Approval.Slot == Slot();
-            preview = await vm.CameraKeyframeAsync(segment, Current(), Slot(), retry ? criteria.Select(c => c.IsChecked == true).ToArray() : null, notes.Text);
-            if (preview is not null) { Show(preview.Image); approve.IsEnabled = true; }
+            image.ReleaseMouseCapture();
+            box = new Rect(from, Fraction(m)) is { Width: > 0, Height: > 0 } marked ? marked : null;
+            measure.Text = box is { } b ? $"{b.Width:P0} × {b.Height:P0}" : "";
+        };
+        slot.SelectionChanged += (_, _) => { preview = null; approve.IsEnabled = false; edits.Select(Slot()); ShowAdjustment(); Show(Still()); };
+        hard.Click += (_, _) => Offer();
+        async Task<CameraAnchorPreview?> Make(IReadOnlyList<bool>? passed, string edit = "", bool reframed = false)
+        {
+            var made = await vm.CameraKeyframeAsync(segment, Current(), Slot(), passed, notes.Text, passed is not null && box is { } b ? (b.Width, b.Height) : null, edit, reframed);
+            if (made is not null) { preview = made; Show(made.Image); approve.IsEnabled = true; }
+            return made;
+        }
+        generate.Click += async (_, _) => await Do(() => Make(preview?.Approval.Slot == Slot() ? criteria.Select(c => c.IsChecked == true).ToArray() : null));
+        correct.Click += async (_, _) => await Do(async () => { if (File.Exists(shown)) await Make(null, shown); });
+        // The marked subject is scaled to the preview's target share, the whole still or only the motif over its
+        // interpolated background; FLUX.2 completes the transitions, and the still's own pixels are blended back in.
+        reframeStill.Click += async (_, _) => await Do(async () =>
+        {
+            if (preview is not { } current || box is not { } subject) return;
+            var still = Bitmap(current.Image); bool only = motif.IsChecked == true;
+            double scale = CameraAnchorLayout.Fit(subject.Width, subject.Height, Math.Min(1, current.WidthFraction), Math.Min(1, current.HeightFraction));
+            string composed = Path.ChangeExtension(current.Image, null) + "_reframe.png";
+            CameraAnchorLayoutImage.SavePng(only ? CameraAnchorLayoutImage.ComposeBackgroundZoom(still, subject, scale) : CameraAnchorLayoutImage.ComposeFull(still, subject, scale), composed);
+            Show(composed);
+            if (await Make(null, composed, true) is not { } done) return;
+            var completion = Bitmap(done.Image);
+            CameraAnchorLayoutImage.SavePng(only ? CameraAnchorLayoutImage.FinishMotifOnly(still, CameraAnchorLayoutImage.RestoreBackground(still, completion, subject), subject, scale)
+                : CameraAnchorLayoutImage.FinishFull(still, completion, subject, scale), done.Image);
+            Show(done.Image);
         });
         approve.Click += (_, _) =>
         {
@@ -189,29 +256,36 @@ public partial class MainWindow : Window
             approvals.RemoveAll(a => a.Slot == approved.Approval.Slot);
             approvals.Add(approved.Approval);
             approve.IsEnabled = false;
+            // A marked subject size that misses the target moves the slot's zoom to the distance the approved still shows.
+            if (box is not { } b || CameraAnchorReview.SizeMatches(b.Width, b.Height, approved.WidthFraction, approved.HeightFraction) || CameraKeyframePlan.Build(Current()) is not { Count: 4 } poses) return;
+            double distance = poses[edits.SelectedIndex].Distance;
+            edits.Set(edits.SelectedIndex, edits.Current with { Zoom = CameraKeyframePlan.DistanceAdjustment(edits.Current.Zoom, distance, CameraKeyframePlan.DistanceForWidth(distance, approved.WidthFraction, b.Width)) });
+            ShowAdjustment();
         };
         // Reversing the drive first fixes an automatic keyframe facing, so the subject keeps its side.
         var reverse = new Button { Content = UiLanguage.Display("Richtung") };
-        reverse.Click += (_, _) => { path = Current().WithFixedFacingBeforeReverse(); surface.Reverse(); elevation.Reverse(); };
+        reverse.Click += (_, _) => { path = Current().WithFixedFacingBeforeReverse(); facing.SelectedIndex = path.RoleFacing; free.Value = path.FreeFacingDegrees; surface.Reverse(); elevation.Reverse(); };
         var ok = new Button { Content = UiLanguage.Display("Übernehmen"), IsDefault = true };
         var panel = new StackPanel { Margin = new Thickness(8) };
-        UIElement[] children = [surface, elevation, reverse, speed, reframe, keyframes, slot, generate, image, .. criteria, notes, approve, ok];
+        UIElement[] children = [surface, elevation, reverse, Row("Tempo", speed), Row("Kameraziel", role), Row("Kamerahöhe", level), Row("Motivausrichtung", facing),
+            Row("Freie Motivausrichtung", free), Row("Fahrdynamik", dynamics), Row("Höchstgeschwindigkeit (%)", peak), Row("Schemaform", shape), swap,
+            Row("Motivdurchmesser (m)", diameter), Row("Horizontaler Bildwinkel (°)", fov), reframe, keyframes, required, hard, slot,
+            Row("Blickrichtung", adjust[0]), Row("Neigung", adjust[1]), Row("Bilddrehung", adjust[2]), Row("Zoom (%)", adjust[3]), reset,
+            generate, image, measure, .. criteria, notes, correct, motif, reframeStill, approve, ok];
         foreach (UIElement child in children) panel.Children.Add(child);
-        Show(approvals.FirstOrDefault(a => a.Slot == Slot()) is { } shown ? project.Resolve(shown.Image) : "");
+        Offer();
         var window = new Window { Title = UiLanguage.Display("Kamerafahrt planen"), Owner = this, Width = 520, Height = 900, Content = new ScrollViewer { Content = panel } };
         ok.Click += (_, _) => window.DialogResult = true;
         if (window.ShowDialog() != true) return;
         var drawn = Current();
         string generated = "";
-        if (reframe.IsChecked == true && CameraKeyframePlan.Build(drawn) is { Count: > 0 } poses)
+        if (drawn.ReframeStart && box is { } marked && shown == start && CameraKeyframePlan.Build(drawn) is { Count: > 0 } poses)
         {
-            // The start image is enlarged so the subject takes the share of the frame that the
+            // The start image is enlarged so the subject marked in it takes the share of the frame that the
             // first keyframe of the drawn path projects.
-            var (width, height) = CameraGuideRaster.ProjectedBounds(poses[0], vm.Width, vm.Height, drawn.KeyframeShape);
-            var box = new Rect((1 - Math.Min(1, width)) / 2, (1 - Math.Min(1, height)) / 2, Math.Min(1, width), Math.Min(1, height));
-            var source = new BitmapImage(new Uri(project.Resolve(segment.StartImage)));
+            var (width, height) = CameraGuideRaster.ProjectedBounds(poses[0], vm.Width, vm.Height, CameraProxyShape.Resolve(drawn.KeyframeShape, drawn.Role));
             generated = Path.Combine(project.WorkDirectory("start_images"), $"path_{segment.Index:000}_{Guid.NewGuid():N}.png");
-            CameraAnchorLayoutImage.SavePng(CameraAnchorLayoutImage.ComposeFull(source, box, 1 / Math.Max(width, height)), generated);
+            CameraAnchorLayoutImage.SavePng(CameraAnchorLayoutImage.ComposeFull(Bitmap(start), marked, CameraAnchorLayout.Fit(marked.Width, marked.Height, Math.Min(1, width), Math.Min(1, height))), generated);
         }
         await Do(() => vm.SaveCameraPathAsync(segment, generated, drawn));
     }
