@@ -92,6 +92,8 @@ public sealed partial class RenderCoordinator : IRenderService
                 references.AddRange(automatic
                     ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, (start.Length > 0 ? 1 : 0) + (end.Length > 0 ? 1 : 0) + (scale is null ? 0 : 1)).Select(b => b.Image.Path)
                     : plan.Cast.Select(actor => IdentityPortrait(project, actor)).Where(File.Exists));
+            // The picked scene template goes in beside the manually cast role portraits, after them.
+            if (!automatic && references.Count > 0 && SceneReferencePolicy.SplitLayout(row, plan)) references.Add(project.Resolve(row.SceneReference));
             if (references.Count == 0) scale = null;
             else if (scale is { } chart) { string png = Path.Combine(work, "role_scale.png"); await File.WriteAllBytesAsync(png, chart.PngBytes, token); references.Add(png); }
             // Separate role anchor: one manually cast figure's portrait guides LTX 2.3 (project setting and segment flag).
@@ -251,10 +253,11 @@ public sealed partial class RenderCoordinator : IRenderService
             await media.SliceAudioAsync("", 0, plan.Duration, 0, silence, plan.Duration, token);
             var images = new List<string>();
             foreach (var actor in plan.Cast) images.Add(await client.UploadAsync(IdentityPortrait(project, actor), $"{plan.Attempt}_role{actor}.png", token));
+            if (row.SceneReference.Length > 0) images.Add(await Upload(project.Resolve(row.SceneReference)));
             string audio = await client.UploadAsync(silence, plan.Attempt + "_silence.wav", token);
             graph = workflows.Reference(plan, images, [], audio, prompt, "max", false, true, modelAudio: audio);
             SceneImageWorkflow.ReferenceQuality(graph);
-            SceneReferencePolicy.Apply(graph, SceneReferencePolicy.IdentityOnly(row, plan));
+            SceneReferencePolicy.Apply(graph, SceneReferencePolicy.IdentityOnly(row, plan, true));
             SceneImageWorkflow.Apply(graph, prefix, await client.ObjectInfoAsync(token));
             if (flux)
             {
@@ -266,11 +269,12 @@ public sealed partial class RenderCoordinator : IRenderService
         }
         else if (flux)
         {
-            // FLUX.2 text-to-image: the scene's role images, then the style images, as references.
+            // FLUX.2 text-to-image: the scene's role images, the picked scene template, then the style images, as references.
             var roles = new List<string>();
             foreach (var role in AutomaticSceneRoles.Enabled(project, row)
-                ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, styles.Count).Select(b => b.Image.Path)
+                ? H3ReferenceSelection.Select(project, AutomaticSceneRoles.Resolve(project, row), row.Scene, styles.Count + (row.SceneReference.Length > 0 ? 1 : 0)).Select(b => b.Image.Path)
                 : plan.Cast.Select(actor => IdentityPortrait(project, actor)).Where(File.Exists)) roles.Add(await Upload(role));
+            if (row.SceneReference.Length > 0) roles.Add(await Upload(project.Resolve(row.SceneReference)));
             graph = workflows.FluxScene(plan, null, Styled(prompt, roles.Count + 1), prefix, styleImages: [.. roles, .. styles]);
         }
         else graph = workflows.ZImage(plan, PromptComposer.ZImageScene(project, row, plan, index), prefix);

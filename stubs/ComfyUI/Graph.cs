@@ -150,10 +150,10 @@ sealed class Graph(string root, JsonObject graph, Func<string, JsonObject, Task>
             case "LTXVLatentUpsampler":
                 v = v with { Width = v.Width * 2, Height = v.Height * 2 };
                 break;
-            case "RIFE VFI":
+            case "RIFE VFI" or "FrameInterpolate":
                 v = v with { Frames = await Interpolate(v.Frames ?? throw new InvalidDataException($"Node {id} got no images"), (int)Number("multiplier")) };
                 break;
-            case "SamplerCustomAdvanced" or "KSampler":
+            case "SamplerCustomAdvanced" or "KSampler" or "KSamplerAdvanced":
             {
                 // The steps are the sampler's own, its scheduler's, or one fewer than its manual sigmas.
                 var sigmas = Link(inputs["sigmas"]) is { } schedule ? graph[schedule]!["inputs"] as JsonObject : null;

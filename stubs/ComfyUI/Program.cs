@@ -146,17 +146,19 @@ sealed record Job(string Id, string Client, JsonObject Graph, int Number)
 static class Nodes
 {
     const string Ltx = "ltx-2.3-22b-dev.safetensors|ltx-2.5-t2v.safetensors";
+    const string Loras = "ltx-2.3-22b-ic-lora-ingredients-0.9.safetensors|LTX2.3-22B_IC-LoRA-CrossView-Warp_v2_6000.safetensors";
     static readonly string[] Table =
     [
         "CheckpointLoaderSimple: ckpt_name=[ace_step_1.5_turbo_aio.safetensors|" + Ltx + "]",
-        "UNETLoader: unet_name=[acestep_v1.5_xl_sft_bf16.safetensors|z_image_turbo_bf16.safetensors|flux-2-klein-4b.safetensors|minimax_h3.safetensors]; weight_dtype=[default|fp8_e4m3fn]",
+        "UNETLoader: unet_name=[acestep_v1.5_xl_sft_bf16.safetensors|z_image_turbo_bf16.safetensors|flux-2-klein-4b.safetensors|minimax_h3.safetensors|seedvr2_ema_3b_fp16.safetensors]; weight_dtype=[default|fp8_e4m3fn]",
         "CLIPLoader: clip_name=[qwen_3_4b.safetensors|umt5_xxl_fp8.safetensors]; type=[lumina2|flux2|wan]; ?device=[default|cpu]",
         "DualCLIPLoader: clip_name1=[qwen_0.6b_ace15.safetensors|qwen_4b_ace15.safetensors]; clip_name2=[qwen_0.6b_ace15.safetensors|qwen_4b_ace15.safetensors]; type=[ace|flux]; ?device=[default|cpu]",
-        "VAELoader: vae_name=[ace_1.5_vae.safetensors|ae.safetensors|flux2-vae.safetensors|minimax_h3_vae.safetensors|minimax_h3_audio_vae.safetensors]",
+        "VAELoader: vae_name=[ace_1.5_vae.safetensors|ae.safetensors|flux2-vae.safetensors|minimax_h3_vae.safetensors|minimax_h3_audio_vae.safetensors|seedvr2_ema_vae_fp16.safetensors]",
         "LTXAVTextEncoderLoader: text_encoder=[gemma_3_12B_it.safetensors]; ckpt_name=[" + Ltx + "]",
         "LTXVAudioVAELoader: ckpt_name=[" + Ltx + "]",
         "LatentUpscaleModelLoader: model_name=[ltx-2-spatial-upscaler-x2.safetensors]",
-        "LTXICLoRALoaderModelOnly: model; lora_name=[ltx-2.3-22b-ic-lora-ingredients-0.9.safetensors|LTX2.3-22B_IC-LoRA-CrossView-Warp_v2_6000.safetensors]; strength_model=1.0",
+        "LTXICLoRALoaderModelOnly: model; lora_name=[" + Loras + "]; strength_model=1.0",
+        "LoraLoaderModelOnly: model; lora_name=[" + Loras + "]; strength_model=1.0",
         "LoadMoGeModel: model_name={moge_2_vitl_normal_fp16.safetensors}",
         "PrimitiveInt: value", "PrimitiveFloat: value", "PrimitiveBoolean: value", "PrimitiveStringMultiline: value",
         "CLIPTextEncode: text; clip",
@@ -189,6 +191,7 @@ static class Nodes
         "DravaFenOrbitSequence: image; moge_geometry; frames; azimuth; elevation; distance_ratio; start_u; start_v; end_u; end_v; motion_frames",
         "DravaFenOrbitVideoSequence: image; moge_geometry; frames; azimuth; elevation; distance_ratio; start_u; start_v; end_u; end_v; motion_frames",
         "CrossViewWarp: image; moge_geometry",
+        "DravaFenIdentityPortrait: image",
         "CFGGuider: model; positive; negative; cfg=1.0",
         "BasicGuider: model; conditioning",
         "BasicScheduler: model; scheduler=[simple|normal]; steps=20; denoise=1.0",
@@ -198,6 +201,7 @@ static class Nodes
         "ManualSigmas: sigmas",
         "SamplerCustomAdvanced: noise; guider; sampler; sigmas; latent_image",
         "KSampler: model; seed; steps; cfg; sampler_name=[euler|res_multistep]; scheduler=[simple|normal]; positive; negative; latent_image; denoise=1.0",
+        "KSamplerAdvanced: model; add_noise=[enable|disable]; noise_seed; steps; cfg; sampler_name=[euler|res_multistep]; scheduler=[simple|normal]; positive; negative; latent_image; start_at_step=0; end_at_step=10000; return_with_leftover_noise=[disable|enable]",
         "EmptySD3LatentImage: width; height; batch_size=1",
         "EmptyFlux2LatentImage: width; height; batch_size=1",
         "ReferenceLatent: conditioning; ?latent",
@@ -219,6 +223,11 @@ static class Nodes
         "SeedVR2LoadDiTModel: model=[seedvr2_ema_3b-Q8_0.gguf|seedvr2_ema_3b_fp8_e4m3fn.safetensors|seedvr2_ema_7b_fp16.safetensors]; device=[cuda:0|cpu]; blocks_to_swap=0; swap_io_components=false; offload_device=[cpu|none]; cache_model=false; attention_mode=[sdpa|flash_attn]",
         "SeedVR2LoadVAEModel: model=[ema_vae_fp16.safetensors]; device=[cuda:0|cpu]; encode_tiled=false; encode_tile_size=512; encode_tile_overlap=64; decode_tiled=false; decode_tile_size=512; decode_tile_overlap=64; offload_device=[cpu|none]; cache_model=false",
         "SeedVR2VideoUpscaler: image; dit; vae; seed=42; resolution=1080; max_resolution=0; batch_size=5; uniform_batch_size=false; temporal_overlap=0; prepend_frames=0; color_correction=[lab|wavelet|none]; input_noise_scale=0.0; latent_noise_scale=0.0; offload_device=[cpu|none]; enable_debug=false",
+        "SeedVR2Preprocess: resized_images",
+        "SeedVR2Conditioning: model; vae_conditioning",
+        "SeedVR2PostProcessing: images; original_resized_images; color_correction_method=[lab|wavelet|none]",
+        "FrameInterpolationModelLoader: model_name={rife_v4.26.safetensors}",
+        "FrameInterpolate: interp_model; images; multiplier=2",
         "RIFE VFI: frames; ckpt_name=[rife47.pth|rife49.pth]; multiplier=2; clear_cache_after_n_frames=10; fast_mode=true; ensemble=true; scale_factor=1.0; ?batch_size=1; ?dtype=[float32|float16]; ?torch_compile=false",
         "CreateVideo: images; fps=24.0; ?audio",
         "SaveVideo!: video; filename_prefix=video/ComfyUI; format=[auto|mp4]; codec=[auto|h264]",
