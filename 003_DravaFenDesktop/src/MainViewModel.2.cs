@@ -146,7 +146,6 @@ public sealed partial class MainViewModel : Observable
             if (await OutputStore.ImportCompletedAsync(project)) await repository.SaveAsync(project);
             await SequenceTemplateLibrary.ImportLegacyAsync(project, repository);
             RefreshProject();
-            Changed(nameof(AutoAllRoles));
             Changed(nameof(BindRolesDuringContinuation));
             Message("Projekt übernommen. Speichern verwendet die separate C#-Projektdatei.");
         }
