@@ -551,9 +551,9 @@ public sealed class BackupService
                             // form and forward-slash form.
                             foreach (var oldNew in finalPaths.OrderByDescending(p => p.Key.Length))
                             {
-                                value = value.Replace(oldNew.Key.Replace("\\", "\\\\"), oldNew.Value.Replace("\\", "\\\\"), StringComparison.OrdinalIgnoreCase);
-                                value = value.Replace(oldNew.Key, oldNew.Value, StringComparison.OrdinalIgnoreCase);
-                                value = value.Replace(oldNew.Key.Replace('\\', '/'), oldNew.Value.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase);
+                                value = ReplacePath(value, oldNew.Key.Replace("\\", "\\\\"), oldNew.Value.Replace("\\", "\\\\"));
+                                value = ReplacePath(value, oldNew.Key, oldNew.Value);
+                                value = ReplacePath(value, oldNew.Key.Replace('\\', '/'), oldNew.Value.Replace('\\', '/'));
                             }
                             remapped |= original != value;
                             return value;
@@ -688,6 +688,12 @@ public sealed class BackupService
             catch { if (Directory.Exists(staging)) Directory.Delete(staging, true); throw; }
         }, token);
 
+    /// <summary>
+    /// Replaces oldPath only where it is not continued by further name characters, so a sibling
+    /// folder whose name starts with the same text is left alone.
+    /// </summary>
+    private static string ReplacePath(string value, string oldPath, string newPath) =>
+        Regex.Replace(value, Regex.Escape(oldPath) + (oldPath.EndsWith('\\') || oldPath.EndsWith('/') ? "" : @"(?![\p{L}\p{N}_.-])"), _ => newPath, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static string Full(string p) => Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar);
     /// <summary>
     /// The separator check means C:\AB is not inside C:\A; comparison ignores case, and a path

@@ -28,7 +28,7 @@ public class BackupTests
     {
         using var files = new TestFiles();
         files.Write("prog/app.dll", [1, 2]); files.Write("prog/output/render.txt", [3]);
-        files.Write("settings/settings.json", "{\"comfy\":\"http://127.0.0.1:8190\"}"u8.ToArray()); files.Write("settings/session.json", "{}"u8.ToArray());
+        files.Write("settings/settings.json", System.Text.Encoding.UTF8.GetBytes($"{{\"comfy\":\"http://127.0.0.1:8190\",\"tools\":\"{files.Path("prog")}2\"}}")); files.Write("settings/session.json", "{}"u8.ToArray());
         var project = new Domain.ProjectDocument(files.Project(1, d => d["song"] = files.Write("media/song.wav", [4, 5])).Data, files.Path("proj", "projekt.mvfpr"));
         Directory.CreateDirectory(project.Directory);
         await new ProjectRepository().SaveAsync(project);
@@ -62,6 +62,8 @@ public class BackupTests
             files.Write("live/settings.json", "{}"u8.ToArray());
             BackupDiscovery.ActivateSettings(result, live);
             Assert.Contains("8190", File.ReadAllText(Path.Combine(live, "settings.json")));
+            // Only the restored root's own paths move; a sibling folder that starts with its name stays.
+            Assert.Contains(files.Path("prog") + "2\"", File.ReadAllText(Path.Combine(live, "settings.json")));
             Assert.Equal("{}", File.ReadAllText(Directory.GetFiles(live, "settings.json", SearchOption.AllDirectories).Single(f => f.Contains("Vor_Wiederherstellung_"))));
             Assert.Equal(mode == BackupMode.All, File.Exists(Path.Combine(live, "session.json")));
             var other = mode == BackupMode.All ? BackupMode.Installation : BackupMode.All;
