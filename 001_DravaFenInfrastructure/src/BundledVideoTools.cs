@@ -16,7 +16,7 @@ public static class BundledVideoTools
         // There are six candidates in this order: Tools, ThirdParty, then a tool-specific folder,
         // first under the base directory and then under its parent. If there is no parent, the
         // base directory is checked twice.
-        foreach (var candidate in new[] { base1, Directory.GetParent(base1)?.FullName ?? base1 }.SelectMany(basePath => new[]
+        foreach (var candidate in new[] { base1, Directory.GetParent(Path.TrimEndingDirectorySeparator(base1))?.FullName ?? base1 }.SelectMany(basePath => new[]
         {
             Path.Combine(basePath, "Tools", name, executable),
             Path.Combine(basePath, "ThirdParty", name, executable),
