@@ -254,7 +254,7 @@ public sealed class CharacterLibraryService
                     }
                     imported++;
                 }
-                catch(OperationCanceledException){throw;}
+                catch(OperationCanceledException){if(inserted!=null)await RemoveRoleAsync(project,JsonValues.Text(inserted,"id"),CancellationToken.None);throw;}
                 catch(Exception ex)
                 {
                     skipped++;notes.Add(externalId+": "+ex.Message);
