@@ -84,8 +84,8 @@ public sealed record MusicWaveformData(float[] Peaks, double Duration, MusicWave
         {
             // Checks cancellation once every 65536 frames.
             if ((i & 0xffff) == 0) token.ThrowIfCancellationRequested();
-            int left = Math.Abs(BitConverter.ToInt16(raw, i * 4));
-            int right = Math.Abs(BitConverter.ToInt16(raw, i * 4 + 2));
+            int left = Math.Abs((int)BitConverter.ToInt16(raw, i * 4));
+            int right = Math.Abs((int)BitConverter.ToInt16(raw, i * 4 + 2));
             // Each bucket keeps its loudest sample from either channel, scaled by 32768.
             peaks[i / 160] = Math.Max(peaks[i / 160], Math.Max(left, right) / 32768f);
         }

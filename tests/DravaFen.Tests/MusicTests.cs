@@ -24,6 +24,9 @@ public class MusicTests
         Assert.Equal((10.0, 500), (Math.Round(wave.Duration, 2), wave.Peaks.Length));
         Assert.InRange(wave.Peaks.Average(), .01, 1);
         Assert.Null(wave.Layout);
+        // A clipped track reaches full scale down to the lowest 16-bit sample.
+        var clipped = await files.Ffmpeg("clipped.wav", "-f", "lavfi", "-i", "aevalsrc=-1|-1:d=1");
+        Assert.Equal(1f, (await MusicWaveformData.LoadAsync(Ffmpeg, clipped, CancellationToken.None)).Peaks.Max());
     }
 
     [Fact]
