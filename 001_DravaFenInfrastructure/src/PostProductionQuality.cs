@@ -41,7 +41,7 @@ public static class PostProductionQuality
             JsonNode? metadata;
             try { metadata = JsonNode.Parse(await File.ReadAllTextAsync(candidate + ".post.json", token)); }
             catch (JsonException) { continue; }
-            if (!metadata.Flag("seedvr2") || metadata.Number("pipeline_version") >= PipelineVersion ||
+            if (!metadata.Flag("seedvr2") || metadata.Number("pipeline_version") != PipelineVersion ||
                 metadata.Text("source_sha256") != hash || Math.Abs(metadata.Number("source_fps") - original.Fps) > .001) continue;
             var result = await inspect.ShapeAsync(candidate, token);
             if (result.Height >= height && Math.Abs(result.Frames / result.Fps - original.Frames / original.Fps) <= 1 / result.Fps + .002)

@@ -26,9 +26,14 @@ public class PostProductionTests
         using var comfy = await ComfyStandIn.StartAsync();
         using var files = new TestFiles();
         var project = files.Project(change: d => d["comfy"] = comfy.Url);
-        var output = await new PostProductionService("ffmpeg", "ffprobe").ProcessAsync(project, project.Segments[0], await files.Clip("clip.mp4", .25), 720, true, false, null, default, .35, false, false, false, 3);
+        var service = new PostProductionService("ffmpeg", "ffprobe");
+        var clip = await files.Clip("clip.mp4", .25);
+        var output = await service.ProcessAsync(project, project.Segments[0], clip, 720, true, false, null, default, .35, false, false, true, 3);
         var shape = await Shape(output);
         Assert.Equal((1280, 720, 6, 24.0), (shape.Width, shape.Height, shape.Frames, shape.Fps));
+        // A second run reuses the recorded detail result of the current pipeline.
+        var again = await service.ProcessAsync(project, project.Segments[0], clip, 720, true, false, null, default, .35, false, true, false, 3);
+        Assert.Equal(output, System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(again + ".post.json"))!["reused_ai_source"]?.ToString());
     }
 
     [Fact]
