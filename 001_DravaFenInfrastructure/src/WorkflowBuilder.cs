@@ -294,7 +294,7 @@ public sealed class WorkflowBuilder : IWorkflowBuilder { public const string Ing
         foreach ((string role, string? image, int frame) in new[] { ("START", startImage, 0), ("END", endImage, -1) }) if (!string.IsNullOrWhiteSpace(image)) { g["CS_" + role] = Node("LoadImage", ("image", image)); g["CS_" + role + "_GUIDE"] = Node("MiniMaxH3AddGuide", ("positive", Inputs(g, guider)["conditioning"]!), ("latent", Link(op, 1)), ("vae", i["vae"]!), ("image", Link("CS_" + role)), ("frame_idx", frame)); Set(Inputs(g, guider), "conditioning", Link("CS_" + role + "_GUIDE")); }
         // The frozen audio source falls back from modelAudio to outputAudio to the first voice.
         // With none of these, indexing voices[0] throws.
-        Inputs(g, Find(g, "savevideo"))["filename_prefix"] = Prefix(p, "ref2va"); FreezeH3Audio(g, op, modelAudio ?? outputAudio ?? voices[0], i["audio_vae"]!); return Prepare(g, p.Seed); }
+        Inputs(g, Find(g, "savevideo"))["filename_prefix"] = Prefix(p, "ref2va"); FreezeH3Audio(g, op, modelAudio ?? (string.IsNullOrEmpty(outputAudio) ? voices[0] : outputAudio), i["audio_vae"]!); return Prepare(g, p.Seed); }
     public JsonObject Fast(RenderPlan p, string start, string end, string silence, string outputAudio, string prompt)
         => BuildFast(p, start, end, silence, outputAudio, prompt);
     /// <summary>
