@@ -50,8 +50,8 @@ public sealed partial class MainViewModel : Observable
             // saves, provided no operation is busy.
             if (!IsBusy && dirty && project is not null && DateTime.UtcNow - changedAt >= TimeSpan.FromSeconds(2))
             {
-                SaveSections(); SaveDraft(); VisualStyleProfiles.Capture(project);
-                await repository.SaveAsync(project); await settings.SaveAsync(project); dirty = false;
+                SaveSections(); SaveDraft(); VisualStyleProfiles.Capture(project); var savedChangeAt = changedAt;
+                await repository.SaveAsync(project); await settings.SaveAsync(project); if (changedAt == savedChangeAt) dirty = false;
             }
             // The session is written on every tick, even when the project was not saved; 0 or an
             // empty path stands for no selection or no project.
