@@ -52,7 +52,7 @@ public sealed class MusicWaveform : FrameworkElement
         // it was recorded.
         if (drawing is null || cachedSize != size)
         {
-            cachedSize = size; drawing = new DrawingGroup(); using var picture = drawing.Open();
+            cachedSize = size; drawing = new DrawingGroup(); var picture = drawing.Open();
             picture.DrawRectangle(Background, null!, new Rect(size));
             var center = height/2; picture.DrawLine(CenterPen,new Point(0,center),new Point(width,center));
             if (duration > 0 && data is { Peaks: { Length:>0 } } wave)
@@ -88,6 +88,7 @@ public sealed class MusicWaveform : FrameworkElement
                 }
                 else DrawRange(0,width,OriginalPen);
             }
+            picture.Close();
             drawing.Freeze();
         }
         dc.DrawDrawing(drawing);
