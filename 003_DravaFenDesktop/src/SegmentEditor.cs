@@ -161,7 +161,7 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
         if (path.HasRoute) director["enabled"] = true;
         Dirty();
         Changed(nameof(CameraPath)); Changed(nameof(CameraPathLabel)); Changed(nameof(HasActiveCameraPath));
-        Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel));
+        Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(CanEditRegie));
         return true;
     }
 
@@ -200,7 +200,7 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
             // camera choice always takes effect.
             Director["enabled"] = true;
             Dirty();
-            Changed(nameof(CameraInherit)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath));
+            Changed(nameof(CameraInherit)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); Changed(nameof(CanEditRegie));
         }
     }
 
@@ -211,25 +211,25 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
     public string CameraDistanceChoice
     {
         get => JsonValues.Text(Model.Data["camera_director"], "distance", "Automatisch");
-        set { if (CameraDistanceChoice == value) return; Director["distance"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraDistanceChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); }
+        set { if (CameraDistanceChoice == value) return; Director["distance"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraDistanceChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); Changed(nameof(CanEditRegie)); }
     }
 
     public string CameraMovementChoice
     {
         get => JsonValues.Text(Model.Data["camera_director"], "direction", "Stillstand");
-        set { if (CameraMovementChoice == value) return; Director["direction"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraMovementChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); }
+        set { if (CameraMovementChoice == value) return; Director["direction"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraMovementChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); Changed(nameof(CanEditRegie)); }
     }
 
     public string CameraSpeedChoice
     {
         get => JsonValues.Text(Model.Data["camera_director"], "speed", "Stillstand");
-        set { if (CameraSpeedChoice == value) return; Director["speed"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraSpeedChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); }
+        set { if (CameraSpeedChoice == value) return; Director["speed"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraSpeedChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); Changed(nameof(CanEditRegie)); }
     }
 
     public string CameraPerspectiveChoice
     {
         get => JsonValues.Text(Model.Data["camera_director"], "perspective", "Augenhöhe");
-        set { if (CameraPerspectiveChoice == value) return; Director["perspective"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraPerspectiveChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); }
+        set { if (CameraPerspectiveChoice == value) return; Director["perspective"] = value; Director["enabled"] = true; Dirty(); Changed(nameof(CameraPerspectiveChoice)); Changed(nameof(CameraDirectorEnabled)); Changed(nameof(CameraLabel)); Changed(nameof(HasActiveCameraPath)); Changed(nameof(CanEditRegie)); }
     }
 
     public bool IsRenderingNow => isRenderingNow;
@@ -408,12 +408,13 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
         // do not change Scene.
         if (string.Equals(sections.GetValueOrDefault(section, ""), text, StringComparison.Ordinal)) return;
         sections[section] = text;
-        // Every parsed name appears in this order list, so sections are rebuilt in a fixed order,
-        // one "NAME: text" line each, with empty sections dropped; e.g. ORT "Strand" and HANDLUNG
-        // "läuft" give "ORT: Strand\nHANDLUNG: läuft".
+        // Every parsed section name appears in this order list, so sections are rebuilt after any
+        // leading free text in a fixed order, one "NAME: text" line each, with empty sections
+        // dropped; e.g. ORT "Strand" and HANDLUNG "läuft" give "ORT: Strand\nHANDLUNG: läuft".
         string[] order = ["ORT", "ROLLEN", "HANDLUNG", "REGIE", "KONTINUITÄT", "LIPSYNC", "KAMERA", "CAMERA", "STIMMUNG", "MOOD", "DARSTELLUNG", "PERFORMANCE"];
         var scene = string.Join("\n", order.Where(name => sections.TryGetValue(name, out var content) && content.Length > 0)
             .Select(name => $"{name}: {sections[name]}"));
+        if (sections.TryGetValue("", out var lead)) scene = scene.Length > 0 ? lead + "\n" + scene : lead;
         writingSceneField = true;
         // The flag is reset in finally so a failing Scene write cannot leave the section cache
         // permanently protected.
@@ -442,6 +443,7 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
             var end = index + 1 < matches.Count ? matches[index + 1].Index : scene.Length;
             sections[name] = scene[start..end].Trim();
         }
+        if (matches.Count > 0 && scene[..matches[0].Index].Trim().Length > 0) sections[""] = scene[..matches[0].Index].TrimEnd();
         return sections;
     }
 
