@@ -191,7 +191,8 @@ public static class MusicalSectionAlignment
             // Where a break follows item i, the item ends at the gap start, but never before its
             // own start, and the break covers the gap.
             double end = marginals.TryGetValue(i + 1, out var marginal) ? Math.Max(approximate[i], marginal.Start) : approximate[i + 1];
-            sections.Add(new(approximate[i], end, item.Label, item.Kind, item.Lyrics));
+            // An existing intro is stretched back to the song start.
+            sections.Add(new(i == 0 && item.Kind == "intro" ? 0 : approximate[i], end, item.Label, item.Kind, item.Lyrics));
             if (marginals.TryGetValue(i + 1, out var marked)) sections.Add(new(marked.Start, marked.End, "Instrumental Break", "instrumental", ""));
         }
         // More than 2 s of tail after the last vocal either stretches an existing outro to the

@@ -83,6 +83,8 @@ public class MediaTests
         var aligned = MusicalSectionAlignment.Estimate(lyrics, duration, envelope, vocal);
         Assert.Equal(4, aligned.FirstVocal, 0);
         Assert.Contains(aligned.Sections, s => s.Kind == "chorus" && s.Lyrics.Contains("Komm mit mir"));
+        // A written intro is stretched back to the song start.
+        Assert.Equal(("intro", 0.0), MusicalSectionAlignment.Estimate("[Intro]\nOh oh\n\n" + lyrics, duration, envelope, vocal).Sections.Select(s => (s.Kind, s.Start)).First());
         Assert.Equal("Song", Assert.Single(LyricSections.Estimate("nur Text ohne Überschrift", duration)).Label);
         Assert.Throws<ArgumentOutOfRangeException>(() => MusicalSectionAlignment.Estimate(lyrics, 0, envelope, vocal));
     }
