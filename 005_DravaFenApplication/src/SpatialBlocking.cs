@@ -70,7 +70,7 @@ public static class SpatialBlocking
         if (string.IsNullOrWhiteSpace(scene)) return text;
         // Every clause is anchored to an actual object/action in the current
         // prose, so unrelated shots and stories do not inherit it.
-        bool iceScene = Regex.IsMatch(scene, @"eis(?:hockey|fläche|bahn)?|ice (?:rink|hockey)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        bool iceScene = Regex.IsMatch(scene, @"eis(?:hockey|fläche|bahn)|\beis\b|\bice (?:rink|hockey)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         bool barrier = Regex.IsMatch(scene, @"schutzglas|glasschutz|schutzscheibe|glasscheibe|\bglas\b|sicherheitsbande|\bbande\b|protective glass", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         bool audienceSide = Regex.IsMatch(scene, @"hinter|zuschauer(?:bereich|seite)?|behind|stands", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         bool singer = Regex.IsMatch(scene, @"sänger|singer|hauptfigur|vocal", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
