@@ -12,7 +12,7 @@ public sealed class ComfyStandIn : IDisposable
 {
     public static readonly string Repository = Up(AppContext.BaseDirectory);
     /// <summary>The shipped workflow templates, read from the source folder.</summary>
-    public static readonly string Templates = Path.Combine(Repository, "003_DravaFenDesktop", "Templates");
+    public static readonly string Templates = Path.Combine(Repository, "DravaFen.Desktop", "Templates");
     readonly Process process;
     readonly string folder;
     public string Url { get; }
