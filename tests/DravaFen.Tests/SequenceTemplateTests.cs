@@ -5,7 +5,7 @@ using DravaFen.Infrastructure;
 
 namespace DravaFen.Tests;
 
-/// <summary>Sequence templates and details as MainViewModel.8.cs calls them, saved through ProjectRepository.</summary>
+/// <summary>Sequence templates and details as MainViewModel.State.cs calls them, saved through ProjectRepository.</summary>
 public class SequenceTemplateTests
 {
     /// <summary>Segments 1 and 2 form one run with shared, enabled details; segment 3 stands alone.</summary>
