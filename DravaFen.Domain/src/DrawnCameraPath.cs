@@ -50,7 +50,7 @@ public sealed record DrawnCameraPath(
     /// </summary>
     public int DriveDynamics { get; init; } = 0;
     /// <summary>Percent speed at the fastest point (100..400, 200% means twice as fast).</summary>
-    public int PeakSpeedPercent { get; init; } = 200;
+    public int PeakSpeedPercent { get; init; } = CameraDriveTiming.DefaultPeakPercent;
     /// <summary>Exactly four guided quality frames for the whole segment: start, START+1/3, END-1/3 and END.</summary>
     public bool KeyframesEnabled { get; init; } = false;
     /// <summary>
@@ -293,7 +293,7 @@ public sealed record DrawnCameraPath(
             Speed = Speeds.Contains(speed, StringComparer.Ordinal) ? speed : "Normal",
             DriveDynamics = Math.Clamp((int)JsonValues.Number(node, "drive_dynamics"), 0,
                 CameraDriveTiming.Labels.Length - 1),
-            PeakSpeedPercent = (int)Math.Clamp(JsonValues.Number(node, "peak_speed_percent", 200), 100, 400),
+            PeakSpeedPercent = (int)Math.Clamp(JsonValues.Number(node, "peak_speed_percent", CameraDriveTiming.DefaultPeakPercent), 100, CameraDriveTiming.MaxPeakPercent),
             Elevation = elevation.Select(p => new CameraPathPoint(p.Key, p.Value)).ToArray(),
             ElevationRange = Math.Clamp(Math.Max(double.IsFinite(range) ? range : 10,
                 elevation.Count == 0 ? 1 : Math.Max(elevation.Values.Max(), -elevation.Values.Min() / NegativeElevationFraction)), 1, 2000)
