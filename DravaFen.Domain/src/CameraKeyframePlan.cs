@@ -16,8 +16,7 @@ public static class CameraKeyframePlan {
     public static IReadOnlyList<Pose> Build(DrawnCameraPath path) {
         // Gives no keyframes unless the path has a route and the camera looks at the target.
         if (!path.HasRoute || !path.LookAtTarget) return [];
-        var motion = new Motion(path);
-        return motion.Anchors;
+        return new Motion(path).Anchors;
     }
 
     public static Pose Sample(DrawnCameraPath path, CameraRouteProfile? route, CameraDriveTiming timing,
@@ -187,10 +186,9 @@ public static class CameraKeyframePlan {
             double center = timing.ProgressAt(focusTime);
             // E.g. center .4 gives anchors at progress 0, .4, .7 and 1.
             anchorP = [0, center, (center + 1) / 2, 1];
-            var unwrap = path.FacingDirection is { } facing
+            origin = path.FacingDirection is { } facing
                 ? Bearing(facing)
                 : path.AutomaticReferenceDegrees ?? Bearing(source.At(0).Position);
-            origin = unwrap;
             // With a calibrated diameter this is the distance at which the diameter just fills the
             // field of view (half angle in radians); otherwise an unedited pose at the focus gets
             // extent .8.

@@ -157,7 +157,7 @@ public sealed class Segment
         : (Data.Flag("face_priority", true) ? [1] : []);
     public IReadOnlyList<string> Voices
         => Data["voice_targets"] is JsonArray a
-        ? a.Select(n => { var s = n is JsonValue v && v.TryGetValue<string>(out var text) ? text : n?.ToJsonString() ?? ""; return s; }).Distinct().ToArray()
+        ? a.Select(n => n is JsonValue v && v.TryGetValue<string>(out var text) ? text : n?.ToJsonString() ?? "").Distinct().ToArray()
         : [((int)Data.Number("singing_actor", 1)).ToString()];
     /// <summary>
     /// Gives false when role_costume or the actor's key is missing.
