@@ -60,7 +60,7 @@ public class ProjectJobsTests
         var document = new JsonObject
         {
             ["format"] = "DravaFen Screenplay",
-            ["segments"] = new JsonArray(project.Segments.Select(s => (JsonNode)s.Data.DeepClone()).ToArray()),
+            ["segments"] = new JsonArray(project.Segments.Select(s => s.Data.DeepClone()).ToArray()),
             ["style_reference_images"] = StyleReferences.ToJson(StyleReferences.Read(project))
         };
         var file = files.Path("Drehbuch.mvfdb");
