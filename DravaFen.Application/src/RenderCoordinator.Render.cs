@@ -95,7 +95,7 @@ public sealed partial class RenderCoordinator : IRenderService
             // The picked scene template goes in beside the manually cast role portraits, after them.
             if (!automatic && references.Count > 0 && SceneReferencePolicy.SplitLayout(row, plan)) references.Add(project.Resolve(row.SceneReference));
             if (references.Count == 0) scale = null;
-            else if (scale is { } chart) { string png = Path.Combine(work, "role_scale.png"); await File.WriteAllBytesAsync(png, chart.PngBytes, token); references.Add(png); }
+            else if (scale is { } chart) { string png = Path.Combine(work, "role_scale.png"); await File.WriteAllBytesAsync(png, chart.BitmapBytes, token); references.Add(png); }
             // Separate role anchor: one manually cast figure's portrait guides LTX 2.3 (project setting and segment flag).
             string anchor = !automatic && plan.Renderer == "LTX 2.3 IA2V" && JsonValues.Flag(project.Data, "csharp_identity_reference")
                 && JsonValues.Flag(row.Data, "identity_reference", true) && plan.Cast.Count == 1 ? IdentityPortrait(project, plan.Cast[0]) : "";

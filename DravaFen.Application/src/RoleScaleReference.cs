@@ -23,7 +23,7 @@ internal static class RoleScaleReference
     private const int ImageHeight = 256;
     private const int Baseline = 232;
 
-    internal static (byte[] PngBytes, string Mapping)? Create(IReadOnlyList<JsonObject> roles)
+    internal static (byte[] BitmapBytes, string Mapping)? Create(IReadOnlyList<JsonObject> roles)
     {
         // Roles without a positive height_cm are dropped before indexing, so columns and colours
         // follow only the remaining roles, up to eight of them.
