@@ -50,7 +50,7 @@ public sealed class StoryFirstAuthor(IWorkflowBuilder workflows, Func<string, IC
     /// reads the second value as the number of consecutive shots that share one camera setup. Any
     /// unlisted pace, including "Mittel", gets (0.8, 3).
     /// </summary>
-    static (double TargetScale, int MinimumSeconds) CutTiming(string pace) => pace switch
+    static (double TargetScale, int ShotsPerSetup) CutTiming(string pace) => pace switch
     {
         "Ruhig" => (1.0, 4),
         "Schnell" => (0.6, 2),
@@ -75,7 +75,7 @@ public sealed class StoryFirstAuthor(IWorkflowBuilder workflows, Func<string, IC
         // Throws only when plot, lyrics and timed lyrics are all empty; any one of them is enough
         // to go on.
         if (plot.Length == 0 && lyrics.Length == 0 && timedLyrics.Length == 0) throw new InvalidOperationException("Bitte eine globale Handlung oder einen Liedtext für den Handlungsbogen eintragen.");
-        var saveCutPace = CutPace(project);
+        var cutPace = CutPace(project);
         // Duration must be finite and positive and the maximum segment length at least 0.5 s; both
         // are checked before any progress is reported.
         if (!double.IsFinite(seconds) || seconds <= 0) throw new InvalidOperationException("Die Musikdauer ist noch nicht bekannt. Bitte zuerst die Musik analysieren, oder eine bestehende Timeline verwenden.");
@@ -105,7 +105,7 @@ public sealed class StoryFirstAuthor(IWorkflowBuilder workflows, Func<string, IC
             var request = "Schreibe einen zusammenhängenden Handlungsbogen für ein Musikvideo. Die globale Handlung bestimmt Ereignisse und Figuren. Wo sie offen bleibt, entwickle passende sichtbare Aktionen, Requisiten und Übergänge. Lies den Liedtext in seiner Reihenfolge und verwende seine konkreten Bilder und Wendepunkte für die Handlung. Erfinde keinen neuen Film, der nur lose zum Liedtext passt. Jeder Handlungsblock muss im Feld lyric_focus einen kurzen, WÖRTLICH aus dem Liedtext übernommenen Anker enthalten. Die Anker müssen chronologisch sein. Bei einer ausdrücklich als Sänger benannten Rolle muss genau diese Rolle in jedem Gesangsblock auftreten; keine andere Figur übernimmt ihren Gesang. Ein wiederkehrendes Motiv darf sich vom ersten bis zum letzten Refrain sichtbar verändern. Nutze Strophen für Entwicklung, Refrains für Wendepunkte oder Wiedererkennung und instrumentale Passagen für bildgetragene Handlung. Verwende freigegebene Rollen, wo die Handlung sie braucht. Lege Gesang nur in passende Performance-Momente. Pro Block: Ort, sichtbare Ausgangslage, konkrete körperliche Aktion, sichtbare Folge und Rollen. "
                 + $"Gib genau {desiredBeats} Blöcke zurück, mit höchstens 25 Wörtern pro Feld. Bei Instrumentalblöcken lyric_focus='instrumental'. "
                 + "NUR gültiges JSON ohne Markdown: {\"beats\":[{\"place\":\"Ort\",\"setup\":\"Ausgangslage\",\"action\":\"sichtbare Handlung\",\"consequence\":\"sichtbare Folge\",\"lyric_focus\":\"Wörtlicher Textanker\",\"roles\":[\"Rollenname\"]}]}. Keine weiteren Felder. Kontinuität zwischen Blöcken einhalten.\nSCHNITTEMPO: "
-                + saveCutPace + ". Plane die Aktionen so, dass sie im gewählten Rhythmus erkennbar bleiben.\nGLOBALE HANDLUNG: " + LimitText(plot, 4500) + "\nLIEDTEXT: " + LimitText(lyrics, 7000) + "\nLIEDTEXT MIT ZEITMARKEN: " + LimitText(timedLyrics, lyrics.Length > 0 ? 4500 : 7000) + "\nMUSIKDAUER: " + seconds.ToString("0.##", CultureInfo.InvariantCulture)
+                + cutPace + ". Plane die Aktionen so, dass sie im gewählten Rhythmus erkennbar bleiben.\nGLOBALE HANDLUNG: " + LimitText(plot, 4500) + "\nLIEDTEXT: " + LimitText(lyrics, 7000) + "\nLIEDTEXT MIT ZEITMARKEN: " + LimitText(timedLyrics, lyrics.Length > 0 ? 4500 : 7000) + "\nMUSIKDAUER: " + seconds.ToString("0.##", CultureInfo.InvariantCulture)
                 + "s\nMUSIKABSCHNITTE: " + string.Join("; ", sectionNotes)
                 + "\nFREIGEGEBENE ROLLEN: " + string.Join("; ", names)
                 + "\nSTIL: " + LimitText(VisualStyle.Compose(project, false), 400)
@@ -219,7 +219,7 @@ public sealed class StoryFirstAuthor(IWorkflowBuilder workflows, Func<string, IC
         // splitting.
         var windows = GetMusicWindows(sections, seconds);
         var (singer, singerSlot) = Singer(project, plot);
-        var scenes = SplitAfterStory(beats, windows, seconds, maximum, saveCutPace, singer, singerSlot, token);
+        var scenes = SplitAfterStory(beats, windows, seconds, maximum, cutPace, singer, singerSlot, token);
         return new StoryFirstResult(scenes, actsJson, true, notice);
     }
 
