@@ -60,7 +60,7 @@ public sealed class RenderPlanner
         bool noCast = automaticCast is { Count: 0 };
         // Instrumentale Teile, Intros und Soli schalten LipSync ab, außer der
         // Nutzer hat es ausdrücklich aktiviert.
-        bool musicIsSongPart = DravaFen.Domain.JsonValues.Text(s.Data, "music_kind", "")
+        bool musicOnlyPart = DravaFen.Domain.JsonValues.Text(s.Data, "music_kind", "")
             .Equals("instrumental", StringComparison.OrdinalIgnoreCase)
             || DravaFen.Domain.JsonValues.Text(s.Data, "music_kind", "")
                 .Equals("intro", StringComparison.OrdinalIgnoreCase)
@@ -75,7 +75,7 @@ public sealed class RenderPlanner
             s.Data, "lipsync_user_override", false);
         // Lip sync needs the segment flag. For instrumental, intro, solo or story music parts it
         // also needs the user override.
-        bool effectiveLipSync = s.LipSync && (!musicIsSongPart || userOverride);
+        bool effectiveLipSync = s.LipSync && (!musicOnlyPart || userOverride);
         // The cast starts empty when the scene explicitly has no people or the automatic roles
         // came out empty. Otherwise it is a new list copied from the segment, so adding figures
         // does not change s.Cast.
@@ -140,7 +140,7 @@ public sealed class RenderPlanner
             && (automaticRoles
                 ? AutomaticSceneRoles.SingerName(project, s, "1") is not null
                 : (cast.Count == 0 && sceneCast.Count == 1 && targets.SequenceEqual(new[] { "1" })))
-            && (!musicIsSongPart || userOverride);
+            && (!musicOnlyPart || userOverride);
         // In this mode namedLead already requires an empty cast, so figure 1 cannot be added
         // twice. Any non-null approved entry counts.
         if (!automaticRoles && namedLead && File.Exists(project.Asset("hero"))
