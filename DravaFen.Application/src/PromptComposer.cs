@@ -300,13 +300,13 @@ public sealed class PromptComposer
         // When flux_scene_reframe is set and the resolved location is approved, its architecture
         // text is used. In every other case, including reframe set on a missing or unapproved
         // location, the generic location prompt is used if location_text_prompt_enabled is set.
-        bool heroInClip = JsonValues.Flag(row.Data, "flux_scene_reframe", false);
-        var heroLocation = heroInClip ? LocationMemory.ResolveForSegment(project, row) : null;
-        if (heroInClip && heroLocation != null && JsonValues.Flag(heroLocation, "approved", false))
+        bool reframe = JsonValues.Flag(row.Data, "flux_scene_reframe", false);
+        var location = reframe ? LocationMemory.ResolveForSegment(project, row) : null;
+        if (reframe && location != null && JsonValues.Flag(location, "approved", false))
         {
-            string heroArchitecture = JsonValues.Text(heroLocation, "architecture", "").Trim();
-            if (heroArchitecture is { Length: > 0 })
-                scene.AppendLine().Append(heroArchitecture);
+            string architecture = JsonValues.Text(location, "architecture", "").Trim();
+            if (architecture is { Length: > 0 })
+                scene.AppendLine().Append(architecture);
         }
         else if (JsonValues.Flag(row.Data, "location_text_prompt_enabled", false))
             scene.AppendLine().Append(LocationMemory.Prompt(project, row));
@@ -371,9 +371,9 @@ public sealed class PromptComposer
         bool namedStyle = VisualStyle.HasNamedStyle(project, JsonValues.Text(project.Data, "look_mode"));
         // The "is ... or ..." pattern binds to Renderer alone, so this is true for any still and
         // for video only when references are used with one of the two renderer names.
-        bool stillReallocation = still || (videoReferences && plan.Renderer is "Fast H3" or "Ref2VA");
+        bool preferStyleImages = still || (videoReferences && plan.Renderer is "Fast H3" or "Ref2VA");
         if (includeVisualStyle && namedStyle)
-            sb.AppendLine("BILDSTIL: " + VisualStyle.Compose(project, stillReallocation));
+            sb.AppendLine("BILDSTIL: " + VisualStyle.Compose(project, preferStyleImages));
         // Avoid terms are taken from the full scene, not the start-frame cut. Build's visual rules
         // therefore react to every subject in the segment.
         string[] avoid = AvoidTerms(project, s.Scene).ToArray();
@@ -401,13 +401,13 @@ public sealed class PromptComposer
             IReadOnlyList<string> requestedRoles = AutomaticSceneRoles.Names(project, s);
             // Names that RoleKind does not classify as objects are listed as living cast. Object
             // names get their own line, which states that they are not persons.
-            string[] objectReferences = requestedRoles
+            string[] livingRoles = requestedRoles
                 .Where(name => !RoleKind.IsObject(project, name)).ToArray();
             string[] objectSubjects = requestedRoles
                 .Where(name => RoleKind.IsObject(project, name)).ToArray();
-            if (objectReferences.Length > 0)
+            if (livingRoles.Length > 0)
                 sb.AppendLine(
-                    $"Besetzung dieser Szene: {string.Join(", ", objectReferences)}. " +
+                    $"Besetzung dieser Szene: {string.Join(", ", livingRoles)}. " +
                     "Jede genannte lebende Rolle bezeichnet genau ein Individuum. " +
                     "Kleidung, Handlung, Blickrichtung und Requisiten gehören zur jeweiligen Figur. " +
                     "Nur ausdrücklich vorgesehene Personen oder Tiere zeigen.");
@@ -527,7 +527,7 @@ public sealed class PromptComposer
         }
         // A named style is placed first; any other style follows the scene rules.
         if (includeVisualStyle && !namedStyle)
-            sb.AppendLine("BILDSTIL: " + VisualStyle.Compose(project, stillReallocation));
+            sb.AppendLine("BILDSTIL: " + VisualStyle.Compose(project, preferStyleImages));
         if (automaticRoles)
         {
             var names = AutomaticSceneRoles.Names(project, s);
@@ -547,10 +547,10 @@ public sealed class PromptComposer
                         : "";
                     // With reference images the face comes from the approved reference. Otherwise
                     // it is carried over from the start image.
-                    bool referenceTiming = still || videoReferences;
+                    bool identityFromReference = still || videoReferences;
                     string[] roleParts = ["FESTE ROLLE '", JsonValues.Text(role, "name"), "': ",
                         RoleKind.Rules(role), scaleText,
-                        referenceTiming ? " Gesicht und Identitätsmerkmale aus der freigegebenen Referenz übernehmen. "
+                        identityFromReference ? " Gesicht und Identitätsmerkmale aus der freigegebenen Referenz übernehmen. "
                             : " Gesicht und Identitätsmerkmale aus dem Startbild beibehalten. ",
                         "Kleidung und Requisiten nach der Szenenbeschreibung gestalten. Die Referenzkleidung dient als Vorgabe, wenn der Szenentext keine Kleidung festlegt."];
                     sb.AppendLine(string.Concat(roleParts));
