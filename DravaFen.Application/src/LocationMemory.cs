@@ -105,10 +105,10 @@ public static class LocationMemory
         // The current ORT line takes precedence over the stored location_id, so an edited scene
         // resolves to its new place once that place exists; otherwise the id saved by an earlier
         // Scan is used.
-        var scene = LocationName(segment.Scene);
-        if (scene.Length > 0)
+        var name = LocationName(segment.Scene);
+        if (name.Length > 0)
         {
-            var place = Find(project, Slug(Group(scene)));
+            var place = Find(project, Slug(Group(name)));
             if (place is not null) return place;
         }
         var id = segment.Data.Text("location_id");

@@ -68,7 +68,7 @@ public sealed record VisualStyleBackup(string Format, int Version,
         var images = new List<StyleBackupImage>();
         // A missing, empty or oversized image throws here and aborts the export before anything is
         // written.
-        foreach (var id in StyleReferences.RequireFiles(project)) images.Add(await ReadImageAsync(id));
+        foreach (var file in StyleReferences.RequireFiles(project)) images.Add(await ReadImageAsync(file));
         var paletteSource = project.Asset("art_palette_image");
         // An empty asset string means there is no palette image.
         var palette = paletteSource.Length == 0 ? null : await ReadImageAsync(paletteSource);
@@ -89,8 +89,8 @@ public sealed record VisualStyleBackup(string Format, int Version,
             foreach (var (key, value) in data) profileData[key] = value?.DeepClone();
             var profileProject = new ProjectDocument(profileData, project.SavePath);
             var profileImages = new List<StyleBackupImage>();
-            foreach (string id in StyleReferences.RequireFiles(profileProject))
-                profileImages.Add(await ReadImageAsync(id));
+            foreach (string file in StyleReferences.RequireFiles(profileProject))
+                profileImages.Add(await ReadImageAsync(file));
             var profilePaletteSource = profileProject.Asset("art_palette_image");
             ArtPalette.Read(profileProject);
             profiles[name] = new StyleBackupProfile(VisualStyle.DetailLevel(profileProject),
