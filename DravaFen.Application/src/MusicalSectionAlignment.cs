@@ -44,9 +44,9 @@ public static class MusicalSectionAlignment
         }
         var positive = vocal.Where(x => x > .0003).OrderBy(x => x).ToArray();
         // The threshold is 17% of the 75th percentile of audible frames, clamped to 0.003–0.025;
-        // smart 0.1 gives 0.017, while smart 0.5 gives 0.085 and is clamped to 0.025.
-        double smart = positive.Length == 0 ? 0 : positive[(int)((positive.Length - 1) * .75)];
-        double threshold = Math.Max(.003, Math.Min(.025, smart * .17));
+        // upperQuartile 0.1 gives 0.017, while upperQuartile 0.5 gives 0.085 and is clamped to 0.025.
+        double upperQuartile = positive.Length == 0 ? 0 : positive[(int)((positive.Length - 1) * .75)];
+        double threshold = Math.Max(.003, Math.Min(.025, upperQuartile * .17));
         var voice = new bool[framesCount];
         for (int i = 0; i < framesCount; i++)
         {
@@ -172,7 +172,7 @@ public static class MusicalSectionAlignment
             for (int j = first; j <= last; j++)
             {
                 // Prefer a quiet vocal frame close to the estimated boundary.
-                double score = vocal[j] / Math.Max(.005, smart) + .24 * Math.Abs(j * step - approx);
+                double score = vocal[j] / Math.Max(.005, upperQuartile) + .24 * Math.Abs(j * step - approx);
                 if (score < best) { best = score; approximate[i] = j * step; }
             }
         }

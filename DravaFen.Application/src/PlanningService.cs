@@ -165,7 +165,7 @@ public sealed class PlanningService
     {
         if (node is JsonValue value && value.TryGetValue<string>(out string? text)) yield return text!;
         if (node is JsonObject obj) foreach (var pair in obj) foreach (var child in Strings(pair.Value!)) yield return child;
-        if (node is JsonArray array) foreach (var child in array) foreach (var text2 in Strings(child!)) yield return text2;
+        if (node is JsonArray array) foreach (var child in array) foreach (var nested in Strings(child!)) yield return nested;
     }
 }
 

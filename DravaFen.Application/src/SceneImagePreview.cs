@@ -37,10 +37,10 @@ public static class SceneImagePreview
         var contentSignature = JsonValues.Text(row.Data, "csharp_preview_content_signature");
         // The stored content signature is preferred. Rows without one fall back to the full scene
         // signature.
-        var preinitializedValid = contentSignature.Length > 0
+        var signatureMatches = contentSignature.Length > 0
             ? contentSignature == RenderCoordinator.SceneContentSignature(project, index)
             : JsonValues.Text(row.Data, "csharp_preview_signature") == RenderCoordinator.SceneSignature(project, index);
-        if (!preinitializedValid) throw new InvalidOperationException("Die Szenenvorgaben wurden seit der Bildvorbereitung geändert. Bitte das Bild neu vorbereiten oder bewusst als manuelles Startbild wählen.");
+        if (!signatureMatches) throw new InvalidOperationException("Die Szenenvorgaben wurden seit der Bildvorbereitung geändert. Bitte das Bild neu vorbereiten oder bewusst als manuelles Startbild wählen.");
         if (!File.Exists(path) || JsonValues.Text(row.Data, "csharp_preview_sha256") != RenderCoordinator.Hash(path)) throw new InvalidOperationException("Das vorbereitete Szenenbild fehlt oder wurde verändert. Bitte erneut vorbereiten oder als manuelles Startbild wählen.");
     }
     public static bool UsePrepared(ProjectDocument project, int index)
