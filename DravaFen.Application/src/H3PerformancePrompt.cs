@@ -17,7 +17,7 @@ internal static class H3PerformancePrompt
     private const string OldInstruction = "Gesangsperformance ohne Requisiten: Kein Mikrofon und kein Mikrofonständer hinzufügen, solange beides im Szenentext nicht ausdrücklich verlangt ist. Mund bei Singer-Lipsync gut sichtbar halten.";
 
     public static bool UseNeutralStaging(string scene, string avoid, bool lipSync) =>
-        (lipSync || !LocationMemory.ExplicitlyNoPeople(scene)) && (SpatialBlocking.IsSingingWithoutMicrophone(scene) || (lipSync && Regex.IsMatch(avoid, Microphone, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) && !Regex.IsMatch(scene, Microphone, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)));
+        (lipSync || !LocationMemory.ExplicitlyNoPeople(scene)) && (SpatialBlocking.IsSingingWithoutMicrophone(scene) || (lipSync && Regex.IsMatch(avoid, Microphone, MatchOptions) && !Regex.IsMatch(scene, Microphone, MatchOptions)));
 
     /// <summary>
     /// Drops every comma-separated term that contains a microphone word; for example, "blur,
@@ -25,7 +25,7 @@ internal static class H3PerformancePrompt
     /// </summary>
     public static string RemoveMicrophoneAvoidTerms(string avoid) =>
         string.Join(", ", avoid.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(term => !Regex.IsMatch(term, Microphone, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)));
+            .Where(term => !Regex.IsMatch(term, Microphone, MatchOptions)));
 
     public static string Apply(string prompt, bool genericLead, bool lipSync, bool artVideo = false)
     {
@@ -34,12 +34,12 @@ internal static class H3PerformancePrompt
         {
             // Uses the first of the two names that is not already a whole word in the prompt,
             // otherwise a neutral label.
-            var proper = !Regex.IsMatch(prompt, @"\bAlex\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) ? "Alex" : !Regex.IsMatch(prompt, @"\bRobin\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) ? "Robin" : "Figur A";
+            var proper = !Regex.IsMatch(prompt, @"\bAlex\b", MatchOptions) ? "Alex" : !Regex.IsMatch(prompt, @"\bRobin\b", MatchOptions) ? "Robin" : "Figur A";
             // Article phrases are replaced before the bare word, so the article goes with it; for
             // example, "der Sängerin Mund" becomes the name followed by "Mund".
-            prompt = Regex.Replace(prompt, $@"\b(?:des|der)\s+(?:{Performer})s?\b(?=\s+(?:Mund|Gesicht|Hand|Kopf)\b)", proper, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            prompt = Regex.Replace(prompt, $@"\b(?:der|den|dem|die|des)\s+(?:{Performer})s?\b", proper, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            prompt = Regex.Replace(prompt, $@"\b(?:{Performer})\b", proper, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            prompt = Regex.Replace(prompt, $@"\b(?:des|der)\s+(?:{Performer})s?\b(?=\s+(?:Mund|Gesicht|Hand|Kopf)\b)", proper, MatchOptions);
+            prompt = Regex.Replace(prompt, $@"\b(?:der|den|dem|die|des)\s+(?:{Performer})s?\b", proper, MatchOptions);
+            prompt = Regex.Replace(prompt, $@"\b(?:{Performer})\b", proper, MatchOptions);
         }
         // Art videos keep the prompt first and only append a line under lip sync. Other prompts
         // get the staging sentences prepended.

@@ -172,7 +172,7 @@ public sealed record VisualStyleBackup(string Format, int Version,
         // ActiveStyle must be a built-in or custom name, and an enabled palette needs either a
         // palette image or at least one style image.
         if (!known.Contains(ActiveStyle) || DetailLevel is < 0 or > 100 || PaletteColors is < 4 or > 64
-            || StyleImages.Length > 2 || (PaletteEnabled && PaletteImage is null && StyleImages.Length == 0))
+            || StyleImages.Length > StyleReferences.Limit || (PaletteEnabled && PaletteImage is null && StyleImages.Length == 0))
             throw new InvalidDataException("Ungültige Bildstil- oder Paletteneinstellungen.");
         // The top-level settings are checked with the same rules as a profile by wrapping them in
         // a temporary one.
@@ -194,7 +194,7 @@ public sealed record VisualStyleBackup(string Format, int Version,
     private static void ValidateProfile(StyleBackupProfile profile)
     {
         if (profile.DetailLevel is < 0 or > 100 || profile.PaletteColors is < 4 or > 64
-            || profile.StyleImages is null || profile.StyleImages.Length > 2
+            || profile.StyleImages is null || profile.StyleImages.Length > StyleReferences.Limit
             || profile.PaletteEnabled && profile.PaletteImage is null && profile.StyleImages.Length == 0)
             throw new InvalidDataException("Ungültige Stilprofileinstellungen.");
         foreach (var image in profile.StyleImages) ValidateImage(image, false);
