@@ -111,8 +111,7 @@ public static class LocationMemory
             var place = Find(project, Slug(Group(name)));
             if (place is not null) return place;
         }
-        var id = segment.Data.Text("location_id");
-        return Find(project, id);
+        return Find(project, segment.Data.Text("location_id"));
     }
 
     public static void PrepareForRender(ProjectDocument project, Segment segment)

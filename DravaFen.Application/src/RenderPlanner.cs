@@ -87,9 +87,8 @@ public sealed class RenderPlanner
         if (!explicitlyNoPeople && !noCast && cast.Count == 0
             && s.Data["rollen_namen"] is JsonArray scenePersons)
         {
-            var libraryArray = project.Data["character_library"] as JsonArray
-                ?? new JsonArray();
-            var library = libraryArray.OfType<JsonObject>();
+            var library = (project.Data["character_library"] as JsonArray
+                ?? new JsonArray()).OfType<JsonObject>();
             var requested = scenePersons.OfType<JsonValue>()
                 .Select(n => n.TryGetValue<string>(out var value) ? value : "")
                 .Where(n => !string.IsNullOrWhiteSpace(n))

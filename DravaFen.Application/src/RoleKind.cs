@@ -37,8 +37,7 @@ public static class RoleKind
     /// </summary>
     public static bool IsObject(JsonNode? role)
     {
-        var k = Of(role);
-        return k is Vehicle or Object;
+        return Of(role) is Vehicle or Object;
     }
 
     public static string Label(JsonNode? role) => Of(role) switch
