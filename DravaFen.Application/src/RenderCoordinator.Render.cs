@@ -257,7 +257,7 @@ public sealed partial class RenderCoordinator : IRenderService
             string audio = await client.UploadAsync(silence, plan.Attempt + "_silence.wav", token);
             graph = workflows.Reference(plan, images, [], audio, prompt, "max", false, true, modelAudio: audio);
             SceneImageWorkflow.ReferenceQuality(graph);
-            SceneReferencePolicy.Apply(graph, SceneReferencePolicy.IdentityOnly(row, plan, true));
+            SceneReferencePolicy.Verify(graph, SceneReferencePolicy.IdentityOnly(row, plan, true));
             SceneImageWorkflow.Apply(graph, prefix, await client.ObjectInfoAsync(token));
             if (flux)
             {

@@ -25,7 +25,7 @@ public static class SceneReferencePolicy
     /// Only checks that there is exactly one H3 node with an inputs object; the graph is not
     /// changed.
     /// </summary>
-    public static void Apply(JsonObject graph, bool identityOnly)
+    public static void Verify(JsonObject graph, bool identityOnly)
     {
         if (!identityOnly) return;
         var candidates = graph.Where(n => n.Value?["class_type"]?.GetValue<string>() == "MiniMaxH3ReferenceToVideo").ToArray();
