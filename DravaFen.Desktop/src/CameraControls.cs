@@ -77,10 +77,10 @@ sealed class CameraElevationSurface : FrameworkElement
         Label("0", new Point(2, zero - 7)); Label("Start", new Point(plot.Left, plot.Bottom + 4)); Label("Ziel", new Point(plot.Right - 22, plot.Bottom + 4));
         // When not stroking and at least two EffectivePoints exist, those points become the solid
         // curve and the user's own samples are drawn dashed as a guide.
-        var drawn = Points; var compassPath = strokeRange is null && EffectivePoints?.Count is >= 2; var points = compassPath ? EffectivePoints! : (IReadOnlyList<CameraPathPoint>)drawn;
+        var drawn = Points; var showEffective = strokeRange is null && EffectivePoints?.Count is >= 2; var points = showEffective ? EffectivePoints! : (IReadOnlyList<CameraPathPoint>)drawn;
         if (points.Count == 0 && Preview is null) return;
         dc.PushClip(new RectangleGeometry(plot));
-        if (compassPath)
+        if (showEffective)
         {
             var guide = new Pen(Brushes.Gray, 1.3) { DashStyle = DashStyles.Dash };
             for (var i = 1; i < drawn.Count; i++) dc.DrawLine(guide, Screen(drawn[i - 1]), Screen(drawn[i]));
@@ -195,8 +195,8 @@ public sealed class CameraPad : FrameworkElement
             var left = x - w / 2; var right = x + w / 2; var bottom = y + h;
             if (Math.Cos(yaw) >= 0) Face(new[] { Project(left, y, depth), Project(right, y, depth), Project(right, bottom, depth), Project(left, bottom, depth) }, front);
             else Face(new[] { Project(left, y, -depth), Project(right, y, -depth), Project(right, bottom, -depth), Project(left, bottom, -depth) }, back);
-            var selain = Math.Sin(yaw) > 0 ? right : left;
-            Face(new[] { Project(selain, y, -depth), Project(selain, y, depth), Project(selain, bottom, depth), Project(selain, bottom, -depth) }, Brushes.SlateGray);
+            var sideX = Math.Sin(yaw) > 0 ? right : left;
+            Face(new[] { Project(sideX, y, -depth), Project(sideX, y, depth), Project(sideX, bottom, depth), Project(sideX, bottom, -depth) }, Brushes.SlateGray);
         }
         dc.DrawLine(new Pen(Brushes.SlateGray, 1), new Point(8, floor), new Point(Math.Max(8, ActualWidth - 8), floor));
         Box(-.11, 0, .17, .72, .09, Brushes.SlateGray, Brushes.DarkSlateGray); Box(.11, 0, .17, .72, .09, Brushes.SlateGray, Brushes.DarkSlateGray);
