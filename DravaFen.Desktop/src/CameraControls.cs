@@ -77,7 +77,7 @@ sealed class CameraElevationSurface : FrameworkElement
         Label("0", new Point(2, zero - 7)); Label("Start", new Point(plot.Left, plot.Bottom + 4)); Label("Ziel", new Point(plot.Right - 22, plot.Bottom + 4));
         // When not stroking and at least two EffectivePoints exist, those points become the solid
         // curve and the user's own samples are drawn dashed as a guide.
-        var drawn = Points; var showEffective = strokeRange is null && EffectivePoints?.Count is >= 2; var points = showEffective ? EffectivePoints! : (IReadOnlyList<CameraPathPoint>)drawn;
+        var drawn = Points; var showEffective = strokeRange is null && EffectivePoints?.Count is >= 2; var points = showEffective ? EffectivePoints! : drawn;
         if (points.Count == 0 && Preview is null) return;
         dc.PushClip(new RectangleGeometry(plot));
         if (showEffective)
