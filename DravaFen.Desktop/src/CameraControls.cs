@@ -30,7 +30,7 @@ sealed class CameraElevationSurface : FrameworkElement
     /// The axis always reaches 15% of Range below zero; for example, Range 200 gives a Minimum of
     /// -30.
     /// </summary>
-    public double Minimum => -Range * 0.15;
+    public double Minimum => -Range * DrawnCameraPath.NegativeElevationFraction;
     public IReadOnlyList<CameraPathPoint>? EffectivePoints { get; set; }
     /// <summary>
     /// Outside a stroke, the axis widens to fit any EffectivePoints that lie outside [Minimum,
@@ -115,7 +115,7 @@ sealed class CameraElevationSurface : FrameworkElement
         strokeRange = (DisplayMinimum, DisplayMaximum); EffectivePoints = null;
         // Range grows so that Minimum (-0.15 × Range) still covers the frozen bottom; a frozen
         // range of (-45, 200) gives max(200, 300) = 300.
-        Range = Math.Clamp(Math.Max(strokeRange.Value.Maximum, -strokeRange.Value.Minimum / 0.15), 1, 2000); heights.Clear();
+        Range = Math.Clamp(Math.Max(strokeRange.Value.Maximum, -strokeRange.Value.Minimum / DrawnCameraPath.NegativeElevationFraction), 1, 2000); heights.Clear();
         Add(possible);
         e.Handled = true;
     }
@@ -143,7 +143,7 @@ sealed class CameraElevationSurface : FrameworkElement
         if (strokeRange is not null) { e.Handled = true; return; }
         // This is the smallest Range that still shows every sample, including negative ones at
         // Minimum = -0.15 × Range; for example, heights of -60 and 100 need 400.
-        var required = heights.Count == 0 ? 1 : Math.Max(1, Math.Max(heights.Values.Max(), -heights.Values.Min() / .15));
+        var required = heights.Count == 0 ? 1 : Math.Max(1, Math.Max(heights.Values.Max(), -heights.Values.Min() / DrawnCameraPath.NegativeElevationFraction));
         // Each wheel notch of 120 scales Range by 1.2: 200 becomes 240 when zooming out or 166.7
         // when zooming in, but never drops below the required range and stays within 1 to 2000.
         Range = Math.Clamp(Math.Max(required, Math.Round(Range * Math.Pow(1.2, e.Delta / 120.0), 1)), 1, 2000); Update(); e.Handled = true;
