@@ -124,7 +124,7 @@ internal static class CameraAnchorLayoutImage {
         sourcePixels.CopyPixels(sp,stride,0);completionPixels.CopyPixels(cp,stride,0);
         // Each side fades over at most 12 px, and never over more than the gap between the photo
         // edge and the subject edge.
-        double maxOutside=Math.Min(12,Math.Max(0,motif.Left-photo.Left));
+        double maxLeft=Math.Min(12,Math.Max(0,motif.Left-photo.Left));
         double maxRight=Math.Min(12,Math.Max(0,photo.Right-motif.Right));
         double maxTop=Math.Min(12,Math.Max(0,motif.Top-photo.Top));
         double maxBottom=Math.Min(12,Math.Max(0,photo.Bottom-motif.Bottom));
@@ -132,7 +132,7 @@ internal static class CameraAnchorLayoutImage {
             double px=x+.5,py=y+.5;
             // Pixel centres outside the scaled photo keep the completion unchanged.
             if(px<photo.Left||px>=photo.Right||py<photo.Top||py>=photo.Bottom)continue;
-            double mask=Math.Min(Math.Min(Edge(px-photo.Left,maxOutside),Edge(photo.Right-px,maxRight)),
+            double mask=Math.Min(Math.Min(Edge(px-photo.Left,maxLeft),Edge(photo.Right-px,maxRight)),
                                  Math.Min(Edge(py-photo.Top,maxTop),Edge(photo.Bottom-py,maxBottom)));
             int i=y*stride+x*4;double a=(sp[i+3]/255.0)*mask;
             // Premultiplied source-over: colour is already premultiplied, so scaling it by mask
@@ -147,9 +147,9 @@ internal static class CameraAnchorLayoutImage {
     private static Int32Rect EraseRect(BitmapSource source,Rect box){
         // The erased area is the subject crop grown by a margin of 2.5% of the shorter side, at
         // least 2 px. For 1920×1080 this is ceil(27) = 27 px, trimmed at the image border.
-        var crop=CropRect(source,box);int guide=Math.Max(2,(int)Math.Ceiling(Math.Min(source.PixelWidth,source.PixelHeight)*.025));
-        int left=Math.Max(0,crop.X-guide),top=Math.Max(0,crop.Y-guide);
-        int right=Math.Min(source.PixelWidth,crop.X+crop.Width+guide),bottom=Math.Min(source.PixelHeight,crop.Y+crop.Height+guide);
+        var crop=CropRect(source,box);int margin=Math.Max(2,(int)Math.Ceiling(Math.Min(source.PixelWidth,source.PixelHeight)*.025));
+        int left=Math.Max(0,crop.X-margin),top=Math.Max(0,crop.Y-margin);
+        int right=Math.Min(source.PixelWidth,crop.X+crop.Width+margin),bottom=Math.Min(source.PixelHeight,crop.Y+crop.Height+margin);
         return new Int32Rect(left,top,right-left,bottom-top);
     }
     private static byte[] Pixels(BitmapSource source){
