@@ -19,8 +19,7 @@ internal static class CameraAnchorLayoutImage {
     public static BitmapSource Compose(BitmapSource source, Rect box, double scale) {
         scale = Domain.CameraAnchorLayout.ClampScale(box.Width, box.Height, scale);
         int w = source.PixelWidth, h = source.PixelHeight;
-        var src  = CropRect(source, box);
-        var crop = new CroppedBitmap(source, src);
+        var crop = new CroppedBitmap(source, CropRect(source, box));
         var visual = new DrawingVisual();
         RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality);
         // The target is the box's pixel size times the scale, e.g. box width 0.25 of 1000 px at
