@@ -26,7 +26,7 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
     /// Base directory for resolving relative image paths in Thumbnail; when empty, relative paths
     /// go to Path.GetFullPath unchanged and resolve against the process working directory.
     /// </summary>
-    string pt = directory;
+    string baseDirectory = directory;
 
     /// <summary>
     /// Until this is called productionProject stays null, which disables automatic roles, post-cut
@@ -100,10 +100,10 @@ public sealed class SegmentEditor(Segment model, string directory = "") : Observ
             var relative = JsonValues.Text(Model.Data, "thumb",
                 JsonValues.Text(Model.Data, "scene_reference_result", Model.StartImage));
             // Rooted paths, and all paths when no directory was given, are used as they are;
-            // otherwise they are combined with pt, e.g. pt "C:\proj" and "img\a.png" give
+            // otherwise they are combined with baseDirectory, e.g. baseDirectory "C:\proj" and "img\a.png" give
             // "C:\proj\img\a.png"; an empty value stays empty.
             return relative.Length is 0 ? ""
-                : Path.GetFullPath(Path.IsPathRooted(relative) || pt.Length is 0 ? relative : Path.Combine(pt, relative));
+                : Path.GetFullPath(Path.IsPathRooted(relative) || baseDirectory.Length is 0 ? relative : Path.Combine(baseDirectory, relative));
         }
     }
 
