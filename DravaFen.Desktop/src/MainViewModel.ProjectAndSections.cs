@@ -404,8 +404,8 @@ public sealed partial class MainViewModel : Observable
         var current = Sections.FirstOrDefault(s => s.Start <= Position && s.End > Position);
         var end = current?.End ?? SongDuration;
         if (current is not null) current.End = Position;
-        var new_ = new SectionEditor { Start = Position, End = end, Label = "Neuer Abschnitt", Kind = "verse" };
-        Sections.Add(new_); SelectedSection = new_;
+        var section = new SectionEditor { Start = Position, End = end, Label = "Neuer Abschnitt", Kind = "verse" };
+        Sections.Add(section); SelectedSection = section;
     }
 
     /// <summary>
