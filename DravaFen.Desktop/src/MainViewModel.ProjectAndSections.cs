@@ -291,7 +291,7 @@ public sealed partial class MainViewModel : Observable
         // The file filter follows the key: API templates for the four API keys, executables for
         // the two tools, media files for everything else. An unknown key shows the dialog but
         // assigns nothing.
-        var dialog = new OpenFileDialog { Filter = key as string is "ltxapi" or "ltx25api" or "refapi" or "fastapi" ? "API-Vorlagen|*.json" : key is "ffmpeg" or "ffprobe" ? "Programme|*.exe|Alle Dateien|*.*" : "Medien|*.wav;*.mp3;*.flac;*.m4a;*.png;*.jpg;*.jpeg;*.webp|Alle Dateien|*.*" };
+        var dialog = new OpenFileDialog { Filter = key is "ltxapi" or "ltx25api" or "refapi" or "fastapi" ? "API-Vorlagen|*.json" : key is "ffmpeg" or "ffprobe" ? "Programme|*.exe|Alle Dateien|*.*" : "Medien|*.wav;*.mp3;*.flac;*.m4a;*.png;*.jpg;*.jpeg;*.webp|Alle Dateien|*.*" };
         if (!dialog.ShowDialog().GetValueOrDefault()) return;
         if (key as string == "song") Song = dialog.FileName;
         if (key as string == "vocal") Vocal = dialog.FileName;
