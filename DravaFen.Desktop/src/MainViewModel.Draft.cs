@@ -443,7 +443,7 @@ namespace DravaFen.Desktop
             {
                 // Every cut must coincide with a segment start; the parse cannot fail here because
                 // the loop above already validated every start.
-                var starts = new HashSet<int>(matches.Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)));
+                var starts = new HashSet<int>(matches.Select(m => int.Parse(m.Groups[1].Value)));
                 if (cuts.Any(x => !starts.Contains(x)))
                     throw new InvalidDataException("SCHNITTE.txt enthält einen Wert, der kein Segmentanfang ist.");
             }

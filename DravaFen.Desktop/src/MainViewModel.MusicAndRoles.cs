@@ -239,7 +239,7 @@ public sealed partial class MainViewModel : Observable
     /// DeepClone is needed because a System.Text.Json node can have only one parent, and each row's
     /// Data stays attached to its model.
     /// </summary>
-    private void SaveDraft(){ if(project!=null)project.Data["csharp_draft"]=new JsonArray(Draft.Select(s=>(JsonNode?)s.Model.Data.DeepClone()).ToArray()); }
+    private void SaveDraft(){ if(project!=null)project.Data["csharp_draft"]=new JsonArray(Draft.Select(s=>s.Model.Data.DeepClone()).ToArray()); }
     /// <summary>
     /// The stamp is length and write ticks, for example "2048:5000". It is empty for a blank path
     /// or a missing file.

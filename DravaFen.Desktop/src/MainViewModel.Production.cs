@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : Observable
         await SaveAsync();
         // Production gets deep clones, so later draft edits cannot reach it. screenplay gets a
         // further clone, so the two arrays stay independent.
-        project!.Data["segments"]=new JsonArray(Draft.Select(s=>(JsonNode)s.Model.Data.DeepClone()).ToArray());
+        project!.Data["segments"]=new JsonArray(Draft.Select(s=>s.Model.Data.DeepClone()).ToArray());
         project.Data["screenplay"]=project.Data["segments"]!.DeepClone();
         Segments.Clear();
         // Rows are rebuilt from project.Segments, which is read from the data just replaced.
@@ -260,7 +260,7 @@ public async Task SaveStyleReferencesAsync(IEnumerable<string> paths)
         {
             var document=new JsonObject{
                 ["format"]="DravaFen Screenplay",
-                ["segments"]=new JsonArray(Draft.Select(s=>(JsonNode)s.Model.Data.DeepClone()).ToArray()),
+                ["segments"]=new JsonArray(Draft.Select(s=>s.Model.Data.DeepClone()).ToArray()),
             };
             if(project!=null && project.Data.ContainsKey("style_reference_images"))
             {
