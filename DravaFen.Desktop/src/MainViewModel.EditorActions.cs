@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : Observable
         // The buttons are added to the panel first and docked at the bottom; details is added
         // last, so with DockPanel's default last-child fill it takes the remaining space.
         DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Bottom);
-        var require = new System.Windows.Controls.Button {
+        var confirm = new System.Windows.Controls.Button {
             Content = UiLanguage.Display("Audio reorganisieren"), IsDefault = true,
             MinWidth = 160, Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(6)
         };
@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : Observable
             Content = UiLanguage.Display("Abbrechen"), IsCancel = true,
             MinWidth = 100, Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(6)
         };
-        buttons.Children.Add(require);
+        buttons.Children.Add(confirm);
         buttons.Children.Add(cancel);
         panel.Children.Add(buttons);
         panel.Children.Add(details);
@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : Observable
         };
         // Only the confirm button sets DialogResult to true. The cancel button or closing the
         // window gives false, so the method reports the abort and returns with the list unchanged.
-        require.Click += (_, _) => dialog.DialogResult = true;
+        confirm.Click += (_, _) => dialog.DialogResult = true;
         if (dialog.ShowDialog() != true)
         { Message("Audio-Reorganisation abgebrochen. Produktionsliste unverändert."); return; }
         // The plan shown in the dialog is the one applied. RefreshProject rebuilds Segments, so
