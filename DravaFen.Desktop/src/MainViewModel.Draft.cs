@@ -246,8 +246,7 @@ namespace DravaFen.Desktop
                 });
                 // The temporary project file is named per location id in the project folder; the
                 // finally block deletes it and ignores failures during deletion.
-                string preview = ".location_preview_" + locationId + ".csharp.json";
-                string temporaryPath = Path.Combine(project.Directory, preview);
+                string temporaryPath = Path.Combine(project.Directory, ".location_preview_" + locationId + ".csharp.json");
                 var temp = new ProjectDocument(clone, temporaryPath);
                 try
                 {
