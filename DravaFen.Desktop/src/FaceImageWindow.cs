@@ -92,12 +92,12 @@ public sealed class FaceImageWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         DockPanel root = new();
         Content = root;
-        StackPanel top = new();
-        DockPanel.SetDock(top, Dock.Bottom);
-        root.Children.Add(top);
-        top.Children.Add(new ScrollViewer { Content = status, MaxHeight = 140, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        StackPanel footer = new();
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+        footer.Children.Add(new ScrollViewer { Content = status, MaxHeight = 140, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         WrapPanel bar = new();
-        top.Children.Add(bar);
+        footer.Children.Add(bar);
         bar.Children.Add(new TextBlock { Text = "Rollenidentität:", VerticalAlignment = VerticalAlignment.Center });
         bar.Children.Add(role);
         // Only role numbers whose asset file exists are offered: 1 checks "hero", 2 checks
