@@ -429,18 +429,18 @@ public sealed class PostProductionWindow : Window
                     // bleiben. Dann darf die Rohdatei NIEMALS als
                     // verbessert exportiert werden. Ausdrücklich prüfen,
                     // ob Zielhöhe und Bildrate tatsächlich vorhanden sind.
-                    var oshape=await inspector.ShapeAsync(file,active.Token);
+                    var resultShape=await inspector.ShapeAsync(file,active.Token);
                     // Bei RIFE-60-fps werden 60 fps erwartet,
                     // sonst die Bildrate des Originals.
                     double expectedFinalFps=targetFps==60?60d:originalShape.Fps;
                     // Example: a 30 fps source without 60 fps and a 1440 target must come out at
                     // exactly 1440 px high and between 29.88 and 30.12 fps. Otherwise the whole
                     // run stops and no export is released.
-                    if(oshape.Height!=targetHeight || Math.Abs(oshape.Fps-expectedFinalFps)>.12)
-                        throw new InvalidDataException($"Segment {item.Row.Index:000}: Ergebnis ungültig: {oshape.Width}×{oshape.Height} bei {oshape.Fps:0.###} fps, erwartet {targetHeight}p/{expectedFinalFps:0.###} fps. Kein Export freigegeben.");
+                    if(resultShape.Height!=targetHeight || Math.Abs(resultShape.Fps-expectedFinalFps)>.12)
+                        throw new InvalidDataException($"Segment {item.Row.Index:000}: Ergebnis ungültig: {resultShape.Width}×{resultShape.Height} bei {resultShape.Fps:0.###} fps, erwartet {targetHeight}p/{expectedFinalFps:0.###} fps. Kein Export freigegeben.");
                     // The key is Row.Index, the same key the export handler uses to find the file
                     // again.
-                    results[item.Row.Index]=file;eta?.CompleteSegment();status.Text=$"Segment {item.Row.Index:000}: geprüft · {oshape.Width}×{oshape.Height} · {oshape.Fps:0.###} fps";
+                    results[item.Row.Index]=file;eta?.CompleteSegment();status.Text=$"Segment {item.Row.Index:000}: geprüft · {resultShape.Width}×{resultShape.Height} · {resultShape.Fps:0.###} fps";
                     await save();
                 }
                 bar.Value=1;status.Text=$"Alle {results.Count} Segmente geprüft: {targetHeight}p, {(targetFps==60?"60 fps (RIFE)":"Originalbildrate")}. Export startet automatisch.";
@@ -508,7 +508,7 @@ public sealed class PostProductionWindow : Window
                         await MediaService.RunAsync(ffmpeg,new[]{"-y","-v","error","-i",input.Video,"-t",((int)previewLength.SelectedItem!).ToString(CultureInfo.InvariantCulture),"-map","0:v:0","-an","-c:v","libx264","-preset","veryfast","-crf","17","-pix_fmt","yuv420p",clip},active.Token);
                         int target=(int)frameHeight.SelectedItem!;
                         if(previewMode.SelectedIndex==2)path=await new FrameLockedUpscale(ffmpeg,ffprobe).ProcessExternalAsync(project,clip,target,frameSharp.IsChecked==true,eta,active.Token);
-                        else{string modelPath=BundledVideoTools.RealEsrgan();string modelName=esrganModel.SelectedIndex switch{1=>"realesr-animevideov3",2=>"realesrgan-x4plus-anime",_=>"realesrgan-x4plus"};path=await new RealEsrganUpscale(ffmpeg,ffprobe).ProcessExternalAsync(project,clip,modelPath,modelName,target,eta,active.Token);}
+                        else{string bundledEsrgan=BundledVideoTools.RealEsrgan();string modelName=esrganModel.SelectedIndex switch{1=>"realesr-animevideov3",2=>"realesrgan-x4plus-anime",_=>"realesrgan-x4plus"};path=await new RealEsrganUpscale(ffmpeg,ffprobe).ProcessExternalAsync(project,clip,bundledEsrgan,modelName,target,eta,active.Token);}
                     }
                     finally{if(File.Exists(clip))File.Delete(clip);}
                     // The upscaled output is moved to a `preview_` name, and its `.framelock.json`
@@ -526,12 +526,12 @@ public sealed class PostProductionWindow : Window
                 var controls=new WrapPanel();var play=new Button{Content="Abspielen"};var pause=new Button{Content="Pause"};controls.Children.Add(play);controls.Children.Add(pause);
                 play.Click+=(_,_)=>{player.Position=TimeSpan.Zero;player.Play();};pause.Click+=(_,_)=>player.Pause();
                 var panel=new DockPanel();DockPanel.SetDock(controls,Dock.Bottom);panel.Children.Add(controls);panel.Children.Add(player);
-                var preview=new Window{Title=$"{(int)previewLength.SelectedItem!}-Sekunden-Test · Segment {input.Row.Index:000} · keine Übernahme",Owner=this,Width=900,Height=580,Content=panel,WindowStartupLocation=WindowStartupLocation.CenterOwner};
+                var previewWindow=new Window{Title=$"{(int)previewLength.SelectedItem!}-Sekunden-Test · Segment {input.Row.Index:000} · keine Übernahme",Owner=this,Width=900,Height=580,Content=panel,WindowStartupLocation=WindowStartupLocation.CenterOwner};
                 player.MediaOpened+=(_,_)=>player.Play();
-                preview.Loaded+=(_,_)=>player.Play();
+                previewWindow.Loaded+=(_,_)=>player.Play();
                 // Clearing Source on close lets the player release the preview file.
-                preview.Closed+=(_,_)=>{player.Stop();player.Source=null;};
-                preview.ShowDialog();
+                previewWindow.Closed+=(_,_)=>{player.Stop();player.Source=null;};
+                previewWindow.ShowDialog();
             }
             catch (OperationCanceledException) { status.Text = "Vorschauberechnung abgebrochen."; }
             catch(Exception ex){status.Text=ex.Message;}
