@@ -684,7 +684,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         }
         // The short test counts only when AI or Real-ESRGAN is on. UpdateShortTestState normally
         // keeps the box unchecked otherwise, and this repeats the rule at run time.
-        bool completeSourceOnly = shortTest.IsChecked == true &&
+        bool shortTestOnly = shortTest.IsChecked == true &&
                                   (ai.IsChecked == true || esrgan.IsChecked == true);
         string esrganModel = esrganModelName();
         // The ComfyUI route needs a source within 0.001 of 24 or 30 FPS, so 25 or 23.976 FPS is
@@ -703,7 +703,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         double targetFps = outputFps.SelectedIndex == 1 ? 60.0 : inspectedShape.Fps;
         string defaultName = Path.GetFileNameWithoutExtension(chosenSource) +
                              $"_verbessert_{height}p_{targetFps:0.###}fps" +
-                             (completeSourceOnly ? "_KI_3s_Test" : "") +
+                             (shortTestOnly ? "_KI_3s_Test" : "") +
                              ".mp4";
 
         SaveFileDialog dialog = new()
@@ -750,7 +750,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         // One segment whose length is the span to process: at most 3 s for a short test (a 2.5 s
         // clip stays 2.5 s), and never below 0.001 s, so a zero duration from the probe still
         // gives the ETA a positive length.
-        eta.Begin(new[] { Math.Max(0.001, completeSourceOnly ? Math.Min(3, inspectedShape.Duration) : inspectedShape.Duration) });
+        eta.Begin(new[] { Math.Max(0.001, shortTestOnly ? Math.Min(3, inspectedShape.Duration) : inspectedShape.Duration) });
         eta.BeginSegment(0, 1);
         timer.Start();
         RefreshEta();
@@ -771,7 +771,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                 // For the short test, ffmpeg cuts the first 3 s into a uniquely named clip in the
                 // project work folder (H.264 at CRF 16, AAC audio). All later stages read that
                 // clip, and the finally block deletes it.
-                if (completeSourceOnly)
+                if (shortTestOnly)
                 {
                     string previewFolder = project.WorkDirectory("postproduction");
                     esrganPreview = Path.Combine(
@@ -861,7 +861,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                     processSource = await new PostProductionService(ffmpeg, ffprobe, null)
                         .ProcessAsync(project, segment, processSource,
                                       Math.Min(height, 1080), true, false, eta!, token,
-                                      strength.Value / 100.0, completeSourceOnly, false, false, 3);
+                                      strength.Value / 100.0, shortTestOnly, false, false, 3);
                 }
                 stageOutput = processSource;
             }
@@ -875,7 +875,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                 processSource = await new PostProductionService(ffmpeg, ffprobe, null)
                     .ProcessAsync(project, whole, processSource, Math.Min(height, 1080),
                                   useSeedVr, useRife, eta!, token, strength.Value / 100.0,
-                                  completeSourceOnly, false, false, 3);
+                                  shortTestOnly, false, false, 3);
                 stageOutput = processSource;
             }
             // Without Real-ESRGAN, the frame-locked upscaler brings the result to the exact target
@@ -917,7 +917,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
             // inspection, not with what the stages reported.
             VideoShape actual = await probe.ShapeAsync(processed, token);
             double expectedFps = outputFps.SelectedIndex == 1 ? 60.0 : inspectedShape.Fps;
-            double expectedDuration = completeSourceOnly
+            double expectedDuration = shortTestOnly
                 ? Math.Min(3, inspectedShape.Duration)
                 : inspectedShape.Duration;
             // The expected count starts from the source frames in the processed span, for example
@@ -970,7 +970,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                     ["realesrgan_model"] = esrgan.IsChecked == true ? esrganModel : "",
                     ["seedvr2_details"] = useSeedVr,
                     ["seedvr2_speed_mode"] = speedMode.SelectedIndex,
-                    ["short_test_3s"] = completeSourceOnly,
+                    ["short_test_3s"] = shortTestOnly,
                     ["rife_interpolation"] = useRife,
                     ["rife_backend"] = useRife
                         ? rifeBackend.SelectedIndex == 0 ? "Vulkan" : "ComfyUI"
