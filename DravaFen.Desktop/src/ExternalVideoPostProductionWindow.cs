@@ -686,7 +686,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
         // keeps the box unchecked otherwise, and this repeats the rule at run time.
         bool shortTestOnly = shortTest.IsChecked == true &&
                                   (ai.IsChecked == true || esrgan.IsChecked == true);
-        string esrganModel = esrganModelName();
+        string modelName = esrganModelName();
         // The ComfyUI route needs a source within 0.001 of 24 or 30 FPS, so 25 or 23.976 FPS is
         // refused with a hint to use Vulkan. Sources at 59.999 FPS or above skip this check
         // because RIFE is not needed for them.
@@ -796,7 +796,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                         : "Vulkan A: erst RIFE, dann Real-ESRGAN (ohne Zwischenvideo) …";
                     finalOutput = await new RifeRealEsrganVulkanPipeline(ffmpeg, ffprobe)
                         .ProcessExternalAsync(project, processSource, rifeVulkanExe,
-                            realEsrganExe, esrganModel, height, eta!, token, vulkanOrder.SelectedIndex == 1,
+                            realEsrganExe, modelName, height, eta!, token, vulkanOrder.SelectedIndex == 1,
                             rifeParallel.SelectedIndex + 2);
                     stageOutput = finalOutput;
                 }
@@ -839,10 +839,10 @@ public sealed class ExternalVideoPostProductionWindow : Window
                     }
                     // Real-ESRGAN scales to the exact target height, and its output is the final
                     // result for this branch.
-                    status.Text = $"Real-ESRGAN verarbeitet Bilder ({esrganModel}) …";
+                    status.Text = $"Real-ESRGAN verarbeitet Bilder ({modelName}) …";
                     finalOutput = await new RealEsrganUpscale(ffmpeg, ffprobe)
                         .ProcessExternalAsync(project, processSource, realEsrganExe,
-                                              esrganModel, height, eta!, token);
+                                              modelName, height, eta!, token);
                     stageOutput = finalOutput;
                 }
             }
@@ -967,7 +967,7 @@ public sealed class ExternalVideoPostProductionWindow : Window
                     ["output_file"] = Path.GetFullPath(dialog.FileName),
                     ["output_height"] = height,
                     ["realesrgan"] = esrgan.IsChecked == true,
-                    ["realesrgan_model"] = esrgan.IsChecked == true ? esrganModel : "",
+                    ["realesrgan_model"] = esrgan.IsChecked == true ? modelName : "",
                     ["seedvr2_details"] = useSeedVr,
                     ["seedvr2_speed_mode"] = speedMode.SelectedIndex,
                     ["short_test_3s"] = shortTestOnly,
