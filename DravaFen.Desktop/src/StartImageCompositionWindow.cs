@@ -36,8 +36,8 @@ internal sealed class StartImageCompositionWindow : Window
   panel.Children.Add(layers);panel.Children.Add(sizeLabel);panel.Children.Add(size);
   panel.Children.Add(CreateButton("Nach vorn holen",BringToFront));panel.Children.Add(CreateButton("Ebene entfernen",RemoveLayer));panel.Children.Add(accept);
   var cancel=CreateButton("Abbrechen",()=>DialogResult=false);cancel.IsCancel=true;panel.Children.Add(cancel);
-  var grid=new DockPanel();var scroll=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};DockPanel.SetDock(scroll,Dock.Left);grid.Children.Add(scroll);
-  grid.Children.Add(new Viewbox{Child=canvas,Margin=new Thickness(10),Stretch=Stretch.Uniform});Content=grid;
+  var root=new DockPanel();var scroll=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};DockPanel.SetDock(scroll,Dock.Left);root.Children.Add(scroll);
+  root.Children.Add(new Viewbox{Child=canvas,Margin=new Thickness(10),Stretch=Stretch.Uniform});Content=root;
   // The slider value is a percentage of the canvas height: on a 1080-high canvas, 50 gives a
   // height of 540, and the width follows the image's aspect ratio.
   layers.SelectionChanged+=(_,_)=>ShowSize();size.ValueChanged+=(_,_)=>{if(!loadingSize&&layers.SelectedItem is Layer l)Resize(l.Image,canvas.Height*size.Value/100);UpdateSizeLabel();};
