@@ -237,7 +237,7 @@ public sealed class PostProductionService
                 throw new InvalidDataException("Quellvideo wurde während der Bearbeitung verändert.");
             // The sidecar records the settings, the source hash and any reused cache path next to
             // the finished MP4.
-            await File.WriteAllTextAsync(final+".post.json", new JsonObject{["pipeline_version"]=3,["source_full_path"]=Path.GetFullPath(video),["sixty_requested"]=sixty,
+            await File.WriteAllTextAsync(final+".post.json", new JsonObject{["pipeline_version"]=PostProductionQuality.PipelineVersion,["source_full_path"]=Path.GetFullPath(video),["sixty_requested"]=sixty,
                 ["detail_strength"]=detailStrength,["preview"]=preview,["reused_ai_source"]=cached,
                 ["source"]=Path.GetFileName(video),["source_sha256"]=sourceHash,["source_fps"]=shape.Fps,["output_fps"]=outputFps,
                 ["frames"]=target,["height"]=height,["seedvr2"]=details,["rife"]=factor>1}.ToJsonString(), token);
