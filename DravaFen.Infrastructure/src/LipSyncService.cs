@@ -22,8 +22,8 @@ public sealed class LipSyncService
     /// Tool paths from the constructor, passed unchanged to each FaceSwitchService and MediaService
     /// created per run; the class holds no other state.
     /// </summary>
-    string pn, po, pp;
-    public LipSyncService(string ffmpeg, string ffprobe, string helper) { pn = ffmpeg; po = ffprobe; pp = helper; }
+    string ffmpeg, ffprobe, helper;
+    public LipSyncService(string ffmpeg, string ffprobe, string helper) { this.ffmpeg = ffmpeg; this.ffprobe = ffprobe; this.helper = helper; }
 
     /// <summary>
     /// Sorts the anchors by frame so the earliest becomes the primary anchor. Throws on a count
@@ -110,7 +110,7 @@ public sealed class LipSyncService
         if (target == 2 && InstrumentSync.PianoReserved(p, row))
             throw new InvalidDataException("Vocal Figur 2 ist für FingerSync reserviert. Für Gesang Figur 1 wählen.");
         var (source, offset) = Voice(p, target);
-        FaceSwitchService bridge = new(pn, po, pp);
+        FaceSwitchService bridge = new(ffmpeg, ffprobe, helper);
         // The input is measured once; the result serves both for anchor validation and as the
         // reference the output must match.
         var shape = await bridge.ShapeAsync(video, token);
@@ -130,7 +130,7 @@ public sealed class LipSyncService
             progress?.Report($"Vocal {target}: Abschnitt ab {row.Start:0.00} s mit Versatz {offset:0.00} s vorbereiten …");
             // The vocal is cut starting at the segment start with the track offset applied and
             // limited to the video's duration, so voice and frames cover the same span.
-            await new MediaService(pn, po).SliceAudioAsync(source, row.Start, shape.Duration, offset, vocal, shape.Duration, token);
+            await new MediaService(ffmpeg, ffprobe).SliceAudioAsync(source, row.Start, shape.Duration, offset, vocal, shape.Duration, token);
             var signal = WavSignal.Read(vocal) ?? throw new InvalidDataException("Vocalabschnitt konnte nicht als PCM-WAV geprüft werden.");
             // A peak below .0001 counts as silence and stops the run before the helper is called.
             if (signal.Peak < .0001)
@@ -169,13 +169,13 @@ public sealed class LipSyncService
             progress?.Report("Ursprüngliche Segment-Tonspur übernehmen und vollständige Bildfolge prüfen …");
             // Copies the helper's video stream without re-encoding and muxes the input's audio
             // back; the ? makes audio optional, so a silent input gives a silent output.
-            await MediaService.RunAsync(pn, new[] { "-y", "-v", "error", "-i", raw, "-i", video, "-map", "0:v:0", "-map", "1:a?", "-c", "copy",
+            await MediaService.RunAsync(ffmpeg, new[] { "-y", "-v", "error", "-i", raw, "-i", video, "-map", "0:v:0", "-map", "1:a?", "-c", "copy",
                 "-movflags", "+faststart", final }, token);
-            var out_ = await bridge.ShapeAsync(final, token);
+            var result = await bridge.ShapeAsync(final, token);
             // Size and frame count must match exactly, fps within .001, and duration within one
             // frame, e.g. 0.04 s at 25 fps.
-            if (out_.Width != shape.Width || out_.Height != shape.Height || out_.Frames != shape.Frames ||
-                Math.Abs(out_.Fps - shape.Fps) > .001 || Math.Abs(out_.Duration - shape.Duration) > 1.0 / shape.Fps)
+            if (result.Width != shape.Width || result.Height != shape.Height || result.Frames != shape.Frames ||
+                Math.Abs(result.Fps - shape.Fps) > .001 || Math.Abs(result.Duration - shape.Duration) > 1.0 / shape.Fps)
                 throw new InvalidDataException("LipSync hat Bildgröße, Bildrate oder Länge verändert. Ergebnis wird nicht übernommen.");
             // Recording comes after every check, so a rejected render never becomes a version.
             SegmentVersions.RecordDerivative(p, row, video, final, target, "lipsync");
