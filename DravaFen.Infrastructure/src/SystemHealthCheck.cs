@@ -26,7 +26,7 @@ public static class SystemHealthCheck
                 : "WARNUNG",
             program);
         Add("Einstellungen", Directory.Exists(settingsDirectory) ? "OK" : "WARNUNG", settingsDirectory);
-        var rife = ResolveIntoolchainFile(program, "rife-ncnn-vulkan.exe");
+        var rife = ResolveToolFile(program, "rife-ncnn-vulkan.exe");
         if (rife is null)
             Add("RIFE Vulkan", "FEHLER", "rife-ncnn-vulkan.exe nicht im Installationsordner gefunden");
         else
@@ -40,7 +40,7 @@ public static class SystemHealthCheck
                 ? $"EXE und {models.Length} Modellordner vorhanden: {directory}"
                 : "EXE vorhanden, aber kein rife-*-Modellordner neben der EXE");
         }
-        var esrgan = ResolveIntoolchainFile(program, "realesrgan-ncnn-vulkan.exe");
+        var esrgan = ResolveToolFile(program, "realesrgan-ncnn-vulkan.exe");
         if (esrgan is null)
             Add("Real-ESRGAN", "FEHLER", "realesrgan-ncnn-vulkan.exe nicht im Installationsordner gefunden");
         else
@@ -148,7 +148,7 @@ public static class SystemHealthCheck
             return false;
         }
     }
-    internal static string? ResolveIntoolchainFile(string root, string name)
+    internal static string? ResolveToolFile(string root, string name)
     {
         // The first existing file in this order wins, so a copy directly in the program folder
         // takes precedence over copies in the Tools subfolders.
