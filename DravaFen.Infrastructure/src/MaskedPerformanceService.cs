@@ -103,7 +103,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "libx264", "-qp", "0", "-pix_fmt", "yuv420p", source],
             token: token);
-        await Aud(source, "", width, height);
+        await CheckShape(source, "", width, height);
         var voice = plan.Voices.Single();
         await media.SliceAudioAsync(
             voice.Source, plan.Start, plan.Duration, voice.Offset, vocal,
@@ -135,7 +135,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "libx264", "-qp", "0", "-pix_fmt", "yuv420p", cropVideo],
             token: token);
-        await Aud(cropVideo, "", FaceSize, FaceSize);
+        await CheckShape(cropVideo, "", FaceSize, FaceSize);
         var audioName = await client.UploadAsync(
             vocal, "MVF_" + plan.Attempt + "_performance_" + Path.GetFileName(vocal), token);
         var prompt = VisualStyle.Compose(project, false) + "\n" +
@@ -167,7 +167,7 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
         var result = FindVideo(outputJson["outputs"]?[saveNode])
             ?? throw new InvalidDataException("Comfy hat keinen Gesangsclip am Videoausgang geliefert.");
         await client.DownloadAsync(result, candidate, token);
-        await Aud(candidate, "", FaceSize, FaceSize);
+        await CheckShape(candidate, "", FaceSize, FaceSize);
         request["candidate"] = candidate;
         request["combined_folder"] = combinedFolder;
         progress?.Report(new("Gesang · Montage",
@@ -181,10 +181,10 @@ public sealed class MaskedPerformanceService(string ffmpeg, string ffprobe, stri
             "-frames:v", frames.ToString(CultureInfo.InvariantCulture),
             "-an", "-c:v", "ffv1", "-pix_fmt", "gbrp", output],
             token: token);
-        await Aud(output, "", width, height);
+        await CheckShape(output, "", width, height);
         return output;
 
-        async Task Aud(string file, string label, int expectedWidth, int expectedHeight)
+        async Task CheckShape(string file, string label, int expectedWidth, int expectedHeight)
         {
             var actual = await bridge.ShapeAsync(file, token);
             if (actual.Width != expectedWidth || actual.Height != expectedHeight ||
