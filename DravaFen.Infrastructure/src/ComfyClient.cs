@@ -231,10 +231,10 @@ public sealed class ComfyClient : IComfyClient, IDisposable
                     double value = JsonValues.Number(data, "value"), max = JsonValues.Number(data, "max");
                     var node = data?["node"]?.ToString();
                     if (string.IsNullOrEmpty(node)) node = currentNode;
-                    var gate = tracker.Fraction(node, value, max);
+                    var fraction = tracker.Fraction(node, value, max);
                     // Only reports with a positive max are shown, so value 12 and max 30 read
                     // "Schritt 12/30".
-                    if (max > 0) { markNodeProgress(); progress?.Report(new("Sampling", $"Schritt {value:0}/{max:0}", gate)); }
+                    if (max > 0) { markNodeProgress(); progress?.Report(new("Sampling", $"Schritt {value:0}/{max:0}", fraction)); }
                 }
             }
         }
