@@ -149,7 +149,7 @@ public sealed class AudioReorganization
             // Without a usable anchor or match, the start stays where it was:
             // csharp_audio_edit_start when set, otherwise the segment's start.
             double anchor = JsonValues.Number(source.Data, "csharp_audio_edit_start", source.Start);
-            string source2 = exists ? "Audio nicht eindeutig zuordenbar" : "noch nicht gerendert";
+            string placement = exists ? "Audio nicht eindeutig zuordenbar" : "noch nicht gerendert";
             if (exists)
             {
                 // Clip length is taken from the measured frame count over frame rate, not from
@@ -162,13 +162,13 @@ public sealed class AudioReorganization
                 if (RenderAudioAnchor.TryRead(referenced.Data, songHash, out double savedStart, out double savedDuration)
                     && Math.Abs(savedDuration - videoDuration) <= Math.Max(.06, 1 / shape.Fps + .005))
                 {
-                    anchor = savedStart; ready = true; source2 = "gespeicherte Render-Audioposition";
+                    anchor = savedStart; ready = true; placement = "gespeicherte Render-Audioposition";
                 }
                 else if (await NearestAsync(video, videoDuration) is { } match)
                 {
                     // Falls back to audio matching, which returns null when the clip is too short
                     // or the match is ambiguous.
-                    anchor = match.Start; ready = true; source2 = match.Label;
+                    anchor = match.Start; ready = true; placement = match.Label;
                 }
             }
             // Frames rounds away from zero, so 12.52 s at 24 fps is 300.48 and becomes frame 300.
@@ -191,8 +191,8 @@ public sealed class AudioReorganization
                 // Copies the backup's render results onto the new row, so the recovered clip's
                 // files, seed and anchor replace the missing ones.
                 foreach (string key in new[] { "raw", "thumb", "continuity_frame", "seed", "effective_renderer", "csharp_render_roles", "csharp_render_roles_mode", "csharp_render_role_names", "csharp_render_seconds", "csharp_output_fps", "scene_audio_path", "scene_audio_sha256", "scene_audio_video_sha256", "scene_sound_wav_result", "csharp_render_audio_anchor" })
-                    if (referenced.Data[key] is JsonNode node2) node[key] = node2.DeepClone();
-                notes.Add($"{source.Index:000}: freigegebenes Video aus Projektsicherung wiedergefunden ({source2}).");
+                    if (referenced.Data[key] is JsonNode value) node[key] = value.DeepClone();
+                notes.Add($"{source.Index:000}: freigegebenes Video aus Projektsicherung wiedergefunden ({placement}).");
             }
             if (usedReusable && !ready)
             {
@@ -205,8 +205,8 @@ public sealed class AudioReorganization
             if (exists && !ready) { unsure++; notes.Add($"{source.Index:000}: Audio nicht eindeutig; alter Clip bleibt erhalten, Segment auf pending."); }
             // A start counts as changed only if it moved by more than half a frame, which at 24
             // fps is about 0.0208 s.
-            if (Math.Abs(source.Start - Seconds(start)) > .5 / fps + .000001) { changed++; notes.Add($"{source.Index:000}: {source.Start:0.00} → {Seconds(start):0.00} s ({source2})."); }
-            prepared.Add(new(node, referenced, exists ? video : "", videoDuration, ready, verified, source2));
+            if (Math.Abs(source.Start - Seconds(start)) > .5 / fps + .000001) { changed++; notes.Add($"{source.Index:000}: {source.Start:0.00} → {Seconds(start):0.00} s ({placement})."); }
+            prepared.Add(new(node, referenced, exists ? video : "", videoDuration, ready, verified, placement));
         }
         // Second pass over neighbours in the original segment order. Starts must strictly
         // increase, and a segment that runs past the next start is shortened to end there.
