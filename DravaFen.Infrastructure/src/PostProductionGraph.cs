@@ -22,10 +22,10 @@ public static class PostProductionGraph
     /// </summary>
     public static JsonObject Defaults(JsonObject info, string type, JsonObject overrides)
     {
-        var required = (info[type]?["input"] as JsonObject) ?? throw new InvalidDataException($"Comfy-Knoten fehlt: {type}");
+        var inputs = (info[type]?["input"] as JsonObject) ?? throw new InvalidDataException($"Comfy-Knoten fehlt: {type}");
         var values = new JsonObject();
         foreach (var bag in new[] { "required", "optional" })
-            foreach (var input in (required[bag] as JsonObject ?? [])) {
+            foreach (var input in (inputs[bag] as JsonObject ?? [])) {
                 var spec = input.Value as JsonArray;
                 // Values are deep-cloned because a JsonNode can belong to only one parent.
                 if (overrides[input.Key] is { } given) values[input.Key] = given.DeepClone();
