@@ -52,9 +52,9 @@ public static class PostProductionJoinPolicy
     {
         if (milliseconds is < 50 or > 200 || !double.IsFinite(fps) || fps < 1)
             throw new ArgumentOutOfRangeException(nameof(milliseconds));
-        var source = Math.Max(1, (int)Math.Round(fps * milliseconds / 1000.0));
-        var left = Math.Min(source, (leftFrames - 2) / 3);
-        var right = Math.Min(source, (rightFrames - 2) / 3);
+        var requested = Math.Max(1, (int)Math.Round(fps * milliseconds / 1000.0));
+        var left = Math.Min(requested, (leftFrames - 2) / 3);
+        var right = Math.Min(requested, (rightFrames - 2) / 3);
         return left >= 1 && right >= 1 ? new(left, right) : null;
     }
     /// <summary>
@@ -102,7 +102,7 @@ public sealed class PostProductionJoin(string ffmpeg, string ffprobe, Func<strin
         var media = new MediaService(ffmpeg, ffprobe);
         // Probes each clip once; the cached shape is the unpatched clip's and is the reference for
         // the final check.
-        async Task<VideoShape> S(int index) => shapes.TryGetValue(index, out var value) ? value : shapes[index] = await inspect.ShapeAsync(clips[index], token);
+        async Task<VideoShape> Shape(int index) => shapes.TryGetValue(index, out var value) ? value : shapes[index] = await inspect.ShapeAsync(clips[index], token);
         // 96×54 gray at one byte per pixel, so Compare always gets 5184 bytes.
         async Task<byte[]> Pixels(string file) => await MediaService.RunAsync(ffmpeg,
             ["-v", "error", "-i", file, "-vf", "scale=96:54,format=gray", "-frames:v", "1",
@@ -137,7 +137,7 @@ public sealed class PostProductionJoin(string ffmpeg, string ffprobe, Func<strin
                     continue;
                 }
                 PostWork.Start(progress);
-                var a = await S(i); var b = await S(i + 1);
+                var a = await Shape(i); var b = await Shape(i + 1);
                 if (Math.Abs(a.Fps - fps) > .001 || Math.Abs(b.Fps - fps) > .001 || a.Width != b.Width || a.Height != b.Height)
                     throw new InvalidDataException("Anschlusskorrektur benötigt gleich große Clips mit der Exportbildrate.");
                 var window = PostProductionJoinPolicy.Window(a.Frames, b.Frames, fps, milliseconds);
@@ -202,7 +202,7 @@ public sealed class PostProductionJoin(string ffmpeg, string ffprobe, Func<strin
             foreach (var (index, sections) in patches)
             {
                 PostWork.Start(progress);
-                var item = await S(index);
+                var item = await Shape(index);
                 var filters = new List<string>(); var links = new List<string>();
                 var args = new List<string> { "-y", "-v", "error", "-i", clips[index] };
                 // cursor is the first original frame not yet emitted, and input is the FFmpeg
