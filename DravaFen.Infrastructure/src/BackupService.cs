@@ -659,11 +659,11 @@ public sealed class BackupService
                     var settings = snapshot.Roots.FirstOrDefault(r => r.Tag == "settings");
                     if (settings is not null)
                     {
-                        var backend = Path.Combine(NewRootDir(staging, settings), "settings.json");
-                        if (File.Exists(backend))
+                        var settingsFile = Path.Combine(NewRootDir(staging, settings), "settings.json");
+                        if (File.Exists(settingsFile))
                             try
                             {
-                                var value = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(backend))?["comfy"]?.GetValue<string>();
+                                var value = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(settingsFile))?["comfy"]?.GetValue<string>();
                                 if (Uri.TryCreate(value, UriKind.Absolute, out var uri)) listenPort = uri.Port;
                             }
                             catch (JsonException) { }
