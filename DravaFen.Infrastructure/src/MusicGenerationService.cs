@@ -133,24 +133,24 @@ public sealed class MusicGenerationService(string comfyUrl, string ffmpeg)
         var flux=new double[energy.Length]; for(int f=1;f<energy.Length;f++)flux[f]=Math.Max(0,energy[f]-energy[f-1]);
         // denominator is the flux variance times the frame count. Dividing by it makes the
         // autocorrelation a correlation coefficient, so a fixed threshold works at any loudness.
-        double mean=flux.Length==0?0:flux.Average(), denominator=flux.Sum(v=>(v-mean)*(v-mean)); int? bestLag=null; double best=0;
+        double mean=flux.Length==0?0:flux.Average(), denominator=flux.Sum(v=>(v-mean)*(v-mean)); int? bpm=null; double best=0;
         // Lags of 33–100 frames at 100 frames per second map through 6000/lag to about 182–60 BPM.
         // Example: lag 50 gives 120 BPM. A lag must also be under a third of the flux length, so
         // at least three periods fit. Only a strictly higher correlation replaces the current
         // best.
-        for(int lag=33;lag<=100&&lag<flux.Length/3;lag++){double num=0;for(int n=lag;n<flux.Length;n++)num+=(flux[n]-mean)*(flux[n-lag]-mean);num/=Math.Max(1e-10,denominator); if(num>best){best=num;bestLag=(int)Math.Round(6000.0/lag);} }
+        for(int lag=33;lag<=100&&lag<flux.Length/3;lag++){double num=0;for(int n=lag;n<flux.Length;n++)num+=(flux[n]-mean)*(flux[n-lag]-mean);num/=Math.Max(1e-10,denominator); if(num>best){best=num;bpm=(int)Math.Round(6000.0/lag);} }
         // With weak periodicity (correlation below 0.12), the coarse tempo is treated as unknown
         // rather than guessed.
-        if(best<.12)bestLag=null;
+        if(best<.12)bpm=null;
         var rhythm=EstimateBridgeRhythm(x,12000,hop,start,outgoing,token);
         // PreciseBpm keeps the fractional tempo from the finer estimator, which later ramps use.
         // The result's integer Bpm is that same tempo rounded, so PlanBridgeTiming can work with
         // whole numbers.
-        double? preciseBpm=rhythm?.Bpm ?? bestLag;
-        if(rhythm is not null) bestLag=(int)Math.Round(rhythm.Bpm);
+        double? preciseBpm=rhythm?.Bpm ?? bpm;
+        if(rhythm is not null) bpm=(int)Math.Round(rhythm.Bpm);
         // The rhythm estimator's phase is preferred as the beat anchor. Only when it gave nothing,
         // and the coarse tempo survived, are the flux frames folded by the coarse beat instead.
-        double? beatAnchor=rhythm?.Anchor; if(rhythm is null && bestLag is int strictLag) beatAnchor=EstimateBridgeBeatAnchor(flux,start,100,strictLag);
+        double? beatAnchor=rhythm?.Anchor; if(rhythm is null && bpm is int coarse) beatAnchor=EstimateBridgeBeatAnchor(flux,start,100,coarse);
         var chroma=new double[12]; const int size=4096;
         // Hann windows of 4096 samples with 50 % overlap are used, and each bin is about 2.93 Hz
         // wide. Bins from 18 (about 53 Hz) up to 2200 Hz add the square root of their magnitude to
@@ -159,7 +159,7 @@ public sealed class MusicGenerationService(string comfyUrl, string ffmpeg)
         // pitches below MIDI 0.
         for(int offset=0;offset+size<=x.Length;offset+=size/2){token.ThrowIfCancellationRequested();var z=new Complex[size];for(int n=0;n<size;n++)z[n]=x[offset+n]*(.5-.5*Math.Cos(2*Math.PI*n/(size-1)));Fft(z);for(int k=18;k<2048;k++){double fr=k*12000.0/size;if(fr>=2200)break;double midi=69+12*Math.Log2(fr/440);int nearest=(int)Math.Round(midi);if(Math.Abs(midi-nearest)<.32)chroma[((nearest%12)+12)%12]+=Math.Sqrt(z[k].Magnitude);} }
         // The peak is floored at 1e-8, so silence reports -160 dBFS instead of negative infinity.
-        return new(duration,bestLag,EstimateKey(chroma),20*Math.Log10(Math.Max(1e-8,peak))){ BeatAnchor=beatAnchor, PreciseBpm=preciseBpm };
+        return new(duration,bpm,EstimateKey(chroma),20*Math.Log10(Math.Max(1e-8,peak))){ BeatAnchor=beatAnchor, PreciseBpm=preciseBpm };
     }
     /// <summary>
     /// Iterative in-place radix-2 forward FFT without normalisation. The length must be a power of
@@ -581,7 +581,7 @@ catch(InvalidDataException ex)
     /// </summary>
     private static double FindFadeLength(IReadOnlyList<double> rms,int edge,bool outgoing)
     {
-        var fast=new List<double>();
+        var medians=new List<double>();
         for(int phrase=0;phrase<20;phrase++)
         {
             var window=new List<double>();
@@ -590,17 +590,17 @@ catch(InvalidDataException ex)
             // four complete windows mean no fade.
             if(window.Count<5)break;
             window.Sort();
-            fast.Add(window[2]);
+            medians.Add(window[2]);
         }
-        if(fast.Count<4)return 0;
-        double floor=fast.OrderBy(v=>v).ElementAt((int)((fast.Count-1)*.8));
-        if(floor-fast[0]<10)return 0;
-        for(int current=1;current<Math.Min(17,fast.Count-1);current++)
+        if(medians.Count<4)return 0;
+        double floor=medians.OrderBy(v=>v).ElementAt((int)((medians.Count-1)*.8));
+        if(floor-medians[0]<10)return 0;
+        for(int current=1;current<Math.Min(17,medians.Count-1);current++)
         {
-            if(fast[current]<floor-5||fast[current+1]<floor-6)continue;
-            int halvings=0;int plateauDrops=0;
-            for(int i=1;i<=current;i++){if(fast[i]>=fast[i-1]+1)halvings++;if(fast[i]<fast[i-1]-3)plateauDrops++;}
-            if(halvings<2||plateauDrops>1)break;
+            if(medians[current]<floor-5||medians[current+1]<floor-6)continue;
+            int rises=0;int plateauDrops=0;
+            for(int i=1;i<=current;i++){if(medians[i]>=medians[i-1]+1)rises++;if(medians[i]<medians[i-1]-3)plateauDrops++;}
+            if(rises<2||plateauDrops>1)break;
             return Math.Min(8,(current+.5)*.5);
         }
         return 0;
@@ -883,10 +883,10 @@ catch(InvalidDataException ex)
     /// </summary>
     private static OriginalBridgePlan? PlanOriginalBridge(MusicBridgeAnalysis analysis,double bpmA,double bpmB,double duration,double minimum)
     {
-        bool keyCompatible=analysis.First.Key!="unknown"&&analysis.Second.Key!="unknown"&&!string.Equals(analysis.First.Key,analysis.Second.Key,StringComparison.OrdinalIgnoreCase);
+        bool keysDiffer=analysis.First.Key!="unknown"&&analysis.Second.Key!="unknown"&&!string.Equals(analysis.First.Key,analysis.Second.Key,StringComparison.OrdinalIgnoreCase);
         // When both keys are known and differ, the blend is 24 % of the length. Otherwise it is 42
         // %.
-        double blendRatio=keyCompatible?.24:.42;
+        double blendRatio=keysDiffer?.24:.42;
         double nominal=(bpmA+bpmB)/2,bar=240/nominal,beat=60/nominal;
         var candidates=new List<double>{duration};
         if(minimum<duration-.0000001)
@@ -902,7 +902,7 @@ catch(InvalidDataException ex)
             // length. Example: length 8 at 120 BPM has a 2 s bar, and with the 42 % ratio the
             // blend becomes min(4.4, max(2, round(1.68)·2)) = 4. The shorter 24 % blend would
             // instead use exactly one bar.
-            if(bar<=candidate*.55&&candidate>=bar*2)raw=Math.Min(candidate*.55,keyCompatible?bar:Math.Max(bar,Math.Round(raw/bar)*bar));
+            if(bar<=candidate*.55&&candidate>=bar*2)raw=Math.Min(candidate*.55,keysDiffer?bar:Math.Max(bar,Math.Round(raw/bar)*bar));
             // Each track lasts trackLength, and their overlap is the blend, so 2·trackLength -
             // blend equals the candidate length. B's output begins at candidate - trackLength.
             double trackLength=(candidate+raw)/2,bFrom=candidate-trackLength;
@@ -1228,7 +1228,7 @@ catch(InvalidDataException ex)
         double shift=Math.Abs(denominator)<1e-9?0:Math.Clamp(.5*(prev-next)/denominator,-.5,.5);
         // This value is the beat period in seconds, not a tempo. Example: peak 50, shift 0 and 100
         // frames per second give 0.5 s, and so 120 BPM at return.
-        double sourceBpm=(peak+shift)/fps;
+        double beatSeconds=(peak+shift)/fps;
         int span=Math.Min(frames,(int)(fps*9));int phraseFrame=outgoing?frames-span:0;
         double localAverage=novelty.Skip(phraseFrame).Take(span).Average();
         double phaseX=0,phaseY=0,phaseSum=0;
@@ -1238,7 +1238,7 @@ catch(InvalidDataException ex)
             // Each frame is placed at its window centre, which is i/fps plus half a window in
             // seconds. Dividing by the period gives the beat count, whose fractional part sets the
             // angle.
-            double angle=2*Math.PI*((i/fps+(double)size/(2*sr))/sourceBpm);
+            double angle=2*Math.PI*((i/fps+(double)size/(2*sr))/beatSeconds);
             phaseX+=onset*Math.Cos(angle);phaseY+=onset*Math.Sin(angle);phaseSum+=Math.Abs(onset);
         }
         // The resultant length divided by the sum of absolute onsets measures how steady the phase
@@ -1250,9 +1250,9 @@ catch(InvalidDataException ex)
             double phase=Math.Atan2(phaseY,phaseX)/(2*Math.PI);
             // The phase is wrapped into 0–1 and multiplied by the period in seconds, so the anchor
             // is a beat time in the source file, measured from start.
-            phase-=Math.Floor(phase);anchor=start+phase*sourceBpm;
+            phase-=Math.Floor(phase);anchor=start+phase*beatSeconds;
         }
-        return new(60/sourceBpm,anchor);
+        return new(60/beatSeconds,anchor);
     }
     internal sealed record BridgeTiming(double Seconds,int BpmA,int BpmB,int Bpm,int Bars);
     /// <summary>
