@@ -12,11 +12,11 @@ public static class BundledVideoTools
 
     private static string Resolve(string name, string executable, string requiredDirectory)
     {
-        var base1 = AppContext.BaseDirectory;
+        var baseDirectory = AppContext.BaseDirectory;
         // There are six candidates in this order: Tools, ThirdParty, then a tool-specific folder,
         // first under the base directory and then under its parent. If there is no parent, the
         // base directory is checked twice.
-        foreach (var candidate in new[] { base1, Directory.GetParent(Path.TrimEndingDirectorySeparator(base1))?.FullName ?? base1 }.SelectMany(basePath => new[]
+        foreach (var candidate in new[] { baseDirectory, Directory.GetParent(Path.TrimEndingDirectorySeparator(baseDirectory))?.FullName ?? baseDirectory }.SelectMany(basePath => new[]
         {
             Path.Combine(basePath, "Tools", name, executable),
             Path.Combine(basePath, "ThirdParty", name, executable),
@@ -32,6 +32,6 @@ public static class BundledVideoTools
         }
 
         // The message names only the first expected path, not every location that was checked.
-        throw new FileNotFoundException($"{name} fehlt im DravaFen-Programmpaket. Erwartet: {Path.Combine(base1, "Tools", name, executable)} (einschließlich '{requiredDirectory}'). Bitte das vollständige Offline-Setup erneut erstellen und installieren. Es ist keine manuelle EXE-Auswahl erforderlich.");
+        throw new FileNotFoundException($"{name} fehlt im DravaFen-Programmpaket. Erwartet: {Path.Combine(baseDirectory, "Tools", name, executable)} (einschließlich '{requiredDirectory}'). Bitte das vollständige Offline-Setup erneut erstellen und installieren. Es ist keine manuelle EXE-Auswahl erforderlich.");
     }
 }
