@@ -121,7 +121,7 @@ public sealed class SequenceAnalysisService
                     result[field.Key] = string.Join(". ", outfitParts);
                 }
             }
-            catch (System.IO.InvalidDataException exception) when (partial) { result[field.Key] = ""; warnings.Add(field.Item2 + ": " + exception.Message + " Feld ausgelassen; bitte bei Bedarf ergänzen."); }
+            catch (System.IO.InvalidDataException exception) when (partial) { result[field.Key] = ""; warnings.Add(field.Label + ": " + exception.Message + " Feld ausgelassen; bitte bei Bedarf ergänzen."); }
         }
         // Interactive re-analysis leaves unreadable fields empty instead of
         // aborting when only actor or secondary-scene details are unclear.
