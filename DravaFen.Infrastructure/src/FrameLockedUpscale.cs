@@ -36,8 +36,8 @@ public sealed class FrameLockedUpscale
         // touched.
         if(targetHeight is not (720 or 1080 or 1440 or 2160 or 4320))throw new InvalidDataException("Bildtreue Hochskalierung: 720p, 1080p, 1440p, 4K oder 8K auswählen.");
         if(!File.Exists(video))throw new FileNotFoundException("Quellsegment fehlt.",video);
-        var faces=new FaceSwitchService(ffmpeg,ffprobe,"");
-        var shape=await faces.ShapeAsync(video,token);
+        var inspector=new FaceSwitchService(ffmpeg,ffprobe,"");
+        var shape=await inspector.ShapeAsync(video,token);
         // Project segments must not be portrait (square passes), and any source needs at least one
         // frame and a positive frame rate, which later divisions rely on.
         if((row!=null&&shape.Width<shape.Height)||shape.Frames<1||shape.Fps<1)throw new InvalidDataException("Ungültiges Quellvideo. Projektsegmente müssen Querformat besitzen.");
@@ -75,7 +75,7 @@ public sealed class FrameLockedUpscale
             PostWork.Start(progress, shape.Frames);
             await RunWithFrameProgressAsync(args,shape.Frames,progress,token);
             PostWork.End(progress);
-            var result=await faces.ShapeAsync(partial,token);
+            var result=await inspector.ShapeAsync(partial,token);
             // Duration may drift by one frame plus 20 ms: at 25 fps that is 0.04 + 0.02 = 0.06 s.
             if(result.Width!=outputWidth||result.Height!=targetHeight||result.Frames!=shape.Frames||Math.Abs(result.Fps-shape.Fps)>0.001||Math.Abs(result.Duration-shape.Duration)>1.0/shape.Fps+0.02)
                 throw new InvalidDataException("FrameLock-Prüfung fehlgeschlagen: Bildanzahl, Bildrate oder Dauer verändert. Quelle bleibt unverändert.");
