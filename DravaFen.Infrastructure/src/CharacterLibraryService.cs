@@ -312,7 +312,7 @@ public sealed class CharacterLibraryService
             string folder=$"bilder/rolle_{++fileIndex:D3}";string primaryTarget=folder+"/hauptbild.png";files.Add((project.Resolve(JsonValues.Text(role,"primary")),primaryTarget));
             var details=new JsonArray();int detailIndex=0;
             foreach(JsonObject detail in Details(role))
-            {string folderNow=folder;string target=folderNow+$"/zusatz_{++detailIndex:D3}.png";files.Add((project.Resolve(JsonValues.Text(detail,"image")),target));
+            {string target=folder+$"/zusatz_{++detailIndex:D3}.png";files.Add((project.Resolve(JsonValues.Text(detail,"image")),target));
                 details.Add(new JsonObject{["bild"]=target,["kategorie"]=JsonValues.Text(detail,"purpose","full_body"),["ansicht"]=JsonValues.Text(detail,"view","Vorne"),["mimik"]=JsonValues.Text(detail,"expression","Neutral")});
             }
             // Any status other than "freigegeben" is exported as "entwurf", and a height of 0 or

@@ -19,9 +19,8 @@ public static class ComfyModelCatalog
         // [["a","b"], {...}].
         var inputDefinition = info[node] as JsonObject
                               ?? throw new InvalidDataException("Der laufende Comfy-Server meldet den Knoten nicht: " + node);
-        var rawValue = inputDefinition["input"]?["required"]?[field]
-                       ?? inputDefinition["input"]?["optional"]?[field];
-        var raw = rawValue;
+        var raw = inputDefinition["input"]?["required"]?[field]
+                  ?? inputDefinition["input"]?["optional"]?[field];
         JsonArray? choices = null;
         if (raw is JsonArray typed && typed.Count > 0)
         {

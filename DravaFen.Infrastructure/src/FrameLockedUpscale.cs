@@ -50,8 +50,7 @@ public sealed class FrameLockedUpscale
         if(outputWidth<2)throw new InvalidDataException("Ungültige Ausgabegröße.");
         var id=Guid.NewGuid().ToString("N");
         string dir=Path.Combine(project.Directory,"renders_raw");Directory.CreateDirectory(dir);
-        string output = row == null ? $"extern_framelock_{targetHeight}p_{id}.mp4" : $"seg_{row.Index:000}_framelock_{targetHeight}p_{id}.mp4";
-        string destination=Path.Combine(dir, output);
+        string destination=Path.Combine(dir, row == null ? $"extern_framelock_{targetHeight}p_{id}.mp4" : $"seg_{row.Index:000}_framelock_{targetHeight}p_{id}.mp4");
         // Encoding goes to a side file so the final name only exists after the verification below
         // has passed.
         string partial=destination+".partial.mp4";

@@ -84,8 +84,7 @@ public sealed class PostProductionService
         var ctsNode = JsonNode.Parse(await MediaService.RunAsync(ffprobe, new[]{ "-v","error","-select_streams","v:0",
             "-show_entries","frame=best_effort_timestamp_time","-of","json", video }, token));
         var ctsValues = ctsNode?["frames"] as JsonArray;
-        var ctsInput = ctsValues?.Select(n => double.Parse(n.Text("best_effort_timestamp_time", ""), CultureInfo.InvariantCulture)).ToArray();
-        var cts = ctsInput ?? throw new InvalidDataException("Bildzeitstempel fehlen.");
+        var cts = ctsValues?.Select(n => double.Parse(n.Text("best_effort_timestamp_time", ""), CultureInfo.InvariantCulture)).ToArray() ?? throw new InvalidDataException("Bildzeitstempel fehlen.");
         // A preview only validates the timestamps of the frames it actually uses.
         PostProductionTiming.ValidateTimes(preview ? cts.Take(shape.Frames).ToArray() : cts, shape.Frames, shape.Fps);
         // The hash is taken before any work so that the later comparison catches a source changed
