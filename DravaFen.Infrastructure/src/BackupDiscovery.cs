@@ -56,7 +56,7 @@ internal sealed class BackupAccess : IDisposable
     /// In zip mode, .sha256 companions do not end in .json and so are skipped. Names are returned
     /// without the .json extension. A missing Snapshots folder yields an empty sequence.
     /// </summary>
-    public IEnumerable<string> SnapshotNames() => zip != null ? zip.Entries.Where(e => e.FullName.StartsWith("Snapshots/") && e.FullName.EndsWith(".json")).Select(e => Path.GetFileNameWithoutExtension(e.FullName)) : !Directory.Exists(Path.Combine(root, "Snapshots")) ? [] : Directory.GetFiles(Path.Combine(root, "Snapshots"), "*.json").Cast<string>().Select(Path.GetFileNameWithoutExtension)!;
+    public IEnumerable<string> SnapshotNames() => zip != null ? zip.Entries.Where(e => e.FullName.StartsWith("Snapshots/") && e.FullName.EndsWith(".json")).Select(e => Path.GetFileNameWithoutExtension(e.FullName)) : !Directory.Exists(Path.Combine(root, "Snapshots")) ? [] : Directory.GetFiles(Path.Combine(root, "Snapshots"), "*.json").Select(Path.GetFileNameWithoutExtension)!;
     public void Dispose() => zip?.Dispose();
 }
 

@@ -981,10 +981,9 @@ catch(InvalidDataException ex)
         var analysis=await MeasureBridgeAsync(r.First,r.Second,ffprobe,token);analyzed?.Invoke(analysis);
         int clamped=Math.Clamp(r.TolerancePercent,0,50);
         var selectedTiming=PlanBridgeTiming(r.Seconds,clamped,analysis.First.Bpm,analysis.Second.Bpm);
-        // When either tempo is unknown, both sides and the mean use the known tempo, or 120, cast
-        // to int. Seconds is then the requested length, and the ramp becomes a constant ratio of
-        // 1.
-        if(analysis.First.Bpm is null||analysis.Second.Bpm is null)selectedTiming=new(r.Seconds,(int)(analysis.First.Bpm??analysis.Second.Bpm??120),(int)(analysis.First.Bpm??analysis.Second.Bpm??120),(int)(analysis.First.Bpm??analysis.Second.Bpm??120),0);
+        // When either tempo is unknown, both sides and the mean use the known tempo, or 120.
+        // Seconds is then the requested length, and the ramp becomes a constant ratio of 1.
+        if(analysis.First.Bpm is null||analysis.Second.Bpm is null)selectedTiming=new(r.Seconds,analysis.First.Bpm??analysis.Second.Bpm??120,analysis.First.Bpm??analysis.Second.Bpm??120,analysis.First.Bpm??analysis.Second.Bpm??120,0);
         double bpmA=selectedTiming.BpmA,bpmB=selectedTiming.BpmB;
         if(analysis.First.Bpm is {} originalA&&analysis.Second.Bpm is {} originalB)
         {
