@@ -41,10 +41,10 @@ public sealed class ImagePathConverter : IValueConverter
             bitmap.Freeze();
             return bitmap;
         }
-        catch (Exception exception) when (exception is NotSupportedException or IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception exception) when (exception is NotSupportedException or FileFormatException or IOException or UnauthorizedAccessException or ArgumentException)
         {
-            // Decode, access and bad-path failures give the same null as a missing file. Any other
-            // exception type propagates to the caller.
+            // Decode failures (a corrupt or truncated file included), access and bad-path failures give
+            // the same null as a missing file. Any other exception type propagates to the caller.
             return null;
         }
     }
